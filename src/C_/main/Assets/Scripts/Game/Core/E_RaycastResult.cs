@@ -1,0 +1,7 @@
+public enum E_RaycastResult
+{
+	NoCollision,
+	ObstacleCollision,
+	GoalReached,
+	_InvalidValue
+}
