@@ -37,7 +37,7 @@ public class ScreenFading : Updater.I_ToUpdate
         id = -1;
     }
 
-    public void SetFader(int id, bool toBlack, bool immediatelly)
+    public void SetFader(int id, bool toBlack, bool immediatelly = false)
     {
         m_Faders[id].SetRequest(toBlack, immediatelly);
     }

@@ -5,7 +5,7 @@ using System.IO;
 public class XmlHelper
 {
 
-    public static bool GetValueOfAttribute(XmlNode node, string attrName, out string attrValue, bool assertOnFail)
+    public static bool GetValueOfAttribute(XmlNode node, string attrName, out string attrValue, bool assertOnFail = true)
     {
         
         XmlAttributeCollection attributes = node.Attributes;
@@ -23,7 +23,7 @@ public class XmlHelper
         return false;
     }
 
-    public static bool GetValueOfAttribute(XmlNode node, string attrName, out int attrIntValue, bool assertOnFail)
+    public static bool GetValueOfAttribute(XmlNode node, string attrName, out int attrIntValue, bool assertOnFail = true)
     {
         
         XmlAttributeCollection attributes = node.Attributes;
@@ -80,7 +80,7 @@ public class XmlHelper
         return false;
     }
 
-    public static bool GetValueOfAttribute(XmlNode node, string attrName, out float attrFloatValue, bool assertOnFail)
+    public static bool GetValueOfAttribute(XmlNode node, string attrName, out float attrFloatValue, bool assertOnFail = true)
     {
         
         XmlAttributeCollection attributes = node.Attributes;

@@ -78,7 +78,7 @@ public class RegionSettings
         return kmh / c_MetersPerSecondToKmh;
     }
 
-    public string ConvertRaceTimeToString(float timeSeconds, string minutesFormat, string secondsFormat)
+    public string ConvertRaceTimeToString(float timeSeconds, string minutesFormat = "0", string secondsFormat = "00.000")
     {
         int timeMinutes = (int)timeSeconds;
         int minutes = timeMinutes / 60;

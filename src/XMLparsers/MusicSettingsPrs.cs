@@ -183,7 +183,7 @@ public class MusicController : Updater.I_ToUpdate
         }
     }
 
-    public void PlayMusic(E_MusicType type, bool fadeIn, string forceSong = null)
+    public void PlayMusic(E_MusicType type, bool fadeIn = true, string forceSong = null)
     {
         if (m_MusicEnabled[(int)type])
         {

@@ -2,7 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using System.IO;
 
-using CarPhysicsCreator;
+using static CarPhysicsCreator;
 
 public class OpponentsSelector
 {
@@ -71,7 +71,7 @@ public class OpponentsSelector
             for (int trajIter = 0; trajIter < numTraj; trajIter++)
             {
                 DbTrajectories.Trajectory traj = db.GetTrajectory(trajIter);
-                CarSpecification carSpec = traj.GetCarSpecification();
+                DbTrajectories.CarSpecification carSpec = traj.GetCarSpecification();
 
                 //checking if car can be used
                 if (!carSpec.m_CarConfig.IsInCategories(eventDef.m_CarCategoriesAi))

@@ -437,7 +437,7 @@ public class GameStateDevStart : GameStates.State {
             IO.File.WriteAllText(path, "Cars stats\n");
             foreach(var car in cars) {
                 var cfg = new CarPhysicsCreator.IniConfig(car.m_CarCfg);
-                for(int i = (int)CarPhysicsCreator.IniConfig.E_UpgradeType.Engine; i < (int)CarPhysicsCreator.IniConfig.E_UpgradeType.Count; ++i) {
+                for(int i = (int)CarPhysicsCreator.IniConfig.E_UpgradeType.Engine; i < (int)CarPhysicsCreator.IniConfig.E_UpgradeType._Count; ++i) {
                     cfg.SetUpgrade((CarPhysicsCreator.IniConfig.E_UpgradeType)i, (short)(car.m_Upgrades[i].Count - 1));
                 }
                 var physics = CarPhysicsCreator.CreateCarPhysics(cfg);

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
 using UnityEngine;
-using AutoGameplay;
+using static AutoGameplay;
 
 public class GameStateMenu2OnlineVersionCheck : GameStates.State
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using AutoGameplay;
+using static AutoGameplay;
 
 public class GameStateMenu2Options : GameStates.State
  {

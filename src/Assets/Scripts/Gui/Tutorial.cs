@@ -3,7 +3,7 @@ using System.IO;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization.Formatters.Binary;
-using Pathfinding;
+using static Pathfinding;
 
 public class ControlsRecording
 {

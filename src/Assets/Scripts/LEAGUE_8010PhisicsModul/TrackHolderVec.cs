@@ -246,7 +246,7 @@ public class TrackHolderVec
         {
             retVal = E_RaycastResult.ObstacleCollision;
         }
-        if (filter == E_RaycastFilter.AIUse)
+        if (filter == E_RaycastFilter.includeAiObst)
         {
             if (m_AiObstaclesLinesList.CollideLine(ray.origin, ray.origin + worldDistance * ray.direction, ref worldDistance))
             {
@@ -312,7 +312,7 @@ public class TrackHolderVec
         float distSq;
         LineSegment2 line = m_TrackLinesList.GetClosestLine(worldPos, out distSq);
 
-        if (filter == E_RaycastFilter.AIUse)
+        if (filter == E_RaycastFilter.includeAiObst)
         {
             float aiObstDistSq;
             LineSegment2 aiObstLine = m_AiObstaclesLinesList.GetClosestLine(worldPos, out aiObstDistSq);

@@ -664,7 +664,7 @@ public partial class Car
         m_OnMoveNotification = null;
     }
 
-    public NextMoveShape GetNextMoveShape(bool needAlsoInsideDataToBeReady)
+    public NextMoveShape GetNextMoveShape(bool needAlsoInsideDataToBeReady = false)
     {
         if (needAlsoInsideDataToBeReady)
         {
@@ -910,7 +910,7 @@ public partial class Car
 		
 		Vector2 dir1;
 		Vector2 dir2;
-	    Vector2 colDir = m_Track.GetTrackBorderOrientation(collisionPos, m_UserCar ? E_RaycastFilter.User : E_RaycastFilter.All);
+	    Vector2 colDir = m_Track.GetTrackBorderOrientation(collisionPos, m_UserCar ? E_RaycastFilter.forUser : E_RaycastFilter.includeAiObst);
 	    {            
             dir1 = new Vector2(-colDir.y, colDir.x); 
 		    dir1.Normalize();

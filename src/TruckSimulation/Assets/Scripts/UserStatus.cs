@@ -357,7 +357,7 @@ public class UserStatus
         if (m_Cars.Count > 0)
         {
             CarPhysicsCreator.IniConfig config = m_Cars[m_SelectedCarIndex];
-            CarData carData = CarsBasicData.GetInstance().GetCarData(config.m_CarFolder);
+            CarsBasicData.CarData carData = CarsBasicData.GetInstance().GetCarData(config.m_CarFolder);
             return carData.GetUserName();
         }
         return string.Empty;

@@ -17,6 +17,7 @@ public class TouchManager
     {
         E_NotStarted,
         E_InProgress,
+        E_Invalid,
         E_Finished //this is just one frame of life
     }
 

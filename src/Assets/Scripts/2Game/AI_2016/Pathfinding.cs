@@ -143,7 +143,7 @@ public class Pathfinding
 		return m_BestTrajectoryFound[stepIndex + 1].m_PosReached;
 	}
 
-	public E_DoStepResult DoStep(BudgetHolder timeBudget, float dbgRenderTime)
+	public E_DoStepResult DoStep(BudgetHolder timeBudget, float dbgRenderTime = 0f)
 	{
 		if (dbgRenderTime > 0)
 		{

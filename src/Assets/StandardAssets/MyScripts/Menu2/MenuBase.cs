@@ -658,7 +658,7 @@ public partial class MenuBase
         private List<TextureItem> m_TexturesToModify;
         private bool m_Disabled;
 
-        public GeneralButton(GUIElement hitTest, List<TextItem> textsToModify, List<TextureItem> texturesToModify, bool disabled)
+        public GeneralButton(GUIElement hitTest, List<TextItem> textsToModify = null, List<TextureItem> texturesToModify = null, bool disabled = false)
         {
             m_HitTest = hitTest;
             m_TextsToModify = textsToModify;

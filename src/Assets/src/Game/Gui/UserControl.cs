@@ -508,7 +508,7 @@ public class UserControl
                                 {
                                     bool isOk = ControllerGameplayTargetIsOk();
 
-                                    m_ControlsRecControlGameplay.SetControlledGameplayTargetOk(isOk ? ControlsRecording.E_ControlledGameplayTarget.ok : ControlsRecording.E_ControlledGameplayTarget.failed);
+                                    m_ControlsRecControlGameplay.SetControlledGameplayTargetOk(isOk ? ControlsRecording.E_ControlledGameplayTarget.ok : ControlsRecording.E_ControlledGameplayTarget.invalid);
                                 }
                             }
                             else if (touchManagerState == TouchManager.E_TargetSelection.E_Invalid)
@@ -1083,7 +1083,7 @@ public class UserControl
 
     private Camera GetCameraForTargetTouchControl()
     {
-        if (m_TargetSelectionType == TouchManager.E_TargetSelectionType.insideGame)
+        if (m_TargetSelectionType == TouchManager.E_TargetSelectionType.mainCamera)
         {
             return Camera.main;
         }

@@ -184,6 +184,7 @@ public class main : MonoBehaviour
 		Audio,     // switches directly to ingame and loads audio from disk
 		Alpha,
 		Beta,
+		Offline,
 	}
 	
 	public static E_Version GetVersion()

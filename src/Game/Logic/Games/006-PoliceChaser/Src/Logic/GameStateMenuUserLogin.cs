@@ -104,7 +104,7 @@ public class GameStateMenuUserLogin : GameStates.State
         GUI.enabled = true;
 
         // not-online version
-        if (main.GetVersion() == E_Version.Offline)
+        if (main.GetVersion() == main.E_Version.Offline)
         {
             userButton = m_ButtonsPos.GetButtonRect(1, 3);
             userButton.height *= heightMultpiplier;
