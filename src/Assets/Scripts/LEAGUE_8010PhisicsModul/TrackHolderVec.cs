@@ -426,6 +426,34 @@ public class TrackHolderVec
         result.m_LineCoef = shortestPointPosition;
     }
     
+    // moves the pos along the helper line by step meters; false when the end of the line stops it
+    public bool MoveTrajHelperPos(ref S_TrajHelpersPos pos, float step, out Vector2 worldPos)
+    {
+        bool moved = true;
+        while (true)
+        {
+            Vector2 segment = m_TrajectoryHelpers[pos.m_HelperIndex + 1].m_Pos - m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos;
+            float segmentLen = segment.magnitude;
+            float rest = (1f - pos.m_LineCoef) * segmentLen;
+            if (step <= rest)
+            {
+                pos.m_LineCoef += (segmentLen > 0f) ? step / segmentLen : 0f;
+                break;
+            }
+            if (pos.m_HelperIndex + 2 >= m_TrajectoryHelpers.Count)
+            {
+                pos.m_LineCoef = 1f;
+                moved = false;
+                break;
+            }
+            step -= rest;
+            pos.m_HelperIndex++;
+            pos.m_LineCoef = 0f;
+        }
+        worldPos = m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos + pos.m_LineCoef * (m_TrajectoryHelpers[pos.m_HelperIndex + 1].m_Pos - m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos);
+        return moved;
+    }
+
     public List<SurfaceDeterminator> GetSurfaceDeterminators()
     {
         return m_SurfaceDeterminators;

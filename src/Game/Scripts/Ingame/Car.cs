@@ -999,6 +999,48 @@ public partial class Car
 		return pOne;
 	}
 
+	// one step (1 s) of the car from zero pos: accel -1..1 (brake..throttle), steer -1..1 (right..left, 1 = min turn radius)
+	private bool TestSimulateMovement(float curSpeed, NextMoveShape.S_Coefs coefs, Vector2 normMoveDir, out Vector2 resPos, out Vector2 resMove)
+	{
+		CarPhysics.S_AtSpeedAccInfo info;
+		m_Physics.GetAccInfo(curSpeed, 1f, out info);
+		float tableSpeed = info.m_DistanceMax - info.m_Acceleration;
+		float distance, newSpeed;
+		if (coefs.m_Accel >= 0f)
+		{
+			distance = curSpeed + coefs.m_Accel * info.m_Acceleration;
+			newSpeed = curSpeed + coefs.m_Accel * (info.m_SpeedMax - tableSpeed);
+		}
+		else
+		{
+			distance = curSpeed + coefs.m_Accel * info.m_Deceleration;
+			newSpeed = curSpeed + coefs.m_Accel * (tableSpeed - info.m_SpeedMin);
+		}
+
+		resPos = Vector2.zero;
+		resMove = Vector2.zero;
+		if (distance <= 0f || newSpeed < MathUtils.MaxValue(m_MovementProps.m_MinSpeed, c_MinimalSpeed))
+		{
+			return false;
+		}
+
+		float steer = Mathf.Abs(coefs.m_Steer);
+		if (steer < 0.001f)
+		{
+			resPos = GetPointOnLine(distance, normMoveDir);
+			resMove = newSpeed * normMoveDir;
+		}
+		else
+		{
+			float radius = MathUtils.MaxValue(m_Physics.GetMinTurnRadiusForSpeed(distance), m_MovementProps.m_MinTurnRadius) / steer;
+			float orientation = coefs.m_Steer > 0f ? 1f : -1f;
+			resPos = GetPointOnCircle(radius, distance, normMoveDir, orientation);
+			float angle = orientation * distance / radius;
+			resMove = newSpeed * new Vector2(normMoveDir.x * Mathf.Cos(angle) - normMoveDir.y * Mathf.Sin(angle), normMoveDir.x * Mathf.Sin(angle) + normMoveDir.y * Mathf.Cos(angle));
+		}
+		return true;
+	}
+
 	public bool GetPossibleNextMove(float movementSecondsAhead, NextMoveShape.S_Coefs coefs, out Vector2 outResultPos, out Vector2 outResultMovement)
 	{
 	    float curSpeed = m_MoveDir.magnitude;

@@ -100,6 +100,18 @@ public partial class SpatialGrid
         }
     }
 
+    static void CalcLinesAABB(List<LineSegment2> lines, out Vector2 min, out Vector2 max)
+    {
+        min = new Vector2(float.MaxValue, float.MaxValue);
+        max = new Vector2(float.MinValue, float.MinValue);
+        foreach (LineSegment2 line in lines)
+        {
+            Vector2 end = line.m_Pos + line.m_Dir;
+            min = new Vector2(MathUtils.MinValue(min.x, MathUtils.MinValue(line.m_Pos.x, end.x)), MathUtils.MinValue(min.y, MathUtils.MinValue(line.m_Pos.y, end.y)));
+            max = new Vector2(MathUtils.MaxValue(max.x, MathUtils.MaxValue(line.m_Pos.x, end.x)), MathUtils.MaxValue(max.y, MathUtils.MaxValue(line.m_Pos.y, end.y)));
+        }
+    }
+
     public void GetBounds(out Vector2 min, out Vector2 max)
     {
         min = m_WorldMin;

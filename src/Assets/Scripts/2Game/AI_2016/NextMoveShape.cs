@@ -87,6 +87,34 @@ public class NextMoveShape
 	List<S_Record> m_Border = new List<S_Record>(32);
 	List<S_Record> m_Inside = new List<S_Record>(128);
 
+	public NextMoveShape()
+	{
+	}
+
+	// shape blended between two shapes (animation), border records paired by their morph helper id
+	public NextMoveShape(NextMoveShape from, NextMoveShape to, float blend01)
+	{
+		float fromPower01 = 1f - blend01;
+		m_Center = fromPower01 * from.m_Center + blend01 * to.m_Center;
+		m_CarStartPos = fromPower01 * from.m_CarStartPos + blend01 * to.m_CarStartPos;
+		m_CarStartMoveDir = fromPower01 * from.m_CarStartMoveDir + blend01 * to.m_CarStartMoveDir;
+
+		foreach (S_Record rec in to.m_Border)
+		{
+			Vector2 fromPos = rec.m_WorldPos;
+			foreach (S_Record fromRec in from.m_Border)
+			{
+				if (fromRec.m_MorphHelpId == rec.m_MorphHelpId)
+				{
+					fromPos = fromRec.m_WorldPos;
+					break;
+				}
+			}
+			m_Border.Add(new S_Record(fromPower01 * fromPos + blend01 * rec.m_WorldPos, rec.m_MovementDir, rec.m_Coefs, rec.m_MorphHelpId));
+		}
+		m_Inside.AddRange(to.m_Inside);
+	}
+
 	//methods
 	public Vector2 GetCenterWorldCoors()
 	{
