@@ -73,7 +73,7 @@ namespace UnityEngine
         public AudioSource audio { get { return GetComponent<AudioSource>(); } }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
-        public Component AddComponent(string className) { return AddComponent(FindType(className)); }
+        public Component AddComponent(string className) { Type t = FindType(className); return t == null ? null : AddComponent(t); }
         internal Component AddComponent(Type type) { return Add((Component)Activator.CreateInstance(type, true)); }
         internal Component Add(Component c)
         {
@@ -106,9 +106,9 @@ namespace UnityEngine
         internal override void OnDestroyed()
         {
             base.OnDestroyed();
-            s_Live.Remove(this);
+            s_Live.RemoveAll(g => ReferenceEquals(g, this));
             foreach (Component c in m_Components) c.m_Destroyed = true;
-            foreach (GameObject child in s_Live.Where(g => g.transform.parent == transform).ToArray()) child.OnDestroyed();
+            foreach (GameObject child in s_Live.Where(g => ReferenceEquals(g.transform.m_Parent, transform)).ToArray()) child.OnDestroyed();
         }
 
         internal override Object Clone()
@@ -135,7 +135,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : Component { return m_GameObject.GetComponent<T>(); }
         internal virtual Component CloneComponent() { return (Component)MemberwiseClone(); }
         internal override Object Clone() { return ((GameObject)m_GameObject.Clone()).GetComponent(GetType()); }
-        internal override void OnDestroyed() { base.OnDestroyed(); m_GameObject.m_Components.Remove(this); }
+        internal override void OnDestroyed() { base.OnDestroyed(); m_GameObject.m_Components.RemoveAll(c => ReferenceEquals(c, this)); }
     }
 
     public class Behaviour : Component
@@ -160,7 +160,7 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
-        Transform m_Parent;
+        internal Transform m_Parent;
         public Transform parent { get { return m_Parent == null ? null : m_Parent; } set { m_Parent = value; } }
         public Quaternion localRotation
         {
