@@ -33,9 +33,9 @@ public class PossibleMoves
 	{
 		switch (density)
 		{
-			case E_PointsDensity.Low: accelCount = 3; steerCount = 5; break;
-			case E_PointsDensity.Medium: accelCount = 5; steerCount = 7; break;
-			default: accelCount = 7; steerCount = 9; break;
+			case E_PointsDensity.Low: accelCount = 3; steerCount = 3; break;
+			case E_PointsDensity.Medium: accelCount = 3; steerCount = 5; break;
+			default: accelCount = 5; steerCount = 7; break;
 		}
 	}
 
