@@ -92,6 +92,14 @@ public class FontsManager
         return rFont;
     }
 
+    public Font GetFont(float fontHeight, out Vector2 fontScale)
+    {
+        float fontSize;
+        Font font = GetFont(fontHeight, out fontSize);
+        fontScale = m_Fonts.Find(fr => fr.m_Size == fontSize).m_ScaleToPixelCorrect;
+        return font;
+    }
+
     public void SetFontToStyle( float fontSize, GUIStyle style )
     {
         style.font = GetFont(fontSize);

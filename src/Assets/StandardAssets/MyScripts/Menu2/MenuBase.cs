@@ -379,6 +379,30 @@ public partial class MenuBase
         return -1;
     }
 
+    // press = release of the mouse button / finger; nothing counts before the press held on creation is released or while the cursor rests where it was
+    private bool GetPressState(out Vector3 screenPos)
+    {
+        bool touch = Input.touchCount > 0;
+        TouchPhase phase = touch ? Input.touches[0].phase : TouchPhase.Canceled;
+        screenPos = touch ? (Vector3)Input.touches[0].position : Input.mousePosition;
+        bool released = touch ? phase == TouchPhase.Ended : Input.GetMouseButtonUp(0);
+        bool down = touch ? (phase != TouchPhase.Ended && phase != TouchPhase.Canceled) : Input.GetMouseButton(0);
+        if (m_MousePosDoReset && (down || released || screenPos != m_MousePosResetPos))
+        {
+            m_MousePosDoReset = false;
+        }
+        if (m_NoInputBeforeTouchRelease && false == down && false == released)
+        {
+            m_NoInputBeforeTouchRelease = false;
+        }
+        if (m_MousePosDoReset || m_NoInputBeforeTouchRelease)
+        {
+            screenPos = new Vector3(float.MinValue, float.MinValue, float.MinValue);
+            return false;
+        }
+        return released;
+    }
+
     private bool SetSideButtonColors(int index, bool pressExecuted, Vector3 screenPos, ref E_ButtonType butType)
     {
         if (m_SideButtons[index].m_Active)

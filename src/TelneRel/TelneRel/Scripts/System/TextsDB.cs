@@ -3,6 +3,9 @@ using UnityEngine;
 
 public class TextsDB
 {
+	public enum E_Text { ButtonYes = 300, ButtonNo, RateGameLater, RateGame, RateGameHeader, RateGameAlert, NotEnoughExperience, HintDrivers, Locked, LimitTo, DownloadingChallenges, ZoneBack = 102, LimitFrom = 117, LimitEnded = 118 }
+	public static class TextID { public const int CarCategoryA = 50, CarCategoryB = 51, CarCategoryC = 52; }
+
 	private static TextsDB s_Instance = null;
 
 	public static void CreateInstance()

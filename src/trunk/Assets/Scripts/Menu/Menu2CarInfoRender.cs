@@ -327,6 +327,19 @@ public partial class Menu2CarInfoRender : GameStates.State
 		}
 	}
 
+	public static List<Texture2D> RenderCarImageInit(Rect rect, CarPhysicsCreator.IniConfig selectedCar, CarPhysics carPhs, out Rect carRect, out Rect shadowRect, out int coloringTheme, out Color carColor)
+	{
+		string texName = "Textures/Cars/" + carPhs.GetBodyTextureName();
+		List<Texture2D> textures = new List<Texture2D> { Resources.Load(texName + "_shadow") as Texture2D, Resources.Load(texName + "_1") as Texture2D, Resources.Load(texName + "_2") as Texture2D };
+		float texRatio = (float)textures[1].width / (float)textures[1].height;
+		float width = Mathf.Min(rect.width, rect.height * texRatio);
+		carRect = new Rect(rect.x + rect.width - width, rect.y + 0.5f * (rect.height - width / texRatio), width, width / texRatio);
+		shadowRect = new Rect(carRect.x + 0.05f * width, carRect.y + 0.05f * width, carRect.width, carRect.height);
+		coloringTheme = carPhs.GetBodyColoringTheme();
+		carColor = selectedCar.GetColor();
+		return textures;
+	}
+
 	public static void OnMyGUIRenderCar(List<Texture2D> carRenderTexture, Rect carRenderRect, Rect carShadowRenderRect, Color carRenderColor, int coloringTheme,
 		bool renderDarker = false, Texture2D forceTexture = null)
 	{
