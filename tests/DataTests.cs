@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+public class DataTests
+{
+    static readonly string[] c_Folders = { "A1", "A2", "A3", "B1", "B2", "B3", "C1", "C2", "C3" };
+
+    static DataTests()
+    {
+        GlobalRandom.CreateInstance();
+        TextsDB.CreateInstance();
+        new GameObject("_RuntimeRoot");
+        MeshRender.CreateInstance();
+        CarsBasicData.CreateInstance();
+        TracksManager.CreateInstance();
+    }
+
+    [Fact]
+    public void CarsLoadAndFasterCategoriesAccelerateHarder()
+    {
+        float prevTop = 0f;
+        foreach (char cat in "ABC")
+        {
+            float catTop = 0f;
+            for (int i = 1; i <= 3; i++)
+            {
+                CarsBasicData.CarData data = CarsBasicData.GetInstance().GetCarData(cat.ToString() + i);
+                Assert.True(data.m_Price > 0 && data.m_Upgrades[2].Count > 1 && data.GetUserName().Length > 0);
+                CarPhysics upgraded = CarPhysicsCreator.CreateCarPhysics(new CarPhysicsCreator.IniConfig(data.m_CarFolder, 2, 3, 3, Color.red));
+                Assert.True(upgraded.GetPossibleAcceleration(20f) > data.m_CarPhysics.GetPossibleAcceleration(20f));
+                float dist, speed, time;
+                data.m_CarPhysics.CalculateAcceleration(27.8f, 1000f, out dist, out speed, out time);
+                Assert.InRange(time, 2f, 12f); // 0-100 km/h
+                catTop = System.Math.Max(catTop, data.m_CarPhysics.GetEngineGearBoxTopSpeed());
+            }
+            Assert.True(catTop > prevTop);
+            prevTop = catTop;
+        }
+        Assert.Equal(9, CarsBasicData.GetInstance().GetDatas().Count);
+    }
+
+    [Theory]
+    [InlineData("track1")]
+    [InlineData("track2")]
+    public void TrackIdealLinePassesCheckpointsToTheGoalInsideTheWalls(string trackId)
+    {
+        TrackHolderVec track = new TrackHolderVec(trackId, false);
+        new AreasRender(track);
+        Assert.Equal(4, track.GetStartPosCount());
+        List<Vector2> helper = track.GetTrackHelper();
+        int checkpoint = 0;
+        E_RaycastResult result = E_RaycastResult.NoCollision;
+        for (int i = 1; i < helper.Count && result == E_RaycastResult.NoCollision; i++)
+        {
+            if (track.CheckpointCrossed(checkpoint, helper[i - 1], helper[i]))
+                checkpoint++;
+            float dist = (helper[i] - helper[i - 1]).magnitude;
+            result = track.Raycast(new Ray(helper[i - 1], (helper[i] - helper[i - 1]).normalized), ref dist, checkpoint, E_RaycastFilter.includeAiObst);
+        }
+        Assert.Equal(E_RaycastResult.GoalReached, result);
+        Assert.Equal(3, checkpoint);
+    }
+
+    [Theory]
+    [InlineData("Ini/Events/offlinemode")]
+    [InlineData("Ini/Events/onlinemode")]
+    public void EventsCoverEveryCarCategoryWithRisingExperience(string file)
+    {
+        GameEventsDB db = new GameEventsDB();
+        db.InitializeFromFile(file);
+        Assert.Equal(2, db.GetZonesCount());
+        int prevLimit = -1;
+        foreach (char cat in "ABC")
+        {
+            GameEventDef first = db.GetFirstEventByCarCategory(cat);
+            Assert.True(first.m_ExpLimit > prevLimit);
+            prevLimit = first.m_ExpLimit;
+        }
+        for (int i = 0; i < db.GetEventsCount(); i++)
+        {
+            GameEventDef ev = db.GetEventDef(i);
+            Assert.NotNull(TracksManager.GetInstance().GetTrackInfo(ev.m_SingleRaces[0].m_TrackName));
+            Assert.True(ev.m_CarToUseByUser == null || CarsBasicData.GetInstance().GetCarData(ev.m_CarToUseByUser.m_CarFolder) != null);
+        }
+    }
+
+    [Fact]
+    public void OpponentNamesAndAiSettingsLoad()
+    {
+        NamesHolder.CreateInstance();
+        Assert.Equal(3, NamesHolder.GetInstance().GetNames(3).Count);
+        foreach (string f in new[] { "exp1", "exp3", "exp10", "autogameplay_exp0", "autogameplay_exp1" })
+            Assert.True(new AiPathfindSettings("ini/AiSettings/" + f).m_StepsAhead > 0);
+    }
+}
