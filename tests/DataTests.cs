@@ -2,15 +2,16 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
+[Collection("Game")]
 public class DataTests
 {
-    static readonly string[] c_Folders = { "A1", "A2", "A3", "B1", "B2", "B3", "C1", "C2", "C3" };
-
-    static DataTests()
+    public DataTests()
     {
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
         GlobalRandom.CreateInstance();
         TextsDB.CreateInstance();
-        new GameObject("_RuntimeRoot");
+        if (GameObject.Find("_RuntimeRoot") == null)
+            new GameObject("_RuntimeRoot");
         MeshRender.CreateInstance();
         CarsBasicData.CreateInstance();
         TracksManager.CreateInstance();
