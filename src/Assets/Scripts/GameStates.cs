@@ -98,14 +98,14 @@ public class GameStates
         {
             if (m_CurrentState.GetType() != typeof(GameStatePrecalculation))
             {
-                SwitchTo(new GameStatePrecalculation(true, "ini/_PreCalc/1", "D:\\DbTrajectory", null, true));
+                SwitchTo(new GameStatePrecalculation(true, "ini/_PreCalc/1", Application.persistentDataPath + "/DbTrajectory", null, true));
             }
         }
         if (Input.GetKeyDown("k"))
         {
             if (m_CurrentState.GetType() != typeof(GameStatePrecalculation))
             {
-                SwitchTo(new GameStatePrecalculation(true, "ini/_PreCalc/cars_analyzer", "D:\\DbCarsAnalyze.bytes", "D:\\DbCarsAnalyze.bytes", false));
+                SwitchTo(new GameStatePrecalculation(true, "ini/_PreCalc/cars_analyzer", Application.persistentDataPath + "/DbCarsAnalyze.bytes", "D:\\DbCarsAnalyze.bytes", false));
             }
         }
         if( Input.GetKeyDown( "j" ) )

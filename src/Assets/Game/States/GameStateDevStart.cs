@@ -319,7 +319,7 @@ public class GameStateDevStart : GameStates.State {
 
                     int scoresCount = m_GetTopOnlineAroundUserResult.GetScoresCount();
 
-                    string path = "D:\\TopOnline.txt";
+                    string path = Application.persistentDataPath + "/TopOnline.txt";
                     IO.File.WriteAllText(path, "TopOnline\n");
                     for(int i = 0; i < scoresCount; ++i) {
                         OnlineSystems.Score result = m_GetTopOnlineAroundUserResult.GetScore(i);
@@ -433,7 +433,7 @@ public class GameStateDevStart : GameStates.State {
         private void DoOutputAllCars() {
             var cars = CarsBasicData.GetInstance().GetDatas();
 
-            string path = "D:\\CarsStats.txt";
+            string path = Application.persistentDataPath + "/CarsStats.txt";
             IO.File.WriteAllText(path, "Cars stats\n");
             foreach(var car in cars) {
                 var cfg = new CarPhysicsCreator.IniConfig(car.m_CarCfg);

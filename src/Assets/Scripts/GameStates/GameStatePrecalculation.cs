@@ -56,7 +56,7 @@ public class GameStatePrecalculation : GameStates.State
         m_CurrentCar = 0;
         m_CurrentAi = 0;
 
-        m_LogFilename = "D:\\precalclog.txt";
+        m_LogFilename = Application.persistentDataPath + "/precalclog.txt";
         File.WriteAllText(m_LogFilename, "Precalculation, cars: "+m_Settings.CarsCount
             + " tracks: " + m_Settings.TracksCount + " recalcOnlyTracks: " + m_Settings.OnlyRecalcTracksMode + " ai: " + m_Settings.AiSettingsCount + "\n");
 

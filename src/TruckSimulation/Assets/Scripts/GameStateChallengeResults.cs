@@ -26,7 +26,7 @@ public class GameStateCarsAnalyzer : GameStates.State
 
     void Analyze(DbTrajectories db)
     {
-        string rootPath      = "D:/";
+        string rootPath      = Application.persistentDataPath + "/";
         string statsFilename = string.Format("{0}{1}.txt", rootPath, "CarsAnalyze");
         File.WriteAllText(statsFilename, "Analyze started"+"\n");
         for (char group = 'A'; group <= 'Z'; group++)
