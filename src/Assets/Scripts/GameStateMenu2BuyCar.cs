@@ -184,7 +184,7 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
             carCfg.SetColor(carColors[m_SelectedColorIndex]);
         }
 
-        DoRenderCarInfo(carCfg, carPhs);
+        DoRenderCarInfo(carCfg, carPhs, false);
         RenderPosibleColors(carColors, frustumHeightInWorld * 0.09f);
 
         m_MenuBase.GetPressedButton(0.02f);
