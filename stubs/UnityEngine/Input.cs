@@ -83,8 +83,9 @@ namespace UnityEngine
         public static void OpenURL(string url) { OpenedURLs.Add(url); }
         public static void Quit()
         {
-            PlayerLoop.Send("OnDisable");
+            if (PlayerLoop.QuitRequested) return; // a Quit from OnDisable while quitting does nothing, as in Unity
             PlayerLoop.QuitRequested = true;
+            PlayerLoop.Send("OnDisable");
         }
     }
 
