@@ -76,9 +76,9 @@ public static class Host
 		output.WriteLine(state == null ? "(no state)" : state.GetType().Name);
 		foreach (DrawItem d in PlayerLoop.DrawList)
 		{
-			if (string.IsNullOrEmpty(d.Text) && d.Texture == null) continue;
-			output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} {1}{2} at {3:0},{4:0} {5:0}x{6:0}", d.Kind,
-				d.Text == null ? "" : "\"" + d.Text.Replace("\n", "\\n") + "\" ", d.Texture ?? "", d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height));
+			if (d.Kind.StartsWith("GUI") && string.IsNullOrEmpty(d.Text) && d.Texture == null) continue;
+			output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} {1} at {2:0},{3:0} {4:0}x{5:0}", d.Kind,
+				d.Text == null ? d.Texture : "\"" + d.Text.Replace("\n", "\\n") + "\"", d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height));
 		}
 	}
 }
