@@ -10,7 +10,10 @@ public static class GoogleIAB
 		GoogleIABManager.Post(GoogleIABManager.E_Event.billingSupported, null);
 	}
 
-	public static void unbindService() { }
+	public static void unbindService()
+	{
+		GoogleIABManager.Unbind();
+	}
 
 	public static void queryInventory(string[] skus)
 	{

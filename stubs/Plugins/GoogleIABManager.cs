@@ -23,6 +23,14 @@ public class GoogleIABManager : MonoBehaviour
 		s_Manager.m_Pending.Add(new KeyValuePair<E_Event, object>(e, arg));
 	}
 
+	// The service is gone: nothing pending is delivered and the listeners of this connection are dropped.
+	public static void Unbind()
+	{
+		if (s_Manager != null) s_Manager.m_Pending.Clear();
+		billingSupportedEvent = null; billingNotSupportedEvent = queryInventoryFailedEvent = purchaseFailedEvent = consumePurchaseFailedEvent = null;
+		queryInventorySucceededEvent = null; purchaseCompleteAwaitingVerificationEvent = null; purchaseSucceededEvent = consumePurchaseSucceededEvent = null;
+	}
+
 	// Only tests call this: the store reports the purchase of sku as paid.
 	public static void TestPurchasePaid(string sku)
 	{

@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+using S = OnlineSystems;
+
+public class OnlineTests : IDisposable
+{
+	readonly OnlineServer m_Server = new OnlineServer();
+	static S Os { get { return S.GetInstance(); } }
+
+	public OnlineTests()
+	{
+		PlayerLoop.Reset();
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		m_Server.Start(port);
+		Environment.SetEnvironmentVariable("WWW_SERVER", "http://127.0.0.1:" + port);
+		Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
+		CpuProfiler.CreateInstance();
+		TextsDB.CreateInstance();
+		Updater.CreateInstance();
+		S.CreateInstance();
+	}
+
+	public void Dispose()
+	{
+		m_Server.Stop();
+		Environment.SetEnvironmentVariable("WWW_SERVER", null);
+		Application.platform = RuntimePlatform.WindowsPlayer;
+	}
+
+	static void Frames(Func<bool> done)
+	{
+		for (int i = 0; i < 2000 && !done(); i++) { Updater.GetInstance().Update(0.1f); PlayerLoop.RunFrame(); Thread.Sleep(2); }
+		Assert.True(done());
+	}
+
+	static S.E_StateValidateUser Login(string name, string pwd)
+	{
+		S.I_ValidateUserResult r = Os.ValidateUser(name, UserStatus.GetMD5(pwd));
+		Frames(() => r.GetState() != S.E_StateValidateUser.InProgress);
+		return r.GetState();
+	}
+
+	static S.E_StateLeaderboardSetScore SetScore(string user, int score)
+	{
+		S.I_LeaderboardSetScoreResult r = Os.LeaderboardSetScore(user, "ev_lb", score, "car1");
+		Frames(() => r.GetState() != S.E_StateLeaderboardSetScore.InProgress);
+		return r.GetState();
+	}
+
+	[Fact]
+	public void NewUserLogsInAndWrongPasswordIsRefused()
+	{
+		Assert.Equal(S.E_StateValidateUser.NewUserCreated, Login("Driver", "secret"));
+		Assert.Equal(S.E_StateValidateUser.Validated, Login("Driver", "secret"));
+		Assert.Equal(S.E_StateValidateUser.Failed, Login("Driver", "wrong"));
+	}
+
+	[Fact]
+	public void BetterScoreIsKeptAndShownAroundUser()
+	{
+		Assert.Equal(S.E_StateLeaderboardSetScore.FailedToSet, SetScore("Nobody", 100));
+		Login("Ann", "a");
+		Login("Bob", "b");
+		Assert.Equal(S.E_StateLeaderboardSetScore.Set, SetScore("Bob", 500));
+		Assert.Equal(S.E_StateLeaderboardSetScore.NotSetAsLower, SetScore("Bob", 400));
+		Assert.Equal(S.E_StateLeaderboardSetScore.Set, SetScore("Ann", 450));
+		S.I_LeaderboardGetScoresResult r = Os.LeaderboardGetScores("ev_lb", false, "Ann", 2, 2);
+		Frames(() => r.GetState() != S.E_StateLeaderboardGetScores.InProgress);
+		Assert.Equal(2, r.GetScoresCount());
+		Assert.Equal("Bob", r.GetScore(0).m_UserName);
+		Assert.Equal(500, r.GetScore(0).m_Score);
+		Assert.Equal(2, r.GetScore(1).m_Rank);
+	}
+
+	[Fact]
+	public void VersionCheckLetsOnlinePlayThrough()
+	{
+		S.I_GetXMLResult r = Os.GetXMLFromUrl("http://www.racing-game.example/gamedata/latest_build_id.xml");
+		Frames(() => r.GetState() != S.E_StateGetXML.InProgress);
+		Assert.True(GameStateMenu2OnlineVersionCheck.IsVersionForOnlineOk(r));
+		S.I_GetXMLResult missing = Os.GetXML("no_such_file");
+		Frames(() => missing.GetState() != S.E_StateGetXML.InProgress);
+		Assert.Equal(S.E_StateGetXML.NoData, missing.GetState());
+	}
+
+	[Fact]
+	public void ChallengesArriveAsOnlineEvents()
+	{
+		S.I_GetChallengesResult r = Os.GetChallenges();
+		Frames(() => r.GetState() != S.E_StateGetChallenges.InProgress);
+		Assert.Equal(S.E_StateGetChallenges.Done, r.GetState());
+		Assert.True(r.GetGameEventsDB().IsZoneOnlineChallenges(0));
+	}
+
+	[Fact]
+	public void UsageRecordIsUploaded()
+	{
+		UsageStats.CreateInstance();
+		UsageStats.GetInstance().AddRecord(new UsageStats.Record("ev1", "@7Driver", "car1", 40, 2500, UsageStats.Record.E_Result.Finished, 61.5f, 2));
+		Frames(() => m_Server.m_UsageRecords.Count == 1);
+		UsageStats.DestroyInstance();
+		Assert.Equal("6150", m_Server.m_UsageRecords[0]["time"]);
+	}
+
+	static AppBillingAndroid OpenShop()
+	{
+		Application.platform = RuntimePlatform.Android;
+		AppBillingAndroid.CreateInstance();
+		AppBillingAndroid billing = AppBillingAndroid.GetInstance();
+		billing.SetFrequentConnectionTest(true);
+		Frames(() => billing.GetUserState() == AppBillingAndroid.E_UserState.ready);
+		return billing;
+	}
+
+	[Fact]
+	public void ShopListsProductsAndPurchaseEndsUnpaid()
+	{
+		AppBillingAndroid billing = OpenShop();
+		Assert.Equal(6, billing.GetSkuItems().Count);
+		Assert.Equal("remove_ads", billing.GetSkuItems()[0].m_Name);
+		AppBillingAndroid.PurchaseNotification n = billing.PurchaseProduct("buy_money_1");
+		Frames(() => n.GetState() != AppBillingAndroid.PurchaseNotification.E_State.inProgress);
+		AppBillingAndroid.DestroyInstance();
+		Assert.Equal(AppBillingAndroid.PurchaseNotification.E_State.Failed, n.GetState());
+		Assert.False(billing.IsSkuPurchased("buy_money_1"));
+	}
+
+	[Fact]
+	public void PaidMoneyPackIsConsumedIntoMoney()
+	{
+		OnlineUserStatusHolder.CreateInstance();
+		UserStatus user = OnlineUserStatusHolder.GetInstance().GetUserStatus();
+		int money = user.GetMoney();
+		AppBillingAndroid billing = OpenShop();
+		GoogleIABManager.TestPurchasePaid("buy_money_2");
+		Frames(() => user.GetMoney() != money);
+		AppBillingAndroid.DestroyInstance();
+		Assert.Equal(money + 10000, user.GetMoney());
+		Assert.False(billing.IsSkuPurchased("buy_money_2"));
+	}
+
+	[Fact]
+	public void BannerReceivedAfterLoadingIsShownAtAGoodTime()
+	{
+		new GameObject("AdmobAdListener").AddComponent<AdmobAdListener>();
+		AppBillingAndroid.CreateInstance();
+		AdsManager.CreateInstance();
+		Frames(() => AdmobAd.Instance().m_Loaded);
+		AdsManager.GetInstance().GoodTimeToShowAd();
+		AdsManager.DestroyInstance();
+		AppBillingAndroid.DestroyInstance();
+		Assert.True(AdmobAd.Instance().m_Shown);
+	}
+}
