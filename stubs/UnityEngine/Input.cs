@@ -85,7 +85,7 @@ namespace UnityEngine
         {
             if (PlayerLoop.QuitRequested) return; // a Quit from OnDisable while quitting does nothing, as in Unity
             PlayerLoop.QuitRequested = true;
-            PlayerLoop.Send("OnDisable");
+            if (!PlayerLoop.s_InFrame) PlayerLoop.Send("OnDisable");
         }
     }
 
