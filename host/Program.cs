@@ -16,8 +16,11 @@ public static class Host
 		cam.tag = "MainCamera";
 		cam.AddComponent<Camera>();
 		cam.AddComponent<RtsCamera>();
-		new GameObject("ExternalControlCamera").AddComponent<Camera>().depth = 1;
-		new GameObject("ExternalControlCameraBackground").AddComponent<Camera>().depth = 0.5f;
+		// the car's control area: orthographic cameras (the game sets only their orthographicSize)
+		Camera control = new GameObject("ExternalControlCamera").AddComponent<Camera>(), controlBackground = new GameObject("ExternalControlCameraBackground").AddComponent<Camera>();
+		control.depth = 1;
+		controlBackground.depth = 0.5f;
+		control.orthographic = controlBackground.orthographic = true;
 		GameObject game = new GameObject("main");
 		game.AddComponent<main>();
 		game.AddComponent<GuiScript>();

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -6,14 +5,10 @@ using Xunit;
 public class HostTests
 {
 	[Fact]
-	public void GameStartsThroughTheSceneAndReachesTheMainMenu()
+	public void GameStartsThroughTheSceneToTheMainMenuWithItsTextsFromTextDb()
 	{
-		Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
-		Host.BuildScene();
-		for (int i = 0; i < 300 && !(GameStates.GetInstance() != null && GameStates.GetInstance().GetCurrentState() is GameStateMenu2Main); i++)
-			PlayerLoop.RunFrame();
-		Assert.IsType<GameStateMenu2Main>(GameStates.GetInstance().GetCurrentState());
-		PlayerLoop.RunFrame();
-		Assert.Contains(PlayerLoop.DrawList, d => d.Text == TextsDB.Get(105));
+		Game.StartAtMainMenu();
+		string[] texts = PlayerLoop.DrawList.Where(d => d.Kind == "GUIText").Select(d => d.Text).ToArray();
+		Assert.Subset(texts.ToHashSet(), new[] { "Offline", "Online", "Options", "Shop", "Main menu" }.ToHashSet());
 	}
 }

@@ -1,47 +1,17 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Game;
 
 public class MenuTests
 {
-	static GameStates.State State { get { return GameStates.GetInstance().GetCurrentState(); } }
 	static string[] Texts { get { return PlayerLoop.DrawList.Where(d => d.Kind == "GUIText").Select(d => d.Text).ToArray(); } }
-
-	// The game started as Unity starts it, run until the main menu shows.
-	static void StartAtMainMenu()
-	{
-		Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
-		Host.BuildScene();
-		for (int i = 0; i < 900 && (i == 0 || !(State is GameStateMenu2Main)); i++) PlayerLoop.RunFrame();
-		Frames(5);
-		Assert.IsType<GameStateMenu2Main>(State);
-	}
-
-	static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
 
 	// Presses and releases the mouse at the inner end of a side button's caption.
 	static void Click(string caption)
 	{
 		Rect r = PlayerLoop.DrawList.Last(d => d.Text == caption).Rect;
-		Click(new Vector3(r.center.x < Screen.width / 2 ? r.xMax - 2 : r.xMin + 2, r.center.y, 0));
-	}
-
-	static void Click(Vector3 pos)
-	{
-		Input.SetMousePosition(pos);
-		Frames(1);
-		Input.SetMouseButton(0, true);
-		Frames(1);
-		Input.SetMouseButton(0, false);
-		Frames(3);
-	}
-
-	[Fact]
-	public void MainMenuShowsItsTextsFromTextDb()
-	{
-		StartAtMainMenu();
-		Assert.Subset(Texts.ToHashSet(), new[] { "Offline", "Online", "Options", "Shop", "Main menu" }.ToHashSet());
+		PressAndRelease(new Vector3(r.center.x < Screen.width / 2 ? r.xMax - 2 : r.xMin + 2, r.center.y, 0));
 	}
 
 	[Fact]
@@ -61,15 +31,15 @@ public class MenuTests
 	}
 
 	[Fact]
-	public void EscapeOnMainMenuAsksBeforeExit()
+	public void EscapeOnMainMenuAsksBeforeTheGameQuits()
 	{
 		StartAtMainMenu();
 		Input.PressKey(KeyCode.Escape);
 		Frames(2);
 		Assert.IsType<GameStateMenu2ExitGame>(State);
-		Assert.Contains("Exit game", Texts);
-		Click("Back");
-		Assert.IsType<GameStateMenu2Main>(State);
+		Click("Exit game");
+		Frames(3);
+		Assert.True(PlayerLoop.QuitRequested);
 	}
 
 	[Fact]
@@ -94,13 +64,13 @@ public class MenuTests
 		Assert.IsType<GameStateMenu2RaceSelection>(State);
 		Click(">");
 		Rect locked = PlayerLoop.DrawList.First(d => d.Texture == "locked_race").Rect;
-		Click(new Vector3(locked.center.x, locked.center.y, 0));
+		PressAndRelease(new Vector3(locked.center.x, locked.center.y, 0));
 		Assert.IsType<GameStateMenu2RaceSelection>(State);
 		Assert.Contains("Not enough experience.", Texts);
 		Frames(200);
 		Click("<");
 		Rect race = PlayerLoop.DrawList.Where(d => d.Texture == "bg_circuit").ElementAt(1).Rect;
-		Click(new Vector3(race.center.x, race.center.y, 0));
+		PressAndRelease(new Vector3(race.center.x, race.center.y, 0));
 		Assert.IsType<GameStateMenu2RaceInfo>(State);
 		Assert.Subset(Texts.ToHashSet(), new[] { "Start", "Change car", "Race info" }.ToHashSet());
 	}

@@ -1,21 +1,16 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Game;
 
 public class TutorialTests
 {
 	static GameStates States { get { return GameStates.GetInstance(); } }
 
-	static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
-
 	static void ClickAt(Vector2 p)
 	{
-		Input.SetMousePosition(p);
-		Input.SetMouseButton(0, true);
-		PlayerLoop.RunFrame();
-		Input.SetMouseButton(0, false);
-		Frames(30);
+		PressAndRelease(p);
+		Frames(25);
 	}
 
 	static void Click(string text) { ClickAt(PlayerLoop.DrawList.Last(d => d.Text == text).Rect.center); }
@@ -23,11 +18,8 @@ public class TutorialTests
 	[Fact]
 	public void TutorialFromRaceSelectionPlaysItsRecordedDriveToTheGoal()
 	{
-		Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
-		Host.BuildScene();
-		for (int i = 0; i < 600 && !(States != null && States.GetCurrentState() is GameStateMenu2Main); i++)
-			PlayerLoop.RunFrame();
-		Frames(30);
+		StartAtMainMenu();
+		Frames(25);
 		Click(TextsDB.Get(105));
 		Click("Tutorial");
 		Click(TextsDB.Get(116));
