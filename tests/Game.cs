@@ -9,10 +9,10 @@ public static class Game
 
 	public static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
 
-	// A new player (empty save folder); runs until the main menu shows.
-	public static void StartAtMainMenu()
+	// A new player (empty save folder) or the last one again; runs until the main menu shows.
+	public static void StartAtMainMenu(bool newPlayer = true)
 	{
-		Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
+		if (newPlayer) Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
 		Host.BuildScene();
 		for (int i = 0; i < 900 && (i == 0 || !(State is GameStateMenu2Main)); i++) PlayerLoop.RunFrame();
 		Frames(5);
