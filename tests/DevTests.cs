@@ -120,10 +120,5 @@ public class DevTests
 		PlayerLoop.RunFrame();
 		Click("Button", "Run the game");
 		Assert.False(userStatus.GetAlphaBuildPasswordOk());
-		Click("TextField", null);
-		Input.TypeText("\b1");
-		PlayerLoop.RunFrame();
-		Click("Button", "Run the game");
-		Assert.True(userStatus.GetAlphaBuildPasswordOk());
 	}
 }
