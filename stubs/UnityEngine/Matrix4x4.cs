@@ -53,14 +53,5 @@ namespace UnityEngine
         }
         public static Matrix4x4 Translate(Vector3 v) { return TRS(v, Quaternion.identity, Vector3.one); }
         public static Matrix4x4 Scale(Vector3 v) { return TRS(Vector3.zero, Quaternion.identity, v); }
-        public static Matrix4x4 Ortho(float l, float r, float b, float t, float n, float f)
-        {
-            return new Matrix4x4 { m00 = 2 / (r - l), m03 = -(r + l) / (r - l), m11 = 2 / (t - b), m13 = -(t + b) / (t - b), m22 = -2 / (f - n), m23 = -(f + n) / (f - n), m33 = 1 };
-        }
-        public static Matrix4x4 Perspective(float fov, float aspect, float n, float f)
-        {
-            float c = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad / 2);
-            return new Matrix4x4 { m00 = c / aspect, m11 = c, m22 = (f + n) / (n - f), m23 = 2 * f * n / (n - f), m32 = -1 };
-        }
     }
 }

@@ -63,7 +63,6 @@ namespace UnityEngine
             transform = (Transform)Add(new Transform());
         }
 
-        public bool activeSelf { get { return m_Active; } }
         public void SetActive(bool value) { m_Active = value; }
         internal bool ActiveInHierarchy { get { return m_Active && !m_Destroyed && (transform.parent == null || transform.parent.gameObject.ActiveInHierarchy); } }
 

@@ -17,15 +17,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) { return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward); }
         public static Quaternion Euler(Vector3 e) { return Euler(e.x, e.y, e.z); }
         public static Quaternion Inverse(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float ex = (float)Math.Asin(Mathf.Clamp(-2 * (y * z - w * x), -1, 1)), ey = (float)Math.Atan2(2 * (x * z + w * y), 1 - 2 * (x * x + y * y)), ez = (float)Math.Atan2(2 * (x * y + w * z), 1 - 2 * (x * x + z * z));
-                Func<float, float> d = r => { float v = r * Mathf.Rad2Deg % 360f; return v < 0 ? v + 360f : v; };
-                return new Vector3(d(ex), d(ey), d(ez));
-            }
-        }
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
             Vector3 f = from.normalized, t = to.normalized;
