@@ -430,9 +430,10 @@ public class TrackHolderVec
     public bool MoveTrajHelperPos(ref S_TrajHelpersPos pos, float step, out Vector2 worldPos)
     {
         bool moved = true;
+        Vector2 segment;
         while (true)
         {
-            Vector2 segment = m_TrajectoryHelpers[pos.m_HelperIndex + 1].m_Pos - m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos;
+            segment = m_TrajectoryHelpers[pos.m_HelperIndex + 1].m_Pos - m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos;
             float segmentLen = segment.magnitude;
             float rest = (1f - pos.m_LineCoef) * segmentLen;
             if (step <= rest)
@@ -450,7 +451,7 @@ public class TrackHolderVec
             pos.m_HelperIndex++;
             pos.m_LineCoef = 0f;
         }
-        worldPos = m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos + pos.m_LineCoef * (m_TrajectoryHelpers[pos.m_HelperIndex + 1].m_Pos - m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos);
+        worldPos = m_TrajectoryHelpers[pos.m_HelperIndex].m_Pos + pos.m_LineCoef * segment;
         return moved;
     }
 
