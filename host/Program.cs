@@ -24,6 +24,7 @@ public static class Host
 		GameObject game = new GameObject("main");
 		game.AddComponent<main>();
 		game.AddComponent<GuiScript>();
+		new GameObject("AdmobAdListener").AddComponent<AdmobAdListener>();
 		return game;
 	}
 
@@ -56,13 +57,15 @@ public static class Host
 			{
 				case "frames": for (int n = int.Parse(arg); n > 0 && alive; n--) alive = Frame(); break;
 				case "click":
+				case "press":
 					string[] xy = arg.Split(' ');
 					Input.SetMousePosition(new Vector3(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture), 0));
 					Input.SetMouseButton(0, true);
 					alive = Frame();
-					Input.SetMouseButton(0, false);
-					alive = alive && Frame();
-					break;
+					if (w[0] == "press") break;
+					goto case "release";
+				case "release": Input.SetMouseButton(0, false); alive = alive && Frame(); break;
+				case "button": Input.SetButtonDown(arg); alive = Frame(); break;
 				case "key": Input.PressKey(arg); alive = Frame(); break;
 				case "type": Input.TypeText(arg); alive = Frame(); break;
 				case "screen": PrintScreen(output); break;
@@ -83,5 +86,8 @@ public static class Host
 			output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} {1} at {2:0},{3:0} {4:0}x{5:0}", d.Kind,
 				d.Text == null ? d.Texture : "\"" + d.Text.Replace("\n", "\\n") + "\"", d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height));
 		}
+		if (AdmobAd.Instance().m_Shown) output.WriteLine("  AdBanner " + AdmobAd.Instance().m_Type + " at " + AdmobAd.Instance().m_Layout);
+		foreach (string url in Application.OpenedURLs) output.WriteLine("  OpenURL " + url);
+		Application.OpenedURLs.Clear();
 	}
 }

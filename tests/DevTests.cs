@@ -96,14 +96,12 @@ public class DevTests
 	public void AutoGameplayTakesARaceFromTheMainMenuToItsResults()
 	{
 		GameStates states = StartScene();
-		PlayerLoop.FixedDeltaTime = 1f / 60f; // menus take an auto-press after 0.6 s counted in 0.02 s per frame, AutoGameplay acts every 1 s
 		Random.InitState(2);
 		AutoGameplay.CreateInstance();
 		AutoGameplay.GetInstance().SwitchEnableDisable();
 		for (int i = 0; i < 5000 && !(states.GetCurrentState() is GameStateMenu2RaceResults); i++)
 			PlayerLoop.RunFrame();
 		AutoGameplay.DestroyInstance();
-		PlayerLoop.FixedDeltaTime = 1f / 30f;
 		Assert.IsType<GameStateMenu2RaceResults>(states.GetCurrentState());
 		Assert.Contains(PlayerLoop.DrawList, d => d.Text != null && d.Text.StartsWith(TextsDB.Get(TextsDBConsts.E_Texts.TEXT_TOTAL_TIME)));
 	}

@@ -11,7 +11,7 @@ public class AdmobAd
 
 	public static AdmobAd Instance()
 	{
-		if (s_Instance == null) s_Instance = new AdmobAd();
+		if (s_Instance == null || !AdmobAdAgent.Exists()) s_Instance = new AdmobAd(); // a new scene starts the plug-in anew
 		AdmobAdAgent.Get();
 		return s_Instance;
 	}

@@ -13,13 +13,18 @@ public class AdmobAdAgent : MonoBehaviour
 	public static event Action<string> OnFailedToReceiveAd, OnFailedToReceiveAdInterstitial;
 
 	static AdmobAdAgent s_Agent;
+	static GameObject s_Retained;
 	readonly List<Action> m_Pending = new List<Action>();
 
+	// keeps the first listener object of a scene; a later one is destroyed while it lives
 	public static void RetainGameObject(ref bool instanceFound, GameObject go, GameObject[] children)
 	{
-		if (instanceFound) UnityEngine.Object.Destroy(go);
+		if (instanceFound && s_Retained != null) UnityEngine.Object.Destroy(go);
+		else s_Retained = go;
 		instanceFound = true;
 	}
+
+	public static bool Exists() { return s_Agent != null; }
 
 	public static AdmobAdAgent Get()
 	{
