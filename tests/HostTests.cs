@@ -59,6 +59,18 @@ public class HostTests
 	}
 
 	[Fact]
+	public void UndoTakesBackUpToTwoTurns()
+	{
+		NewPlayerWithCar();
+		GlobalRandom.GetInstance().SetSeed(1);
+		string turn = "press 1067 212\nframes 10\nrelease\nframes 90\n", undo = "click 60 645\nframes 60\nscreen\n";
+		string[] screens = Run(c_ToRace + turn + turn + turn + undo + undo + undo).Split("GameStateInGame");
+		Assert.Contains("\"00:02.00\"", screens[1]);
+		Assert.Contains("\"00:01.00\"", screens[2]);
+		Assert.Contains("\"00:01.00\"", screens[3]);
+	}
+
+	[Fact]
 	public void AutoGameplayBuysAGarageUpgradeAndGoesOnRacing()
 	{
 		Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;

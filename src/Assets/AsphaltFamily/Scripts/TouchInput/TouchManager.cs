@@ -17,7 +17,6 @@ public class TouchManager
     {
         E_NotStarted,
         E_InProgress,
-        E_Invalid,
         E_Finished //this is just one frame of life
     }
 

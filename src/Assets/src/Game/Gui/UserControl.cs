@@ -511,7 +511,7 @@ public class UserControl
                                     m_ControlsRecControlGameplay.SetControlledGameplayTargetOk(isOk ? ControlsRecording.E_ControlledGameplayTarget.ok : ControlsRecording.E_ControlledGameplayTarget.invalid);
                                 }
                             }
-                            else if (touchManagerState == TouchManager.E_TargetSelection.E_Invalid)
+                            else if (touchManagerState == TouchManager.E_TargetSelection.E_NotStarted)
                             {
                                 m_SelectedTargetValid = false;
 
@@ -1151,7 +1151,7 @@ public class UserControl
             }
             else
             {
-                m_ControlsRecording.Save("d:/controls.dat");
+                m_ControlsRecording.Save(Application.persistentDataPath + "/controls.dat");
                 ControlsRecording.Destroy(ref m_ControlsRecording);
             }
         }
@@ -1160,7 +1160,7 @@ public class UserControl
             if (m_ControlsRecPlayback == null)
             {
                 m_ControlsRecPlayback = new ControlsRecording();
-                m_ControlsRecPlayback.Load("d:/controls.dat");
+                m_ControlsRecPlayback.Load(Application.persistentDataPath + "/controls.dat");
                 m_ControlsRecPlayback.ActivatePlayback();
             }
             else
