@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -9,12 +10,14 @@ using S = OnlineSystems;
 
 public class OnlineTests : IDisposable
 {
-	readonly OnlineServer m_Server = new OnlineServer();
+	readonly string m_Challenges = Path.Combine(Directory.CreateTempSubdirectory().FullName, "challenges.xml");
+	readonly OnlineServer m_Server;
 	static S Os { get { return S.GetInstance(); } }
 
 	public OnlineTests()
 	{
 		PlayerLoop.Reset();
+		m_Server = new OnlineServer(null, m_Challenges);
 		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
 		l.Start();
 		int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -91,13 +94,35 @@ public class OnlineTests : IDisposable
 		Assert.Equal(S.E_StateGetXML.NoData, missing.GetState());
 	}
 
-	[Fact]
-	public void ChallengesArriveAsOnlineEvents()
+	// Presses the inner end of a side button's caption low on the screen (a title may share it).
+	static void Click(string caption)
 	{
-		S.I_GetChallengesResult r = Os.GetChallenges();
-		Frames(() => r.GetState() != S.E_StateGetChallenges.InProgress);
-		Assert.Equal(S.E_StateGetChallenges.Done, r.GetState());
-		Assert.True(r.GetGameEventsDB().IsZoneOnlineChallenges(0));
+		Rect r = PlayerLoop.DrawList.Last(d => d.Text == caption && d.Rect.y < Screen.height / 2).Rect;
+		Game.PressAndRelease(new Vector3(r.center.x < Screen.width / 2 ? r.xMax - 2 : r.xMin + 2, r.center.y, 0));
+	}
+
+	[Fact]
+	public void RaceSelectionShowsTheServersChallengesAfterLogin()
+	{
+		string challenges = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "challenges.xml")).Replace("Weekly challenge", "Server challenge X");
+		File.WriteAllText(m_Challenges, challenges);
+		Game.StartAtMainMenu();
+		Click("Online");
+		Rect[] fields = PlayerLoop.DrawList.Where(d => d.Kind == "TextField").Select(d => d.Rect).ToArray();
+		foreach (var (field, text) in fields.Zip(new[] { "Driver", "secret" }))
+		{
+			Game.PressAndRelease(field.center);
+			Input.TypeText(text);
+			Game.Frames(1);
+		}
+		Click("Login");
+		Frames(() => PlayerLoop.DrawList.Any(d => d.Text == "Server challenge X"));
+		Assert.IsType<GameStateMenu2RaceSelection>(Game.State);
+		// a raced challenge the server's file marks as finished is announced at the next start
+		OnlineUserStatusHolder.GetInstance().GetUserStatus().SetParticipatedChallenge("ch_week2");
+		File.WriteAllText(m_Challenges, challenges.Replace("state=\"1\"", "state=\"2\""));
+		Host.BuildScene();
+		Frames(() => Game.State is GameStateChallengeClosed);
 	}
 
 	[Fact]

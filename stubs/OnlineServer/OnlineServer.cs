@@ -24,14 +24,7 @@ public class OnlineServer
 	public OnlineServer(string dataDir = null, string challengesFile = null)
 	{
 		m_DataDir = dataDir ?? Path.Combine(AppContext.BaseDirectory, "data");
-		m_ChallengesFile = challengesFile ?? FindUp(Path.Combine("Resources", "Ini", "Events", "onlinemode.xml"));
-	}
-
-	static string FindUp(string rel)
-	{
-		for (DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-			if (File.Exists(Path.Combine(d.FullName, rel))) return Path.Combine(d.FullName, rel);
-		return rel;
+		m_ChallengesFile = challengesFile ?? Path.Combine(m_DataDir, "challenges.xml");
 	}
 
 	public void Start(int port)
