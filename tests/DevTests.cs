@@ -50,6 +50,29 @@ public class DevTests
 		Assert.Equal(stepsAtDestroy, endless.m_Steps);
 	}
 
+	// Presses the inner end of the last item drawn with this text or texture until done() (a menu takes presses once it has faded in).
+	static void PressUntil(string item, System.Func<bool> done)
+	{
+		for (int i = 0; i < 100 && !done(); i++)
+		{
+			DrawItem d = PlayerLoop.DrawList.LastOrDefault(x => x.Text == item || x.Texture == item);
+			if (d == null) PlayerLoop.RunFrame();
+			else Game.PressAndRelease(new Vector3(d.Rect.xMax - 2, d.Rect.center.y, 0));
+		}
+		Assert.True(done());
+	}
+
+	[Fact]
+	public void DevRaceExitedFromPauseOpensDevStart()
+	{
+		GameStates states = StartScene();
+		states.SwitchTo(new GameStateInGame(null, null, null, false));
+		PressUntil(TextsDB.Get(100), () => PlayerLoop.DrawList.Any(d => d.Texture == "pause"));
+		PressUntil("pause", () => PlayerLoop.DrawList.Any(d => d.Text == TextsDB.Get(147)));
+		PressUntil(TextsDB.Get(147), () => states.GetCurrentState() is GameStateDevStart);
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == "Menu - Offline Races");
+	}
+
 	[Fact]
 	public void PrecalculationWritesTrajectoriesToTheGoalAndTheAnalyzerReadsThem()
 	{
