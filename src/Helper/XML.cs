@@ -280,7 +280,7 @@ public class XmlHelper
     //***************************************************************
     public static void DecodeXmlFiles()
     {
-		string[] encodedFiles = Directory.GetFiles("D:/Dev/CalcRace/Assets/Resources/", "*4c.bytes"
+		string[] encodedFiles = Directory.GetFiles(Application.dataPath + "/Resources/", "*4c.bytes"
 			, SearchOption.AllDirectories);
 
         foreach (string str in encodedFiles)
@@ -297,7 +297,7 @@ public class XmlHelper
     //***************************************************************
     public static void EncodeXmlFiles()
     {
-		string[] xmlFiles = Directory.GetFiles("D:/Dev/CalcRace/Assets/Resources/", "*.xml"
+		string[] xmlFiles = Directory.GetFiles(Application.dataPath + "/Resources/", "*.xml"
 			, SearchOption.AllDirectories);
 
         foreach (string str in xmlFiles)

@@ -80,6 +80,8 @@ namespace UnityEngine
         public static RuntimePlatform platform = RuntimePlatform.WindowsPlayer;
         public static SystemLanguage systemLanguage = SystemLanguage.English;
         public static string persistentDataPath { get { Directory.CreateDirectory(s_DataPath); return s_DataPath; } set { s_DataPath = value; } }
+        // The folder that holds the Resources folder loaded from, as Unity's Assets folder holds Assets/Resources.
+        public static string dataPath { get { return Path.GetDirectoryName(Resources.Root); } }
         public static void OpenURL(string url) { OpenedURLs.Add(url); }
         public static void Quit()
         {
