@@ -74,7 +74,7 @@ public class DevTests
 	}
 
 	[Fact]
-	public void PrecalculationWritesTrajectoriesToTheGoalAndTheAnalyzerReadsThem()
+	public void PrecalculationWritesTrajectoriesToTheGoal()
 	{
 		GameStates states = StartScene();
 		string output = Application.persistentDataPath + "/DbCarsAnalyze.bytes";
@@ -84,11 +84,7 @@ public class DevTests
 			PlayerLoop.RunFrame();
 			Thread.Sleep(5);
 		}
-		Directory.CreateDirectory(Resources.Root + "/temp");
-		File.Copy(output, Resources.Root + "/temp/DbCarsAnalyze.bytes", true);
-		DbTrajectories db = new DbTrajectories("temp/DbCarsAnalyze");
-		states.SwitchTo(new GameStateCarsAnalyzer("temp/DbCarsAnalyze"));
-		File.Delete(Resources.Root + "/temp/DbCarsAnalyze.bytes");
+		DbTrajectories db = new DbTrajectories(new TextAsset { bytes = File.ReadAllBytes(output) });
 
 		TrackHolderVec track = new TrackHolderVec("track2", false);
 		Assert.Equal(track.GetStartPosCount(), db.GetTrajectoriesCount());
@@ -99,6 +95,15 @@ public class DevTests
 			float distance = float.MaxValue;
 			Assert.True(track.GetGoalLinesList().CollideLine(t.GetPosition(t.GetPositionsCount() - 2), t.GetPosition(t.GetPositionsCount() - 1), ref distance));
 		}
+	}
+
+	[Fact]
+	public void CarsAnalyzerReadsItsShippedTrajectories()
+	{
+		GameStates states = StartScene();
+		states.SwitchTo(new GameStateCarsAnalyzer("temp/DbCarsAnalyze"));
+		PlayerLoop.RunFrame();
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == "Cars analyzer");
 		Assert.Contains("A1  ", File.ReadAllText(Application.persistentDataPath + "/CarsAnalyze.txt"));
 	}
 
