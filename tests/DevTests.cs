@@ -50,8 +50,31 @@ public class DevTests
 		Assert.Equal(stepsAtDestroy, endless.m_Steps);
 	}
 
+	// Presses the inner end of the last item drawn with this text or texture until done() (a menu takes presses once it has faded in).
+	static void PressUntil(string item, System.Func<bool> done)
+	{
+		for (int i = 0; i < 100 && !done(); i++)
+		{
+			DrawItem d = PlayerLoop.DrawList.LastOrDefault(x => x.Text == item || x.Texture == item);
+			if (d == null) PlayerLoop.RunFrame();
+			else Game.PressAndRelease(new Vector3(d.Rect.xMax - 2, d.Rect.center.y, 0));
+		}
+		Assert.True(done());
+	}
+
 	[Fact]
-	public void PrecalculationWritesTrajectoriesToTheGoalAndTheAnalyzerReadsThem()
+	public void DevRaceExitedFromPauseOpensDevStart()
+	{
+		GameStates states = StartScene();
+		states.SwitchTo(new GameStateInGame(null, null, null, false));
+		PressUntil(TextsDB.Get(100), () => PlayerLoop.DrawList.Any(d => d.Texture == "pause"));
+		PressUntil("pause", () => PlayerLoop.DrawList.Any(d => d.Text == TextsDB.Get(147)));
+		PressUntil(TextsDB.Get(147), () => states.GetCurrentState() is GameStateDevStart);
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == "Menu - Offline Races");
+	}
+
+	[Fact]
+	public void PrecalculationWritesTrajectoriesToTheGoal()
 	{
 		GameStates states = StartScene();
 		string output = Application.persistentDataPath + "/DbCarsAnalyze.bytes";
@@ -61,11 +84,7 @@ public class DevTests
 			PlayerLoop.RunFrame();
 			Thread.Sleep(5);
 		}
-		Directory.CreateDirectory(Resources.Root + "/temp");
-		File.Copy(output, Resources.Root + "/temp/DbCarsAnalyze.bytes", true);
-		DbTrajectories db = new DbTrajectories("temp/DbCarsAnalyze");
-		states.SwitchTo(new GameStateCarsAnalyzer("temp/DbCarsAnalyze"));
-		File.Delete(Resources.Root + "/temp/DbCarsAnalyze.bytes");
+		DbTrajectories db = new DbTrajectories(new TextAsset { bytes = File.ReadAllBytes(output) });
 
 		TrackHolderVec track = new TrackHolderVec("track2", false);
 		Assert.Equal(track.GetStartPosCount(), db.GetTrajectoriesCount());
@@ -76,6 +95,15 @@ public class DevTests
 			float distance = float.MaxValue;
 			Assert.True(track.GetGoalLinesList().CollideLine(t.GetPosition(t.GetPositionsCount() - 2), t.GetPosition(t.GetPositionsCount() - 1), ref distance));
 		}
+	}
+
+	[Fact]
+	public void CarsAnalyzerReadsItsShippedTrajectories()
+	{
+		GameStates states = StartScene();
+		states.SwitchTo(new GameStateCarsAnalyzer("temp/DbCarsAnalyze"));
+		PlayerLoop.RunFrame();
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == "Cars analyzer");
 		Assert.Contains("A1  ", File.ReadAllText(Application.persistentDataPath + "/CarsAnalyze.txt"));
 	}
 
