@@ -14,8 +14,8 @@ public class HostTests
 		return output.ToString();
 	}
 
-	// From the main menu with a car of the player's: Offline, "First race", Start, START.
-	const string c_ToRace = "click 315 418\nframes 40\nclick 512 500\nframes 40\nclick 1066 65\nframes 300\nclick 315 137\nframes 150\n";
+	// From the main menu with a car of the player's: Offline, the next zone, "First race", Start, START.
+	const string c_ToRace = "click 315 418\nframes 40\nclick 1196 353\nframes 40\nclick 256 500\nframes 40\nclick 1066 65\nframes 300\nclick 315 137\nframes 150\n";
 
 	static UserStatus NewPlayerWithCar()
 	{
@@ -79,7 +79,7 @@ public class HostTests
 		AutoGameplay.CreateInstance(); // as main.Start does in a debug build
 		UserStatus user = OnlineUserStatusHolder.GetInstance().GetUserStatus();
 		user.AddNewCarAndSelectIt("A1", Color.red);
-		Random.InitState(1);
+		Random.InitState(5); // AutoGameplay's picks of events
 		string output = Run("frames 400\nkey i\n" + string.Concat(Enumerable.Repeat("frames 60\nscreen\n", 30)));
 		CarPhysicsCreator.IniConfig car = user.GetSelectedCar();
 		Assert.True(car.m_BodyUpgrade + car.m_EngineUpgrade + car.m_TiresUpgrade > 0);

@@ -68,8 +68,7 @@ public class MenuTests
 		Assert.IsType<GameStateMenu2RaceSelection>(State);
 		Assert.Contains("Not enough experience.", Texts);
 		Frames(200);
-		Click("<");
-		Rect race = PlayerLoop.DrawList.Where(d => d.Texture == "bg_circuit").ElementAt(1).Rect;
+		Rect race = PlayerLoop.DrawList.First(d => d.Texture == "bg_circuit").Rect;
 		PressAndRelease(new Vector3(race.center.x, race.center.y, 0));
 		Assert.IsType<GameStateMenu2RaceInfo>(State);
 		Assert.Subset(Texts.ToHashSet(), new[] { "Start", "Change car", "Race info" }.ToHashSet());

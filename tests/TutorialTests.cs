@@ -15,8 +15,21 @@ public class TutorialTests
 
 	static void Click(string text) { ClickAt(PlayerLoop.DrawList.Last(d => d.Text == text).Rect.center); }
 
+	// One turn of the user: press in the control area where the target lies (kept inside the area), hold, release.
+	static void Turn(Vector2 target)
+	{
+		Camera control = GameObject.Find("ExternalControlCamera").GetComponent<Camera>();
+		Vector3 p = control.WorldToScreenPoint(target);
+		Rect r = control.pixelRect;
+		Input.SetMousePosition(new Vector3(Mathf.Clamp(p.x, r.xMin + 2, r.xMax - 2), Mathf.Clamp(p.y, r.yMin + 2, r.yMax - 2), 0));
+		Input.SetMouseButton(0, true);
+		Frames(15);
+		Input.SetMouseButton(0, false);
+		Frames(75);
+	}
+
 	[Fact]
-	public void TutorialFromRaceSelectionPlaysItsRecordedDriveToTheGoal()
+	public void TutorialPlaysBackThenTheUserDrivesItToTheGoal()
 	{
 		StartAtMainMenu();
 		Frames(25);
@@ -30,16 +43,44 @@ public class TutorialTests
 		ClickAt(new Vector2(640, 360)); // welcome hint
 		ClickAt(new Vector2(640, 360)); // "watch first" hint; the playback starts
 		GameStateInGame game = (GameStateInGame)States.GetCurrentState();
-		Car car = game.AutoGameplayGetUserCar();
-		bool menuAfterPlayback = false;
-		for (int i = 0; i < 3000 && States.GetCurrentState() == game; i++)
-		{
+		for (int i = 0; i < 3000 && !PlayerLoop.DrawList.Any(d => d.Text == TextsDB.Get(23)); i++)
 			PlayerLoop.RunFrame();
-			menuAfterPlayback |= PlayerLoop.DrawList.Any(d => d.Text == TextsDB.Get(23));
+		Car demo = game.AutoGameplayGetUserCar();
+		Assert.True(demo.GetRaceTime() > 0 && !demo.IsGoalReached());
+		Frames(60);
+		Click(TextsDB.Get(23)); // try it yourself: the race starts again, driven by the user
+		Frames(60);
+		Car car = game.AutoGameplayGetUserCar();
+		Assert.Equal(0f, car.GetRaceTime());
+		TrackHolderVec track = new TrackHolderVec("track1", false);
+		TrackHolderVec.S_TrajHelpersPos helper;
+		track.GetTrajHelperPos(0, car.GetPos(), out helper);
+		for (int turn = 0; turn < 80 && !car.IsGoalReached(); turn++)
+		{
+			track.GetTrajHelperPos(helper.m_HelperIndex, car.GetPos(), out helper);
+			TrackHolderVec.S_TrajHelpersPos ahead = helper;
+			Vector2 target;
+			track.MoveTrajHelperPos(ref ahead, 14f, out target);
+			Turn(target);
 		}
-		Assert.True(menuAfterPlayback);
+		for (int i = 0; i < 600 && States.GetCurrentState() == game; i++)
+			PlayerLoop.RunFrame();
 		Assert.True(car.IsGoalReached());
-		Assert.Equal(26.78f, car.GetFinalTimeAtGoal(), 2);
 		Assert.IsType<GameStateMenu2RaceResults>(States.GetCurrentState());
+	}
+
+	[Fact]
+	public void RaceSelectionOpensOnTheNextZoneOnceEveryTutorialIsWon()
+	{
+		StartAtMainMenu();
+		UserStatus user = OnlineUserStatusHolder.GetInstance().GetUserStatus();
+		foreach (string id in new[] { "tut1", "tut2", "tut3", "tut4" })
+			user.UpdateEventStatus(id, 0, null);
+		Click(TextsDB.Get(105));
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == TextsDB.Get(200));
+		Click(TextsDB.Get(102));
+		user.UpdateEventStatus("tut8", 0, null);
+		Click(TextsDB.Get(105));
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == TextsDB.Get(201));
 	}
 }
