@@ -14,6 +14,7 @@ public class HelperTests
 		{
 			Resources.Root = dir;
 			Assert.Equal("Žofie", XmlHelper.ReadXML("names").GetElementsByTagName("Name")[0].Attributes["val"].Value);
+			Assert.Equal("Žofie", XmlHelper.ReadXML("names").GetElementsByTagName("Name")[0].Attributes["val"].Value);
 		}
 		finally { Resources.Root = root; }
 	}

@@ -9,8 +9,9 @@ namespace UnityEngine
 {
     public class TextAsset : Object
     {
-        public byte[] bytes;
-        public string text { get { return Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'); } }
+        byte[] m_Bytes;
+        public byte[] bytes { get { return (byte[])m_Bytes.Clone(); } set { m_Bytes = value; } }
+        public string text { get { return Encoding.UTF8.GetString(m_Bytes).TrimStart('\uFEFF'); } }
     }
 
     public class Texture : Object
