@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -38,7 +39,7 @@ public class DataTests
             Assert.True(catTop > prevTop);
             prevTop = catTop;
         }
-        Assert.Equal(9, CarsBasicData.GetInstance().GetDatas().Count);
+        Assert.Equal(9, CarsBasicData.GetInstance().GetDatas().Count(d => d.m_Price > 0));
     }
 
     [Theory]

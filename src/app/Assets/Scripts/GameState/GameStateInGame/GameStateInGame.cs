@@ -712,7 +712,7 @@ public class GameStateInGame : GameStates.State
             }
             else
             {
-                CarPhysicsCreator.IniConfig config = new CarPhysicsCreator.IniConfig("F2", 0, 0, 0, Color.blue);
+                CarPhysicsCreator.IniConfig config = new CarPhysicsCreator.IniConfig("F2", 3, 3, 4, Color.blue);
 
                 m_UserCar = new Car(config, m_Track, m_Track.GetStartPos(m_UserCarStartPosIndex), GetStartMoveVector(0), 
                     "DevPlayer", Car.CarOwner.user, scale, m_CarsManager.GetCarsCount());
