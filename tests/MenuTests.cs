@@ -92,4 +92,55 @@ public class MenuTests
 		Click("Back");
 		Assert.IsType<GameStateMenu2Main>(State);
 	}
+
+	// Opens the event's card with a new car of the player's (fully upgraded), starts it, restarts it from the pause menu,
+	// drives it to the goal and continues from its results, where the player is first.
+	static void WinRace(string race, string car, string track, int seed, int restarts)
+	{
+		UserStatus user = OnlineUserStatusHolder.GetInstance().GetUserStatus();
+		user.AddNewCarAndSelectIt(car, Color.red);
+		foreach (CarPhysicsCreator.IniConfig.E_UpgradeType part in new[] { CarPhysicsCreator.IniConfig.E_UpgradeType.Body, CarPhysicsCreator.IniConfig.E_UpgradeType.Engine, CarPhysicsCreator.IniConfig.E_UpgradeType.Tires })
+			user.GetSelectedCar().SetUpgrade(part, 3);
+		PressAndRelease(PlayerLoop.DrawList.First(d => d.Text == race).Rect.center);
+		Frames(25);
+		GlobalRandom.GetInstance().SetSeed(seed); // the opponents and the start slot
+		Click(TextsDB.Get(116));
+		for (int i = 0; i < 300 && !(State is GameStateInGame); i++)
+			Frames(1);
+		GameStateInGame game = (GameStateInGame)State;
+		for (int i = 0; i <= restarts; i++)
+		{
+			if (i > 0)
+			{
+				PressAndRelease(PlayerLoop.DrawList.Last(d => d.Texture == "pause").Rect.center);
+				Frames(25);
+				Click(TextsDB.Get(146));
+			}
+			Frames(300);
+			Click(TextsDB.Get(100));
+		}
+		DriveToGoal(game.AutoGameplayGetUserCar(), track);
+		for (int i = 0; i < 600 && State == game; i++)
+			Frames(1);
+		Assert.EndsWith("You", Texts.First(t => t.Contains("     ")));
+		Frames(25);
+		Click(TextsDB.Get(101));
+		Frames(25);
+	}
+
+	[Fact]
+	public void RaceRestartedThreeTimesIsNoGoodRaceForTheSocialSitesPrompt()
+	{
+		StartAtMainMenu();
+		OnlineUserStatusHolder.GetInstance().GetUserStatus().ChangeExp(60);
+		Frames(25);
+		Click(TextsDB.Get(105));
+		Frames(25);
+		Click(">");
+		Frames(25);
+		WinRace("First race", "A3", "track1", 3, 0);
+		Assert.IsType<GameStateMenu2RaceSelection>(State);
+		WinRace("Coupe cup", "B3", "track2", 4, 3);
+		Assert.IsType<GameStateMenu2RaceSelection>(State);
+	}
 }

@@ -15,19 +15,6 @@ public class TutorialTests
 
 	static void Click(string text) { ClickAt(PlayerLoop.DrawList.Last(d => d.Text == text).Rect.center); }
 
-	// One turn of the user: press in the control area where the target lies (kept inside the area), hold, release.
-	static void Turn(Vector2 target)
-	{
-		Camera control = GameObject.Find("ExternalControlCamera").GetComponent<Camera>();
-		Vector3 p = control.WorldToScreenPoint(target);
-		Rect r = control.pixelRect;
-		Input.SetMousePosition(new Vector3(Mathf.Clamp(p.x, r.xMin + 2, r.xMax - 2), Mathf.Clamp(p.y, r.yMin + 2, r.yMax - 2), 0));
-		Input.SetMouseButton(0, true);
-		Frames(15);
-		Input.SetMouseButton(0, false);
-		Frames(75);
-	}
-
 	[Fact]
 	public void TutorialPlaysBackThenTheUserDrivesItToTheGoal()
 	{

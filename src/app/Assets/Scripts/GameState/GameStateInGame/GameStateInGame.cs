@@ -83,6 +83,7 @@ public class GameStateInGame : GameStates.State
         m_PrevMenuToFade = prevMenuToFade;
         m_ReplayData = replayData;
         m_DbgWhenNoGameEventUserCarFromGarage = dbgWhenNoGameEventUserCarFromGarage;
+        m_RestartCounts = 0;
 
         if (m_PrevMenuToFade != null)
         {
@@ -135,7 +136,6 @@ public class GameStateInGame : GameStates.State
             ActivateCarsStartEngineSounds();
         }
 
-        m_RestartCounts = 0;
         m_PlayerAtGoalAlreadyTimer = -1f;
         m_MenuBaseContinueForceSelect = false;
         
