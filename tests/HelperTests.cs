@@ -14,6 +14,7 @@ public class HelperTests
 		{
 			Resources.Root = dir;
 			Assert.Equal("Žofie", XmlHelper.ReadXML("names").GetElementsByTagName("Name")[0].Attributes["val"].Value);
+			// read again: the encoded resource decodes to the same value
 			Assert.Equal("Žofie", XmlHelper.ReadXML("names").GetElementsByTagName("Name")[0].Attributes["val"].Value);
 		}
 		finally { Resources.Root = root; }
