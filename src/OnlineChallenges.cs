@@ -30,7 +30,15 @@ public class OnlineChallenges : MonoBehaviour
 		if ( www.error == null )
 		{
 			GameEventsDB eventsDB = new GameEventsDB();
-			eventsDB.InitializeFromXML(www.text);
+			try
+			{
+				eventsDB.InitializeFromXML(www.text);
+			}
+			catch ( System.Exception )	// a malformed reply
+			{
+				result.SetState(OnlineSystems.E_StateGetChallenges.InternalError);
+				yield break;
+			}
 			result.SetGameEventsDB(eventsDB);
 			
 			result.SetState(OnlineSystems.E_StateGetChallenges.Done);

@@ -35,7 +35,15 @@ public class OnlineGetXML : MonoBehaviour
 			XmlDocument xmlDoc;
 			xmlDoc = new XmlDocument();
 			xmlDoc.XmlResolver = null;
-			xmlDoc.LoadXml(www.text);
+			try
+			{
+				xmlDoc.LoadXml(www.text);
+			}
+			catch ( XmlException )
+			{
+				result.SetState(OnlineSystems.E_StateGetXML.InternalError);
+				yield break;
+			}
 			XmlNodeList errors = xmlDoc.GetElementsByTagName("FileNotFound");
 			if ( errors.Count == 0 )
 			{

@@ -55,7 +55,14 @@ public class OnlineLeaderboards : MonoBehaviour
 		yield return www;
 		if ( www.error == null )
 		{
-			SetScoreParseHtmlIntoResult(www.text, result);
+			try
+			{
+				SetScoreParseHtmlIntoResult(www.text, result);
+			}
+			catch ( System.Exception )	// a malformed reply
+			{
+				result.SetState(OnlineSystems.E_StateLeaderboardSetScore.InternalError);
+			}
 		}
 		else
 		{
@@ -121,7 +128,14 @@ public class OnlineLeaderboards : MonoBehaviour
 		yield return www;
 		if ( www.error == null )
 		{
-			GetScoresParseHtmlIntoResult(www.text, result);
+			try
+			{
+				GetScoresParseHtmlIntoResult(www.text, result);
+			}
+			catch ( System.Exception )	// a malformed reply
+			{
+				result.SetState(OnlineSystems.E_StateLeaderboardGetScores.InternalError);
+			}
 		}
 		else
 		{
@@ -148,7 +162,14 @@ public class OnlineLeaderboards : MonoBehaviour
 		yield return www;
 		if ( www.error == null )
 		{
-			GetScoresParseHtmlIntoResult(www.text, result);
+			try
+			{
+				GetScoresParseHtmlIntoResult(www.text, result);
+			}
+			catch ( System.Exception )	// a malformed reply
+			{
+				result.SetState(OnlineSystems.E_StateLeaderboardGetScores.InternalError);
+			}
 		}
 		else
 		{
@@ -231,7 +252,14 @@ public class OnlineLeaderboards : MonoBehaviour
 		yield return www;
 		if ( www.error == null )
 		{
-			GetRankParseHtmlIntoResult(www.text, result);
+			try
+			{
+				GetRankParseHtmlIntoResult(www.text, result);
+			}
+			catch ( System.Exception )	// a malformed reply
+			{
+				result.SetState(OnlineSystems.E_StateLeaderboardGetRank.InternalError);
+			}
 		}
 		else
 		{

@@ -94,6 +94,35 @@ public class OnlineTests : IDisposable
 		Assert.Equal(S.E_StateGetXML.NoData, missing.GetState());
 	}
 
+	[Fact]
+	public void MalformedRepliesEndInError()
+	{
+		string reply = null;
+		HttpListener bad = new HttpListener();
+		bad.Prefixes.Add(Environment.GetEnvironmentVariable("WWW_SERVER") + "/");
+		m_Server.Stop();
+		bad.Start();
+		System.Threading.Tasks.Task.Run(async () => { while (true) { HttpListenerContext c = await bad.GetContextAsync(); c.Response.Close(System.Text.Encoding.UTF8.GetBytes(reply), false); } });
+		foreach (string body in new[] { "<html><body>502 Bad Gatew", "<Error/>" })
+		{
+			reply = body;
+			S.I_GetXMLResult x = Os.GetXML("latest_build_id");
+			S.I_LeaderboardSetScoreResult s = Os.LeaderboardSetScore("Ann", "ev_lb", 1, "car1");
+			S.I_LeaderboardGetScoresResult g = Os.LeaderboardGetScores("ev_lb", false, 1, 10), a = Os.LeaderboardGetScores("ev_lb", false, "Ann", 2, 2);
+			S.I_LeaderboardGetRankResult r = Os.LeaderboardGetRank("ev_lb", false, "Ann");
+			S.I_GetChallengesResult ch = Os.GetChallenges();
+			Frames(() => x.GetState() != S.E_StateGetXML.InProgress && s.GetState() != S.E_StateLeaderboardSetScore.InProgress && g.GetState() != S.E_StateLeaderboardGetScores.InProgress
+				&& a.GetState() != S.E_StateLeaderboardGetScores.InProgress && r.GetState() != S.E_StateLeaderboardGetRank.InProgress && ch.GetState() != S.E_StateGetChallenges.InProgress);
+			Assert.Equal(body == "<Error/>" ? S.E_StateGetXML.Done : S.E_StateGetXML.InternalError, x.GetState());
+			Assert.Equal(S.E_StateLeaderboardSetScore.InternalError, s.GetState());
+			Assert.Equal(S.E_StateLeaderboardGetScores.InternalError, g.GetState());
+			Assert.Equal(S.E_StateLeaderboardGetScores.InternalError, a.GetState());
+			Assert.Equal(S.E_StateLeaderboardGetRank.InternalError, r.GetState());
+			Assert.Equal(S.E_StateGetChallenges.InternalError, ch.GetState());
+		}
+		bad.Close();
+	}
+
 	// Presses the inner end of a side button's caption low on the screen (a title may share it).
 	static void Click(string caption)
 	{
