@@ -35,7 +35,14 @@ public class OnlineValidateUser : MonoBehaviour
 
         if ( null == www.error )
         {
-            ParseHtmlIntoResult( www.text, result );
+            try
+            {
+                ParseHtmlIntoResult( www.text, result );
+            }
+            catch ( System.Exception ) // a malformed reply
+            {
+                result.SetState( OnlineSystems.E_StateValidateUser.InternalError );
+            }
         }
         else
         {
