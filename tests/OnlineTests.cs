@@ -123,6 +123,17 @@ public class OnlineTests : IDisposable
 		bad.Close();
 	}
 
+	[Fact]
+	public void DestroyedUserStatusHolderValidatesNoMore()
+	{
+		OnlineUserStatusHolder.CreateInstance();
+		OnlineUserStatusHolder.GetInstance().GetUserStatus().SetUserNamePassword(true, "Ghost", UserStatus.GetMD5("old"));
+		OnlineUserStatusHolder.DestroyInstance();
+		int frames = 0;
+		Frames(() => frames++ >= 100);
+		Assert.Equal(S.E_StateValidateUser.NewUserCreated, Login("Ghost", "new"));
+	}
+
 	// Presses the inner end of a side button's caption low on the screen (a title may share it).
 	static void Click(string caption)
 	{

@@ -10,6 +10,10 @@ public class OnlineUserStatusHolder
 
     public static void DestroyInstance()
     {
+        if ( null != s_Instance )
+        {
+            Updater.GetInstance().UnregisterToUpdate( s_Instance.m_Update );
+        }
         s_Instance = null;
     }
 
