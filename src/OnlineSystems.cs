@@ -288,6 +288,14 @@ public class OnlineSystems
 	
 	public static void	DestroyInstance()
 	{	
+		if ( s_Instance != null )
+		{
+			GameObject.Destroy(s_Instance.m_ValidateUserGO);
+			GameObject.Destroy(s_Instance.m_LeaderboardsGO);
+			GameObject.Destroy(s_Instance.m_ChallengesGO);
+			GameObject.Destroy(s_Instance.m_GetXMLGO);
+			GameObject.Destroy(s_Instance.m_UploadUsageRecordGO);
+		}
 		s_Instance = null;
 		
 	}
