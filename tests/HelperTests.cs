@@ -27,4 +27,12 @@ public class HelperTests
 		Assert.Equal("1:05.250", RegionSettings.GetInstance().ConvertRaceTimeToString(65.25f));
 		Assert.Equal("0:59.99", RegionSettings.GetInstance().ConvertRaceTimeToString(59.99f, "0", "00.00"));
 	}
+
+	[Fact]
+	public void SegmentDistanceIsSquaredForAZeroLengthSegment()
+	{
+		float u;
+		Assert.Equal(25f, MathUtils.DistanceToSegmentSqr(new Vector3(3, 4, 0), Vector3.zero, Vector3.zero, out u));
+		Assert.Equal(25f, MathUtils.DistanceToSegmentSqr(new Vector2(3, 4), Vector2.zero, Vector2.zero, out u));
+	}
 }

@@ -40,7 +40,7 @@ public static class MathUtils
 		if( dirSqrMag < 0.001f ) 
 		{
 			onSegmentPos = 0f;
-			return diff.magnitude; // if this assert goes crazy, discard and use sqrmagnitude
+			return diff.sqrMagnitude; // a point-like segment: the squared distance to its start
 		}
 	
 		float projectedLength = Vector3.Dot( segmentDir, diff ) / dirSqrMag; // Magnitude(Dir) projected on Diff, divided by Magnitude(Dir)^2
@@ -58,7 +58,7 @@ public static class MathUtils
 		if( dirSqrMag < 0.001f )
 		{
 			onSegmentPos = 0f;
-			return diff.magnitude; // if this assert goes crazy, discard and use sqrmagnitude
+			return diff.sqrMagnitude; // a point-like segment: the squared distance to its start
 		}
 		
 		
