@@ -11,7 +11,9 @@ public class GameStateDbgSvgRender : GameStates.State {
     }
 
     public override void Tick(float stepTimeSec) {
+#if ALLOW_RENDER_HELPER
         m_LinesRendered = m_Svg.Render(RenderHelper.GetInstance(), m_Scale, 10, m_RenderOptimValue);
+#endif
     }
 
     public override void OnMyGUI() {

@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class SvgContent
 {
-#if ALLOW_RENDER_HELPER
     public class Path
     {
         private class BezierHelpers
@@ -200,6 +199,7 @@ public class SvgContent
             }
         }
 
+#if ALLOW_RENDER_HELPER
         public int Render(RenderHelper renderHelper, float scale, Color color, int bezierCount, float pointsOptimizationDelta)
         {
             List<Vector2> points = GenerateVerticesList(bezierCount, pointsOptimizationDelta);
@@ -211,6 +211,7 @@ public class SvgContent
             }
             return (points.Count - 1);
         }
+#endif
 
         public string GetId()
         {
@@ -248,7 +249,6 @@ public class SvgContent
             return m_IsLoop;
         }
     };
-#endif
 
     List<Path> m_Paths;
 
