@@ -108,7 +108,7 @@ public class SvgContent
             }
 
             int countVertices = m_Vertices.Count;
-            if ((m_Vertices[countVertices - 1] - m_Vertices[countVertices - 2]).magnitude < 0.01f)
+            if (countVertices > 1 && (m_Vertices[countVertices - 1] - m_Vertices[countVertices - 2]).magnitude < 0.01f)
                 m_Vertices.RemoveAt(countVertices - 1);
             
             m_IsLoop = (m_Vertices[0] - m_Vertices[m_Vertices.Count - 1]).magnitude < loopDetectionMaxDist;
