@@ -160,7 +160,7 @@ public class SvgContent
                 result.Add(m_Vertices[fromVertex]);
 
                 int iSource = fromVertex;
-                do
+                while (iSource != toVertex)
                 {
                     int iTarget = iSource + dir;
                     int iSourceForBezier;
@@ -195,7 +195,6 @@ public class SvgContent
 
                     iSource = iTarget;
                 }
-                while (iSource != toVertex);
             }
         }
 
