@@ -28,7 +28,7 @@ public class Ellipse
 		
 		Vector2 unitDirection = new Vector2(offsetFromEllipse.x, offsetFromEllipse.y );
 		float unitDirectionMagnitude = Mathf.Sqrt(Vector2.SqrMagnitude( unitDirection ));
-		unitDirection = unitDirection / unitDirectionMagnitude;
+		unitDirection = unitDirection.normalized;
 		float dot = Vector2.Dot( new Vector2(1,0), localScaledNormalized );
 		float direction = Mathf.Acos( dot );
 		
