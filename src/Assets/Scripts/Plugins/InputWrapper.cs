@@ -25,6 +25,7 @@ public class InputWrapper : Updater.I_ToUpdate
 
 	static public void DestroyInstance()
 	{
+		Updater.GetInstance().UnregisterToUpdate(s_Instance);
 		s_Instance = null;
 	}
 
