@@ -147,6 +147,7 @@ public class ScreenFading : Updater.I_ToUpdate
     private void Destroy()
     {
         Updater.GetInstance().UnregisterToUpdate(this);
+        GameObject.Destroy(m_GameObjectBlack);
     }
 
 	private static ScreenFading s_Instance;
