@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class SvgContent
 {
-#if ALLOW_RENDER_HELPER
     public class Path
     {
         private class BezierHelpers
@@ -109,7 +108,7 @@ public class SvgContent
             }
 
             int countVertices = m_Vertices.Count;
-            if ((m_Vertices[countVertices - 1] - m_Vertices[countVertices - 2]).magnitude < 0.01f)
+            if (countVertices > 1 && (m_Vertices[countVertices - 1] - m_Vertices[countVertices - 2]).magnitude < 0.01f)
                 m_Vertices.RemoveAt(countVertices - 1);
             
             m_IsLoop = (m_Vertices[0] - m_Vertices[m_Vertices.Count - 1]).magnitude < loopDetectionMaxDist;
@@ -161,7 +160,7 @@ public class SvgContent
                 result.Add(m_Vertices[fromVertex]);
 
                 int iSource = fromVertex;
-                do
+                while (iSource != toVertex)
                 {
                     int iTarget = iSource + dir;
                     int iSourceForBezier;
@@ -196,10 +195,10 @@ public class SvgContent
 
                     iSource = iTarget;
                 }
-                while (iSource != toVertex);
             }
         }
 
+#if ALLOW_RENDER_HELPER
         public int Render(RenderHelper renderHelper, float scale, Color color, int bezierCount, float pointsOptimizationDelta)
         {
             List<Vector2> points = GenerateVerticesList(bezierCount, pointsOptimizationDelta);
@@ -211,6 +210,7 @@ public class SvgContent
             }
             return (points.Count - 1);
         }
+#endif
 
         public string GetId()
         {
@@ -248,7 +248,6 @@ public class SvgContent
             return m_IsLoop;
         }
     };
-#endif
 
     List<Path> m_Paths;
 
