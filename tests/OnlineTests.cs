@@ -184,4 +184,18 @@ public class OnlineTests : IDisposable
 		AppBillingAndroid.DestroyInstance();
 		Assert.True(AdmobAd.Instance().m_Shown);
 	}
+
+	[Fact]
+	public void AutoplayFindsAnEventWhileTheChallengesZoneIsEmpty()
+	{
+		Game.StartAtMainMenu();
+		GameEventsDB evs = new GameEventsDB();
+		evs.InitializeFromFile("Ini/Events/onlinemode");
+		GameStateMenu2RaceSelection races = new GameStateMenu2RaceSelection(new GameMode(evs, OnlineUserStatusHolder.GetInstance().GetUserStatus()), null, false);
+		GameStates.GetInstance().SwitchTo(races);
+		int zone, button, selected;
+		races.AutoplayGetZoneIdAndButtonForEvent("on_ta2", out zone, out button, out selected);
+		Assert.Equal((1, 1), (zone, button));
+	}
+
 }

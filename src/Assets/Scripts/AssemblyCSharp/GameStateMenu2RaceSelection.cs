@@ -25,7 +25,7 @@ public class GameStateMenu2RaceSelection : GameStates.State
 		for (int z = 0; z < m_DisplayZones.Count; z++)
 		{
 			DisplayZone zone = m_DisplayZones[z];
-			for (int i = 0; i < zone.m_Events.Count; i++)
+			for (int i = 0; zone.m_Events != null && i < zone.m_Events.Count; i++) // an online zone has no list until its challenges are downloaded
 			{
 				if (zone.m_Events[i].m_Id == eventId)
 				{
