@@ -143,4 +143,26 @@ public class MenuTests
 		WinRace("Coupe cup", "B3", "track2", 4, 3);
 		Assert.IsType<GameStateMenu2RaceSelection>(State);
 	}
+
+	// Music switched off in the options: the song playing stops, and switching it off again changes nothing.
+	[Fact]
+	public void MusicSwitchedOffStopsAndOffAgainIsHarmless()
+	{
+		PlayerLoop.Reset();
+		CpuProfiler.CreateInstance();
+		Updater.CreateInstance();
+		GlobalRandom.CreateInstance();
+		MusicController.CreateInstance(UserStatus.E_SoundsVolume.HIGH, UserStatus.E_SoundsVolume.HIGH);
+		MusicController music = MusicController.GetInstance();
+		foreach (MusicController.E_MusicType type in new[] { MusicController.E_MusicType.Ingame, MusicController.E_MusicType.Menus })
+		{
+			music.PlayMusic(type);
+			Updater.GetInstance().Update(0.1f);
+			Assert.True(GameObject.Find("SoundPlayer").audio.isPlaying);
+			music.SetMusicVolume(type, UserStatus.E_SoundsVolume.OFF);
+			music.SetMusicVolume(type, UserStatus.E_SoundsVolume.OFF);
+			Updater.GetInstance().Update(0.1f);
+			Assert.Null(GameObject.Find("SoundPlayer"));
+		}
+	}
 }

@@ -176,8 +176,13 @@ public class MusicController : Updater.I_ToUpdate
                     DestroySong();
                 }
             }
+            else if (!enabled && type == m_MusicPlayingType)
+            {
+                DestroySong();
+                m_MusicPlayingType = E_MusicType._last;
+            }
         }
-        else if (type == m_MusicPlayingType)
+        else if (type == m_MusicPlayingType && m_SoundPlayer != null) // no player once the type's music was switched off
         {
             SetMusicAudioSourceVolume(type);
         }
