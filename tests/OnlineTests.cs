@@ -198,4 +198,21 @@ public class OnlineTests : IDisposable
 		Assert.Equal((1, 1), (zone, button));
 	}
 
+	[Fact]
+	public void UpdateButtonStaysAfterOptions()
+	{
+		string data = Directory.CreateTempSubdirectory().FullName;
+		Directory.CreateDirectory(Path.Combine(data, "gamedata"));
+		File.WriteAllText(Path.Combine(data, "gamedata", "latest_build_id.xml"), "<!--TBR-->\n<LatestBuild id=\"13\" requiredForOnline=\"12\"/>");
+		m_Server.Stop();
+		OnlineServer server = new OnlineServer(data, m_Challenges);
+		server.Start(new Uri(Environment.GetEnvironmentVariable("WWW_SERVER")).Port);
+		Game.StartAtMainMenu();
+		Frames(() => PlayerLoop.DrawList.Any(d => d.Text == "Download update"));
+		foreach (string caption in new[] { "Options", "Back" })
+			Game.PressAndRelease(PlayerLoop.DrawList.Last(d => d.Text == caption).Rect.center);
+		server.Stop();
+		Assert.IsType<GameStateMenu2Main>(Game.State);
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == "Download update");
+	}
 }

@@ -188,6 +188,12 @@ public class GameStateMenu2Main : GameStates.State
 			}
 		}
 		
+		// the menu is built anew: read the stored latest build again for its download button
+		if (m_GetLatestBuildXML == null)
+		{
+			m_GetLatestBuildXML = m_StoredLatestBuildXML;
+		}
+
 		if (m_DoActivateOnlineQueries)
 		{		
 			m_OnlineQueriesLastTime = DateTime.Now;
