@@ -356,7 +356,7 @@ public class GameStateMenu2Main : GameStates.State
 				{
 					DestroyNews();
 					InitLeaderboards();
-					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalNews;
+					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalLeaderboard;
 					m_InfoDisplayStateNews = E_DisplayState.Leaderboards;
 				}
 			}
@@ -368,7 +368,7 @@ public class GameStateMenu2Main : GameStates.State
 				{
 					DestroyLeadeboards();
 					InitNewsRender(m_GetNewsXML, m_InfoTextBegin01);
-					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalLeaderboard;
+					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalNews;
 					m_InfoDisplayStateNews = E_DisplayState.News;
 				}
 			}
