@@ -53,6 +53,7 @@ public class main : MonoBehaviour
 		if (ver == E_Version.Audio)
 		{
 			m_GameStates.SwitchTo(new GameStateInGame(null, null, null, false));
+			return;
 		}
 		
 		// If we do not have debug features switch to gamestatesplash
