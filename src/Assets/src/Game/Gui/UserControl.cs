@@ -306,6 +306,8 @@ public class UserControl
             m_NextMoveShapeMesh = null;
         }
 
+        GameObjectCouple.Destroy(ref m_InfoTextCouple);
+
         m_ExternalControlCameraRender.enabled = false;
         m_ExternalControlCameraBackGround.enabled = false;
 
