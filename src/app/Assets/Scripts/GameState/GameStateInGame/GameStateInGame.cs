@@ -218,6 +218,7 @@ public class GameStateInGame : GameStates.State
         {
             if (m_StartViewCameraUpdater != null && m_StartViewCameraUpdater.IsMenuDisplayed() == true)
             {
+                MusicController.GetInstance().PlayMusic(MusicController.E_MusicType.Ingame, true, null); // as the begin button does
                 m_StartViewCameraUpdater.SkipFirstMenu();
             }
             else if (m_MenuBaseContinue != null)
