@@ -244,6 +244,7 @@ public class MusicController : Updater.I_ToUpdate
     private void Destroy()
     {
         Updater.GetInstance().UnregisterToUpdate(this);
+        DestroySong();
     }
 
     private void InitSong(E_MusicType type, string forceSong = null)
