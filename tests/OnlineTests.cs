@@ -224,4 +224,35 @@ public class OnlineTests : IDisposable
 		AppBillingAndroid.DestroyInstance();
 		Assert.True(AdmobAd.Instance().m_Shown);
 	}
+
+	[Fact]
+	public void AutoplayFindsAnEventWhileTheChallengesZoneIsEmpty()
+	{
+		Game.StartAtMainMenu();
+		GameEventsDB evs = new GameEventsDB();
+		evs.InitializeFromFile("Ini/Events/onlinemode");
+		GameStateMenu2RaceSelection races = new GameStateMenu2RaceSelection(new GameMode(evs, OnlineUserStatusHolder.GetInstance().GetUserStatus()), null, false);
+		GameStates.GetInstance().SwitchTo(races);
+		int zone, button, selected;
+		races.AutoplayGetZoneIdAndButtonForEvent("on_ta2", out zone, out button, out selected);
+		Assert.Equal((1, 1), (zone, button));
+	}
+
+	[Fact]
+	public void UpdateButtonStaysAfterOptions()
+	{
+		string data = Directory.CreateTempSubdirectory().FullName;
+		Directory.CreateDirectory(Path.Combine(data, "gamedata"));
+		File.WriteAllText(Path.Combine(data, "gamedata", "latest_build_id.xml"), "<!--TBR-->\n<LatestBuild id=\"13\" requiredForOnline=\"12\"/>");
+		m_Server.Stop();
+		OnlineServer server = new OnlineServer(data, m_Challenges);
+		server.Start(new Uri(Environment.GetEnvironmentVariable("WWW_SERVER")).Port);
+		Game.StartAtMainMenu();
+		Frames(() => PlayerLoop.DrawList.Any(d => d.Text == "Download update"));
+		foreach (string caption in new[] { "Options", "Back" })
+			Game.PressAndRelease(PlayerLoop.DrawList.Last(d => d.Text == caption).Rect.center);
+		server.Stop();
+		Assert.IsType<GameStateMenu2Main>(Game.State);
+		Assert.Contains(PlayerLoop.DrawList, d => d.Text == "Download update");
+	}
 }

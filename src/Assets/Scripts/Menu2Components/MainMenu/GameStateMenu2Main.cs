@@ -188,6 +188,12 @@ public class GameStateMenu2Main : GameStates.State
 			}
 		}
 		
+		// the menu is built anew: read the stored latest build again for its download button
+		if (m_GetLatestBuildXML == null)
+		{
+			m_GetLatestBuildXML = m_StoredLatestBuildXML;
+		}
+
 		if (m_DoActivateOnlineQueries)
 		{		
 			m_OnlineQueriesLastTime = DateTime.Now;
@@ -350,7 +356,7 @@ public class GameStateMenu2Main : GameStates.State
 				{
 					DestroyNews();
 					InitLeaderboards();
-					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalNews;
+					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalLeaderboard;
 					m_InfoDisplayStateNews = E_DisplayState.Leaderboards;
 				}
 			}
@@ -362,7 +368,7 @@ public class GameStateMenu2Main : GameStates.State
 				{
 					DestroyLeadeboards();
 					InitNewsRender(m_GetNewsXML, m_InfoTextBegin01);
-					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalLeaderboard;
+					m_InfoDisplaySwitchTimeLeft = c_InfoDisplayDefaultIntervalNews;
 					m_InfoDisplayStateNews = E_DisplayState.News;
 				}
 			}
