@@ -112,6 +112,19 @@ public class RaceTests
     }
 
     [Fact]
+    public void CarWithoutSoundStartsSilentlyAndStillTellsItsSpeed()
+    {
+        TrackHolderVec track = new TrackHolderVec("track1", false);
+        Car car = NewCar(track, 0, Car.CarOwner.user); // sound volume 0: no audio
+        car.SetStartEngineVolume(1f);
+        car.PlayStartEngineSound();
+        car.StopStartEngineSound();
+        car.TickAudioPaused(0.1f);
+        UserStep(track, car, new NextMoveShape.S_Coefs(1f, 0f));
+        Assert.Equal(car.GetMoveDir().magnitude, car.GetCurrentSpeed());
+    }
+
+    [Fact]
     public void BezierKeepsEndsAndDropsStraightPoints()
     {
         var curve = Bezier.Generate(new Vector2(0, 0), new Vector2(10, 0), new Vector2(0, 10), new Vector2(10, 10), 4, 0.01f);

@@ -335,9 +335,12 @@ public partial class Car
 
     public void TickAudioPaused(float stepTimeSec)
     {
-        m_AudioMovementProps.m_ActiveMovement = false;
-        m_AudioMovementProps.m_CurrentSpeed = m_MoveDir.magnitude;
-        m_Audio.Tick(stepTimeSec, m_Pos, m_AudioMovementProps);
+        if (null != m_Audio)
+        {
+            m_AudioMovementProps.m_ActiveMovement = false;
+            m_AudioMovementProps.m_CurrentSpeed = m_MoveDir.magnitude;
+            m_Audio.Tick(stepTimeSec, m_Pos, m_AudioMovementProps);
+        }
     }
 
     public void SetPlannedPathFromTrajectory(DbTrajectories.Trajectory traj)
@@ -600,7 +603,7 @@ public partial class Car
 
     public void PlayStartEngineSound()
     {
-        if (!m_IsGhost)
+        if (!m_IsGhost && null != m_Audio)
         {
             m_Audio.PlayStartEngineSound();
         }
@@ -608,7 +611,7 @@ public partial class Car
 
     public void StopStartEngineSound()
     {
-        if (!m_IsGhost)
+        if (!m_IsGhost && null != m_Audio)
         {
             m_Audio.StopStartEngineSound();
         }
@@ -616,7 +619,10 @@ public partial class Car
 
     public void SetStartEngineVolume(float volume)
     {
-        m_Audio.SetStartEngineVolume(volume);
+        if (null != m_Audio)
+        {
+            m_Audio.SetStartEngineVolume(volume);
+        }
     }
 
     public CarPhysics GetPhysics()
@@ -1495,7 +1501,7 @@ public partial class Car
     
     public float GetCurrentSpeed()
     {
-        return m_AudioMovementProps.m_CurrentSpeed;
+        return null != m_AudioMovementProps ? m_AudioMovementProps.m_CurrentSpeed : m_MoveDir.magnitude;
     }
 
 	public void PreCalcForceMovementToFinish()
