@@ -125,6 +125,17 @@ public class RaceTests
     }
 
     [Fact]
+    public void EngineCopyTakesItsUpgradeAlone()
+    {
+        Engine engine = new Engine("ini/cars/A1/0_engine");
+        Engine copy = new Engine(engine);
+        float power = engine.GetPowerAtRevs(5000f);
+        copy.ApplyUpgrade(new Engine("ini/cars/A1/1_engine"), 1f);
+        Assert.True(copy.GetPowerAtRevs(5000f) > power);
+        Assert.Equal(power, engine.GetPowerAtRevs(5000f));
+    }
+
+    [Fact]
     public void BezierKeepsEndsAndDropsStraightPoints()
     {
         var curve = Bezier.Generate(new Vector2(0, 0), new Vector2(10, 0), new Vector2(0, 10), new Vector2(10, 10), 4, 0.01f);

@@ -17,7 +17,7 @@ public class Engine
   
   public Engine( Engine otherEngine )
   {
-    m_PowerCurve  = otherEngine.m_PowerCurve;
+    m_PowerCurve  = new LinearGraph( otherEngine.m_PowerCurve );
     m_RedLineRevs = otherEngine.m_RedLineRevs;
     m_RevsSoundMin = otherEngine.m_RevsSoundMin;
   }
