@@ -136,6 +136,17 @@ public class RaceTests
     }
 
     [Fact]
+    public void CarStatsTextsTellTheRegionsUnits()
+    {
+        Application.persistentDataPath = System.IO.Directory.CreateTempSubdirectory().FullName;
+        RegionSettings.CreateInstance(new UserStatus());
+        if (RegionSettings.GetInstance().IsMetricUnits()) RegionSettings.GetInstance().SwitchMetricImperialUnits();
+        var texts = new CarStatsInfo2(CarPhysicsCreator.CreateCarPhysics(new CarPhysicsCreator.IniConfig("A1", 0, 0, 0, Color.red)), null).GetInfoText();
+        Assert.StartsWith("0-60mph: ", texts[0]);
+        Assert.EndsWith(" mph", texts[3]);
+    }
+
+    [Fact]
     public void BezierKeepsEndsAndDropsStraightPoints()
     {
         var curve = Bezier.Generate(new Vector2(0, 0), new Vector2(10, 0), new Vector2(0, 10), new Vector2(10, 10), 4, 0.01f);

@@ -82,17 +82,20 @@ public class CarStatsInfo2
   {
     List<string> infoTexts = new List<string>( 6 );
 
-    infoTexts.Add("0-100km/h: " + MakeCompound(m_AccTimeTo100kmh, "0.0") + " sec");
+    string speedUnit = RegionSettings.GetInstance().GetSpeedUnitsName();
+    bool bIsMetric = RegionSettings.GetInstance().IsMetricUnits();
 
-    infoTexts.Add("0-160km/h: " + MakeCompound(m_AccTimeTo160kmh, "0.0") + " sec");
+    infoTexts.Add((bIsMetric ? "0-100" : "0-60") + speedUnit + ": " + MakeCompound(m_AccTimeTo100kmh, "0.0") + " sec");
+
+    infoTexts.Add((bIsMetric ? "0-160" : "0-100") + speedUnit + ": " + MakeCompound(m_AccTimeTo160kmh, "0.0") + " sec");
 
     infoTexts.Add("1/4 miles: " + MakeCompound(m_QuaterMileTimeTo, "0.0") + " sec");
 
-    infoTexts.Add("Top speed: " + MakeCompound(m_TopSpeedKmh, "0.0") + " km/h");
+    infoTexts.Add("Top speed: " + MakeCompound(m_TopSpeedKmh, "0.0") + " " + speedUnit);
 
-    infoTexts.Add("100-0km/h: " + MakeCompound(m_DecTimeFrom100kmh, "0.00") + " sec");
+    infoTexts.Add((bIsMetric ? "100-0" : "60-0") + speedUnit + ": " + MakeCompound(m_DecTimeFrom100kmh, "0.00") + " sec");
 
-    infoTexts.Add("SkidPad: " + MakeCompound(m_SkidPad40mSpeedKmh, "0.0") + " km/h");
+    infoTexts.Add("SkidPad: " + MakeCompound(m_SkidPad40mSpeedKmh, "0.0") + " " + speedUnit);
 
     return infoTexts;
   }
