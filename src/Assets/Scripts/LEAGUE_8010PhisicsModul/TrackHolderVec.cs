@@ -326,7 +326,7 @@ public class TrackHolderVec
 
     public float GetDistanceFromStart(ref int helperIndex, Vector3 worldPos)
     {
-        int helpersCount = m_TrajectoryHelpers.Count - 1;
+        int helpersCount = m_TrajectoryHelpers.Count;
         float shortestDistSq        = float.MaxValue;
         float shortestPointPosition = float.MaxValue;
         
