@@ -77,7 +77,7 @@ public class CarPhysicsCreator
       bool bHasExtraColor = XmlHelper.GetValueOfAttribute( xmlNode, "colorR", out m_ColorR, false );
       if ( !bHasExtraColor )
       {
-        m_ColorR = 255.0f;        // e.g. start red)
+        m_ColorR = 1.0f;          // e.g. start red)
         m_ColorG = 000.0f;
         m_ColorB = 000.0f;
       }
