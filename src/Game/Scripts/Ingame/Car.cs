@@ -1719,7 +1719,7 @@ public partial class Car
 
             if (isGhost)
             {
-                carColor *= 0.5f;
+                meshCol *= 0.5f;
             }
             
             meshColors.Add(meshCol);
