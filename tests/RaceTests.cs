@@ -112,6 +112,41 @@ public class RaceTests
     }
 
     [Fact]
+    public void CarWithoutSoundStartsSilentlyAndStillTellsItsSpeed()
+    {
+        TrackHolderVec track = new TrackHolderVec("track1", false);
+        Car car = NewCar(track, 0, Car.CarOwner.user); // sound volume 0: no audio
+        car.SetStartEngineVolume(1f);
+        car.PlayStartEngineSound();
+        car.StopStartEngineSound();
+        car.TickAudioPaused(0.1f);
+        UserStep(track, car, new NextMoveShape.S_Coefs(1f, 0f));
+        Assert.Equal(car.GetMoveDir().magnitude, car.GetCurrentSpeed());
+    }
+
+    [Fact]
+    public void EngineCopyTakesItsUpgradeAlone()
+    {
+        Engine engine = new Engine("ini/cars/A1/0_engine");
+        Engine copy = new Engine(engine);
+        float power = engine.GetPowerAtRevs(5000f);
+        copy.ApplyUpgrade(new Engine("ini/cars/A1/1_engine"), 1f);
+        Assert.True(copy.GetPowerAtRevs(5000f) > power);
+        Assert.Equal(power, engine.GetPowerAtRevs(5000f));
+    }
+
+    [Fact]
+    public void CarStatsTextsTellTheRegionsUnits()
+    {
+        Application.persistentDataPath = System.IO.Directory.CreateTempSubdirectory().FullName;
+        RegionSettings.CreateInstance(new UserStatus());
+        if (RegionSettings.GetInstance().IsMetricUnits()) RegionSettings.GetInstance().SwitchMetricImperialUnits();
+        var texts = new CarStatsInfo2(CarPhysicsCreator.CreateCarPhysics(new CarPhysicsCreator.IniConfig("A1", 0, 0, 0, Color.red)), null).GetInfoText();
+        Assert.StartsWith("0-60mph: ", texts[0]);
+        Assert.EndsWith(" mph", texts[3]);
+    }
+
+    [Fact]
     public void BezierKeepsEndsAndDropsStraightPoints()
     {
         var curve = Bezier.Generate(new Vector2(0, 0), new Vector2(10, 0), new Vector2(0, 10), new Vector2(10, 10), 4, 0.01f);
