@@ -147,4 +147,24 @@ public class RaceTests
         Assert.False(track.MoveTrajHelperPos(ref pos, 10000f, out world));
         Assert.True((world - new Vector2(130, 20)).magnitude < 0.01f);
     }
+
+    [Fact]
+    public void OpponentsSelectionSkipsAnAiMissingARaceAndFindsNoneWithoutCars()
+    {
+        NamesHolder.CreateInstance();
+        System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+        doc.LoadXml("<Event><Name val='e' id='e'/><Cars user='A' ai='A'/><Race track='track1'/><Race track='track2'/></Event>");
+        GameEventDef def = new GameEventDef(doc.DocumentElement, 0);
+        var dbs = new System.Collections.Generic.List<DbTrajectories> { new DbTrajectories("Trajectories/DbTrajectory_track1"), new DbTrajectories("Trajectories/DbTrajectory_track2") };
+        // an AI with a trajectory for the first race only
+        var spec = new DbTrajectories.CarSpecification { m_CarConfig = new CarPhysicsCreator.IniConfig("A1", 1, 1, 1, Color.red), m_AiDef = "ini/AiSettings/exp1" };
+        DbTrajectories.Trajectory onlyFirst = new DbTrajectories.Trajectory(0, 0, spec);
+        onlyFirst.SetResultTime(30f);
+        dbs[0].AddTrajectory(onlyFirst);
+        var opponents = new OpponentsSelector(def, dbs, 3, false).GetOpponents();
+        Assert.Equal(3, opponents.Count);
+        Assert.All(opponents, o => Assert.True(o.m_RaceTrajectories.Count == 2 && !o.m_Car.Equals(spec.m_CarConfig)));
+        def.m_CarCategoriesAi = "C"; // no car of the category in the trajectories
+        Assert.Empty(new OpponentsSelector(def, dbs, 3, false).GetOpponents());
+    }
 }

@@ -63,6 +63,7 @@ public class OpponentsSelector
     private void FillCars(GameEventDef eventDef, List<DbTrajectories> trajDbList)
     {
         //loading all trajectories grouped by car config
+        m_Cars.Clear();
         for (int trackIter = 0; trackIter < trajDbList.Count; ++trackIter)
         {
             DbTrajectories db = trajDbList[trackIter];
@@ -183,6 +184,11 @@ public class OpponentsSelector
                     restBestAiIndex = fittedAiIndex;
                     restBestTrajs = trajs;
                 }
+            }
+
+            if (restBestScIndex < 0)//no car left to pick
+            {
+                return false;
             }
 
             CarHolder restCar = restCars[restBestScIndex];
@@ -441,6 +447,12 @@ public class OpponentsSelector
 
             private int GetScoreForRace(RaceState raceState, List<DbTrajectories.Trajectory> trajs, out DbTrajectories.Trajectory selectedTraj, bool anySection)
             {
+                if (trajs.Count == 0)//no trajectory of this AI for the race
+                {
+                    selectedTraj = null;
+                    return 0;
+                }
+
                 //starting from random index
                 int startInext = GlobalRandom.GetInstance().GetInt(trajs.Count);
                 int trajIter = startInext;
