@@ -180,8 +180,10 @@ public class GameEventDef
                     break;
                 case "Cars":
                     XmlHelper.GetValueOfAttribute(node, "user", out m_CarCategoriesUser, false);
-                    m_CarCategoriesAi = m_CarCategoriesUser;
-                    XmlHelper.GetValueOfAttribute(node, "ai", out m_CarCategoriesAi, false);
+                    if (!XmlHelper.GetValueOfAttribute(node, "ai", out m_CarCategoriesAi, false))
+                    {
+                        m_CarCategoriesAi = m_CarCategoriesUser;
+                    }
                     break;
                 case "UserCar":
                     m_CarToUseByUser = new CarPhysicsCreator.IniConfig(node);

@@ -95,4 +95,13 @@ public class DataTests
         foreach (string f in new[] { "exp1", "exp3", "exp10", "autogameplay_exp0", "autogameplay_exp1" })
             Assert.True(new AiPathfindSettings("ini/AiSettings/" + f).m_StepsAhead > 0);
     }
+
+    [Fact]
+    public void EventCarsWithoutAiCategoriesGiveTheAiTheUsersOnes()
+    {
+        System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+        doc.LoadXml("<Events><Event><Cars user='B'/></Event><Event><Cars user='B' ai='AB'/></Event></Events>");
+        Assert.Equal("B", new GameEventDef(doc.DocumentElement.ChildNodes[0], 0).m_CarCategoriesAi);
+        Assert.Equal("AB", new GameEventDef(doc.DocumentElement.ChildNodes[1], 0).m_CarCategoriesAi);
+    }
 }
