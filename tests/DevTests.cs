@@ -147,4 +147,25 @@ public class DevTests
 		Click("Button", "Run the game");
 		Assert.False(userStatus.GetAlphaBuildPasswordOk());
 	}
+
+	[Fact]
+	public void CarsAnalyzerShowsNoTimesForATrackWithoutTrajectories()
+	{
+		StartScene();
+		// the shipped trajectories (track2) with track1 added to the tracks: A1 has none there
+		byte[] shipped = File.ReadAllBytes(Path.Combine(Resources.Root, "temp", "DbCarsAnalyze.bytes"));
+		byte[] track1 = System.BitConverter.GetBytes(6).Concat(System.Text.Encoding.Unicode.GetBytes("track1")).ToArray();
+		string file = Path.Combine(Resources.Root, "temp", "DbCarsAnalyzeTwoTracks.bytes");
+		File.WriteAllBytes(file, System.BitConverter.GetBytes(2).Concat(shipped.Skip(4).Take(16)).Concat(track1).Concat(shipped.Skip(20)).ToArray());
+		try
+		{
+			new GameStateCarsAnalyzer("temp/DbCarsAnalyzeTwoTracks");
+		}
+		finally
+		{
+			File.Delete(file);
+		}
+		string a1 = File.ReadAllLines(Application.persistentDataPath + "/CarsAnalyze.txt").Single(l => l.StartsWith("A1 "));
+		Assert.Matches(@"^A1 +\d+\.\d\(\d+\.\d\) +NaN\(NaN\)$", a1);
+	}
 }

@@ -92,6 +92,11 @@ public class GameStateCarsAnalyzer : GameStates.State
                 foreach (CarInfo info in participants)
                 {
                     List<DbTrajectories.Trajectory> trajectories = db.GetTrajectoriesFor(db.GetTrack(trackIndex), new CarPhysicsCreator.IniConfig(info.m_CarFolder, upgrade, upgrade, upgrade, Color.white), -1);
+                    if (trajectories.Count == 0)//no times of this car on this track
+                    {
+                        info.m_Times.Add(new CarInfo.S_Times(float.NaN, float.NaN));
+                        continue;
+                    }
                     trajectories.Sort(comparer);
                     float best = trajectories[0].GetResultTime();
                     int minIndex = trajectories.Count/3;
