@@ -178,7 +178,7 @@ public class DbTrajectories
 
 	public short GetTrackId( string trackName )
 	{
-		for( byte i=0; i < m_Tracks.Count; ++i ) 
+		for( short i=0; i < m_Tracks.Count; ++i ) 
 		{
 			if( m_Tracks[i].Equals(trackName) )
 			{
