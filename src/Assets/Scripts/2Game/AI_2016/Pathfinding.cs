@@ -197,7 +197,7 @@ public class Pathfinding
 										if (newCar.GetAproxTrackDistanceFromStart() > m_BestTrajectoryDistance)
 										{
 											m_BestTrajectoryDistance = newCar.GetAproxTrackDistanceFromStart();
-											CopyCurrentTrajectoryToBestOne(posSelected, posReached, newCar.GetMoveDir(), m_BestTrajectoryDistance, E_ResultState.NoCollision, float.MaxValue, coefs);
+											CopyCurrentTrajectoryToBestOne(posSelected, posReached, newCar.GetMoveDir(), m_BestTrajectoryDistance, raycastResult == E_RaycastResult.NoCollision ? E_ResultState.NoCollision : E_ResultState.Collision, float.MaxValue, coefs);
 										}
 										
 										IncreaseVariant();
