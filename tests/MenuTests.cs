@@ -143,4 +143,16 @@ public class MenuTests
 		WinRace("Coupe cup", "B3", "track2", 4, 3);
 		Assert.IsType<GameStateMenu2RaceSelection>(State);
 	}
+
+	[Fact]
+	public void SavesCutShortByACrashStartAFreshStatus()
+	{
+		StartAtMainMenu();
+		UsageStats.GetInstance().AddRecord(new UsageStats.Record("ev", "me", "A1", 0, 0, UsageStats.Record.E_Result.Exited));
+		OnlineUserStatusHolder.GetInstance().GetUserStatus().ChangeMoney(100);
+		foreach (string file in new[] { "/gs.dat", "/usage.dat" })
+			System.IO.File.WriteAllBytes(Application.persistentDataPath + file, System.IO.File.ReadAllBytes(Application.persistentDataPath + file)[..40]);
+		StartAtMainMenu(false);
+		Assert.Equal(2500, OnlineUserStatusHolder.GetInstance().GetUserStatus().GetMoney());
+	}
 }

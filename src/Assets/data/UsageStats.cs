@@ -118,8 +118,7 @@ public class UsageStats : Updater.I_ToUpdate
             }
 
             Stream fileStream = System.IO.File.Open( Application.persistentDataPath + c_SaveFileName, System.IO.FileMode.Create );
-            fileStream.Write( byteArray, 0, arrayLen );
-            fileStream.Close();
+            try { fileStream.Write( byteArray, 0, arrayLen ); } finally { fileStream.Close(); }
         }
 
         public static RecordsHolder Load()
@@ -131,8 +130,7 @@ public class UsageStats : Updater.I_ToUpdate
                 Stream fileStream = System.IO.File.Open( fileName, System.IO.FileMode.Open );
                 int arrayLen = (int)fileStream.Length;
                 byte[] byteArray = new byte[ arrayLen ];
-                fileStream.Read( byteArray, 0, arrayLen );
-                fileStream.Close();
+                try { fileStream.Read( byteArray, 0, arrayLen ); } finally { fileStream.Close(); }
 
                 for ( int i = 0; i < arrayLen; i++ )
                 {
@@ -147,7 +145,8 @@ public class UsageStats : Updater.I_ToUpdate
                 tempStream.Seek( 0, SeekOrigin.Begin );
                 var binaryFormatter = new BinaryFormatter();
                 binaryFormatter.Binder = new RecordsBinder();
-                res = (RecordsHolder)binaryFormatter.Deserialize( tempStream );
+                // a save cut short or spoilt (a crash while it was written) starts fresh records
+                try { res = (RecordsHolder)binaryFormatter.Deserialize( tempStream ); } catch ( SerializationException ) { return new RecordsHolder(); }
                 tempStream.Close();
             }
             if ( null == res )

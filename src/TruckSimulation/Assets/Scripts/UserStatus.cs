@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using System.Collections.Generic;
@@ -72,8 +73,7 @@ public class UserStatus
 
         string fname = Application.persistentDataPath + "/gs.dat";
         Stream s = File.Open(fname, FileMode.Create);
-	    s.Write( buffer, 0, buffLen );
-	    s.Close();
+	    try { s.Write( buffer, 0, buffLen ); } finally { s.Close(); }
     }
 
     public static UserStatus Load()
@@ -86,8 +86,7 @@ public class UserStatus
             Stream s = File.Open(filename, FileMode.Open);
 	        int buffLen = (int)s.Length;
 	        byte[] buffer = new byte[buffLen];
-	        s.Read( buffer, 0, buffLen );
-	        s.Close();
+	        try { s.Read( buffer, 0, buffLen ); } finally { s.Close(); }
 
 	        //make random and crypto (empirical)
             for (int i = 0; i < buffLen; i++)
@@ -103,7 +102,8 @@ public class UserStatus
         	memStr.Seek(0, SeekOrigin.Begin );
 
 	        BinaryFormatter bf = new BinaryFormatter();
-	        ret = (UserStatus)bf.Deserialize(memStr);
+	        // a save cut short or spoilt (a crash while it was written) starts a fresh status
+	        try { ret = (UserStatus)bf.Deserialize(memStr); } catch (SerializationException) { return new UserStatus(); }
 	        memStr.Close();
 	        if ((int)ret.m_SoundsVolume == 0)
 	        {
