@@ -95,4 +95,18 @@ public class DataTests
         foreach (string f in new[] { "exp1", "exp3", "exp10", "autogameplay_exp0", "autogameplay_exp1" })
             Assert.True(new AiPathfindSettings("ini/AiSettings/" + f).m_StepsAhead > 0);
     }
+
+    [Fact]
+    public void EventStoredWithoutAGhostKeepsALaterGhost()
+    {
+        Application.persistentDataPath = System.IO.Directory.CreateTempSubdirectory().FullName;
+        UserStatus user = new UserStatus();
+        user.UpdateEventStatus("ev", 2, null);
+        user.UpdateEventStatus("ev", 1, new UserStatus.GhostRecord(new CarPhysicsCreator.IniConfig("A1", 0, 0, 0, Color.red), 30f));
+        int position;
+        float time;
+        Assert.True(user.GetEventStatus("ev", out position, out time));
+        Assert.Equal(1, position);
+        Assert.Equal(30f, time);
+    }
 }

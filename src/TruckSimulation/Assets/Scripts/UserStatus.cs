@@ -417,7 +417,7 @@ public class UserStatus
         if ( res )
         {
             status.m_BestPosition   = MathUtils.MinValue(status.m_BestPosition, bestPosition);
-            if ((timeTrialGhost != null) && (timeTrialGhost.m_ResultTime < status.m_TimeTrialGhost.m_ResultTime))
+            if ((timeTrialGhost != null) && (status.m_TimeTrialGhost == null || timeTrialGhost.m_ResultTime < status.m_TimeTrialGhost.m_ResultTime))
             {
                 status.m_TimeTrialGhost = timeTrialGhost;
             }
