@@ -97,6 +97,19 @@ public class DataTests
     }
 
     [Fact]
+    public void FourOpponentNamesComeOnePerThird()
+    {
+        NamesHolder.CreateInstance();
+        Random.InitState(1);
+        for (int n = 0; n < 10; n++)
+        {
+            List<string> names = NamesHolder.GetInstance().GetNames(4);
+            for (int i = 0; i < 4; i++)
+                Assert.Equal(i % 3, Enumerable.Range(0, 6).First(k => NamesHolder.GetInstance().GetNameOnIndex(k) == names[i]) % 3);
+        }
+    }
+
+    [Fact]
     public void EventStoredWithoutAGhostKeepsALaterGhost()
     {
         Application.persistentDataPath = System.IO.Directory.CreateTempSubdirectory().FullName;

@@ -59,7 +59,7 @@ public class NamesHolder
             for (int i = 0; i < count; i++)
             {
                 int randomInDelta = UnityEngine.Random.Range(0, delta);
-                ret.Add(m_Names[count * randomInDelta + i]);
+                ret.Add(m_Names[3 * randomInDelta + i % 3]);
             }
         }
         return ret;
