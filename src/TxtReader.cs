@@ -191,7 +191,7 @@ public class TableReader
 			{
 				if (m_Table.m_DataTypes[lineIndex] != TableReader.E_DataType.E_DT_INDEX)
 				{
-					m_FieldInfo[fieldsIndex].SetValue(answer, m_Table.m_Lines[index].m_Members[fieldsIndex]);
+					m_FieldInfo[m_OrderToFieldIndex[fieldsIndex]].SetValue(answer, m_Table.m_Lines[index].m_Members[fieldsIndex]);
 					fieldsIndex++;
 				}
 				
@@ -310,7 +310,7 @@ public class TableReader
 			int newIndex = index;
 			bool endOfLine;
 			bool atleastOneMoved = MoveToNextWord(in_Text, ref newIndex, out endOfLine);
-			string tmpItem = in_Text.Substring(index, newIndex - index - 1);
+			string tmpItem = in_Text.Substring(index, newIndex - index).Split('\t', '\r', '\n')[0];
 			
 			//copy item to table item
 			switch (table.m_DataTypes[itemIndex]) 
@@ -324,7 +324,7 @@ public class TableReader
 					memberIndex++;
 					break;
 				case E_DataType.E_DT_FLOAT:
-					float floatValue = float.Parse(tmpItem);
+					float floatValue = float.Parse(tmpItem, System.Globalization.CultureInfo.InvariantCulture);
 					line.m_Members[memberIndex] = floatValue;
 					memberIndex++;
 					break;
@@ -338,6 +338,8 @@ public class TableReader
 			
 			itemIndex ++;
 			index = newIndex;
+			if (endOfLine || index >= in_Text.Length)
+				break; // a row with fewer items than the header: the rest stay unset
 		}
 
 		return line;

@@ -89,7 +89,7 @@ public class XmlHelper
         {
             if (attributes[i].Name.CompareTo(attrName) == 0)
             {
-                attrFloatValue = float.Parse(attributes[i].Value);
+                attrFloatValue = float.Parse(attributes[i].Value, System.Globalization.CultureInfo.InvariantCulture);
                 return true;
             }
         }
@@ -179,7 +179,7 @@ public class XmlHelper
     public static void CodeFile(string inFile, string outFile, bool encode)
     {
         FileStream fs = File.OpenRead(inFile);
-        FileStream outFs = File.OpenWrite(outFile);
+        FileStream outFs = File.Create(outFile);
 
         const int byteCount = 2048;
         byte[] data = new byte[byteCount];
