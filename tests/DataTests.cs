@@ -104,4 +104,31 @@ public class DataTests
         Assert.Equal("B", new GameEventDef(doc.DocumentElement.ChildNodes[0], 0).m_CarCategoriesAi);
         Assert.Equal("AB", new GameEventDef(doc.DocumentElement.ChildNodes[1], 0).m_CarCategoriesAi);
     }
+
+    [Fact]
+    public void FourOpponentNamesComeOnePerThird()
+    {
+        NamesHolder.CreateInstance();
+        Random.InitState(1);
+        for (int n = 0; n < 10; n++)
+        {
+            List<string> names = NamesHolder.GetInstance().GetNames(4);
+            for (int i = 0; i < 4; i++)
+                Assert.Equal(i % 3, Enumerable.Range(0, 6).First(k => NamesHolder.GetInstance().GetNameOnIndex(k) == names[i]) % 3);
+        }
+    }
+
+    [Fact]
+    public void EventStoredWithoutAGhostKeepsALaterGhost()
+    {
+        Application.persistentDataPath = System.IO.Directory.CreateTempSubdirectory().FullName;
+        UserStatus user = new UserStatus();
+        user.UpdateEventStatus("ev", 2, null);
+        user.UpdateEventStatus("ev", 1, new UserStatus.GhostRecord(new CarPhysicsCreator.IniConfig("A1", 0, 0, 0, Color.red), 30f));
+        int position;
+        float time;
+        Assert.True(user.GetEventStatus("ev", out position, out time));
+        Assert.Equal(1, position);
+        Assert.Equal(30f, time);
+    }
 }

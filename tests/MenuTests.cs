@@ -165,4 +165,16 @@ public class MenuTests
 			Assert.Null(GameObject.Find("SoundPlayer"));
 		}
 	}
+
+	[Fact]
+	public void SavesCutShortByACrashStartAFreshStatus()
+	{
+		StartAtMainMenu();
+		UsageStats.GetInstance().AddRecord(new UsageStats.Record("ev", "me", "A1", 0, 0, UsageStats.Record.E_Result.Exited));
+		OnlineUserStatusHolder.GetInstance().GetUserStatus().ChangeMoney(100);
+		foreach (string file in new[] { "/gs.dat", "/usage.dat" })
+			System.IO.File.WriteAllBytes(Application.persistentDataPath + file, System.IO.File.ReadAllBytes(Application.persistentDataPath + file)[..40]);
+		StartAtMainMenu(false);
+		Assert.Equal(2500, OnlineUserStatusHolder.GetInstance().GetUserStatus().GetMoney());
+	}
 }
