@@ -89,7 +89,7 @@ public class HintWindow
         }
 
         m_TextCouple = Menu2Helper.GetInstance().CreateText(tmpGuiText.text, Color.white, tmpGuiText.font, fontSc,
-            fontHeight01 * UnityEngine.Screen.height, tmpGuiText.alignment, tmpGuiText.anchor,
+            fontHeight, tmpGuiText.alignment, tmpGuiText.anchor,
             new Vector3(leftTop01.x, leftTop01.y, 100.0f));
 
         Rect tempRect = tmpGuiText.GetScreenRect();
@@ -115,7 +115,8 @@ public class HintWindow
 
     public void Enable(bool enable)
     {
-        m_BackgroundObject.SetActive(enable);
+        if (m_BackgroundObject != null)
+            m_BackgroundObject.SetActive(enable);
         m_TextCouple.m_ObjA.SetActive(enable);
         m_TextCouple.m_ObjB.SetActive(enable);
     }
@@ -131,7 +132,7 @@ public class HintWindow
         Vector3 pos = m_TextCouple.m_ObjA.transform.position;
 
         pos.x = pos.x + x / UnityEngine.Screen.width;
-        pos.y = pos.y - y / UnityEngine.Screen.width;
+        pos.y = pos.y - y / UnityEngine.Screen.height;
 
         m_TextCouple.m_ObjA.transform.position = pos;
 
@@ -139,7 +140,7 @@ public class HintWindow
         pos = m_TextCouple.m_ObjB.transform.position;
 
         pos.x = pos.x + x / UnityEngine.Screen.width;
-        pos.y = pos.y - y / UnityEngine.Screen.width;
+        pos.y = pos.y - y / UnityEngine.Screen.height;
 
         m_TextCouple.m_ObjB.transform.position = pos;
     }
@@ -190,7 +191,7 @@ public class HintWindow
 
             } while (rect1.width < maxWidth && index + 1 < items.Length);
 
-            if (rect1.width < maxWidth && index < items.Length)
+            if (rect1.width < maxWidth && index < items.Length && items[index] != "_n")
             {
                 textToSet = textToSet + items[index++];
             }

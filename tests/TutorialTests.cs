@@ -70,4 +70,23 @@ public class TutorialTests
 		Click(TextsDB.Get(105));
 		Assert.Contains(PlayerLoop.DrawList, d => d.Text == TextsDB.Get(201));
 	}
+
+	[Fact]
+	public void HintWithoutBackgroundHidesAndMovesByScreenPixels()
+	{
+		StartAtMainMenu();
+		Vector2 scale;
+		Font font = FontsManager.GetInstance().GetFont(30f, out scale);
+		HintWindow hint = new HintWindow("Drag to the target", new Vector2(0.2f, 0.3f), 0.4f, font, scale, 30f);
+		hint.Enable(false);
+		Frames(1);
+		Assert.DoesNotContain(PlayerLoop.DrawList, d => d.Text == "Drag to the target");
+		hint.Enable(true);
+		Frames(1);
+		float y = PlayerLoop.DrawList.First(d => d.Text == "Drag to the target").Rect.y;
+		hint.MoveByPixels(0f, 72f);
+		Frames(1);
+		Assert.Equal(y - 72f, PlayerLoop.DrawList.First(d => d.Text == "Drag to the target").Rect.y, 1);
+		hint.Destroy();
+	}
 }
