@@ -143,4 +143,15 @@ public class MenuTests
 		WinRace("Coupe cup", "B3", "track2", 4, 3);
 		Assert.IsType<GameStateMenu2RaceSelection>(State);
 	}
+
+	[Fact]
+	public void MenuWithoutBackgroundTextureFadesAndMovesInZ()
+	{
+		StartAtMainMenu();
+		MenuBase menu = new MenuBase(AutoGameplay.E_MenuBaseId.None, new System.Collections.Generic.List<MenuBase.SideButton> { new MenuBase.SideButton(0, "Skip", true, 0.35f, 4f) },
+			new MenuBase.CustomBackground(null, new Color(0f, 0f, 0f, 0f)));
+		menu.MoveComponentsInZ(200f);
+		menu.SetAlphaMult(0.5f);
+		menu.Destroy();
+	}
 }

@@ -110,9 +110,13 @@ public partial class MenuBase
 
     public void SetAlphaMult(float alphaMult)
     {
-        Color color = m_BackgroundGO.guiTexture.color;
-        color.a *= alphaMult;
-        m_BackgroundGO.guiTexture.color = color;
+        Color color;
+        if (null != m_BackgroundGO)
+        {
+            color = m_BackgroundGO.guiTexture.color;
+            color.a *= alphaMult;
+            m_BackgroundGO.guiTexture.color = color;
+        }
 
         foreach (GameObject go in m_SideButsTextureGOs)
         {
@@ -149,7 +153,10 @@ public partial class MenuBase
 
     public void MoveComponentsInZ(float zChange)
     {
-        m_BackgroundGO.transform.position = new Vector3(m_BackgroundGO.transform.position.x, m_BackgroundGO.transform.position.y, m_BackgroundGO.transform.position.z + zChange);
+        if (null != m_BackgroundGO)
+        {
+            m_BackgroundGO.transform.position = new Vector3(m_BackgroundGO.transform.position.x, m_BackgroundGO.transform.position.y, m_BackgroundGO.transform.position.z + zChange);
+        }
 
         foreach (GameObject go in m_SideButsTextureGOs)
         {
