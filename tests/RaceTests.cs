@@ -147,4 +147,22 @@ public class RaceTests
         Assert.False(track.MoveTrajHelperPos(ref pos, 10000f, out world));
         Assert.True((world - new Vector2(130, 20)).magnitude < 0.01f);
     }
+
+    [Fact]
+    public void DragWithoutTouchDeltaTimeMovesTheCameraByFiniteAmounts()
+    {
+        Game.StartAtMainMenu();
+        Touch touch = new Touch { position = new Vector2(640, 400), phase = TouchPhase.Began };
+        Input.SetTouches(new[] { touch });
+        Game.Frames(1);
+        touch.position = new Vector2(700, 400);
+        touch.phase = TouchPhase.Moved;
+        Input.SetTouches(new[] { touch });
+        Game.Frames(1);
+        Assert.NotEqual(0f, TouchManager.GetInstance().GetCameraChangeMovement().x);
+        Input.SetTouches(null);
+        Game.Frames(1);
+        Vector3 glide = TouchManager.GetInstance().GetCameraChangeMovement();
+        Assert.True(float.IsFinite(glide.x) && float.IsFinite(glide.y) && glide.x != 0f);
+    }
 }

@@ -289,7 +289,7 @@ public class TouchManager
                     widthInScreens = 0.5f / Camera.main.aspect;
                     heightInScreens = 0.5f;
                 } else {
-                    heightInScreens = 1.0f - 2.0f * Camera.main.aspect * c_TargetSelectionCancelBorderSize;
+                    heightInScreens = 1.0f - 2.0f * c_TargetSelectionCancelBorderSize;
                     widthInScreens = heightInScreens / Camera.main.aspect;
                 }
                 float borderSize = c_TargetSelectionCancelBorderSize;
@@ -429,7 +429,7 @@ public class TouchManager
                 if (m_Active) { //ignore the first frame
                     if (touch.phase == TouchPhase.Moved) { //ignore movement without movement increment see android dextop dware
                         retVal += m_PrevWorldTouch - worldTouch;
-                        m_LastMovementPerSecond = 0.5f * retVal / touch.deltaTime;
+                        m_LastMovementPerSecond = 0.5f * retVal / (touch.deltaTime > 0.0f ? touch.deltaTime : stepTimeSec);
                     }
                 } else {
                     m_Active = true;
