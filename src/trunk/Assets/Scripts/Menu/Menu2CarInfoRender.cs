@@ -385,7 +385,7 @@ public partial class Menu2CarInfoRender : GameStates.State
 				}
 
 				GUI.color = resCol;
-				GUI.DrawTexture(carRenderRect, carRenderTexture[i]);
+				GUI.DrawTexture(i == 0 ? carShadowRenderRect : carRenderRect, carRenderTexture[i]);
 			}
 		}
 
