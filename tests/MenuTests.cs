@@ -177,4 +177,15 @@ public class MenuTests
 		StartAtMainMenu(false);
 		Assert.Equal(2500, OnlineUserStatusHolder.GetInstance().GetUserStatus().GetMoney());
 	}
+
+	[Fact]
+	public void MenuWithoutBackgroundTextureFadesAndMovesInZ()
+	{
+		StartAtMainMenu();
+		MenuBase menu = new MenuBase(AutoGameplay.E_MenuBaseId.None, new System.Collections.Generic.List<MenuBase.SideButton> { new MenuBase.SideButton(0, "Skip", true, 0.35f, 4f) },
+			new MenuBase.CustomBackground(null, new Color(0f, 0f, 0f, 0f)));
+		menu.MoveComponentsInZ(200f);
+		menu.SetAlphaMult(0.5f);
+		menu.Destroy();
+	}
 }

@@ -202,4 +202,23 @@ public class RaceTests
         def.m_CarCategoriesAi = "C"; // no car of the category in the trajectories
         Assert.Empty(new OpponentsSelector(def, dbs, 3, false).GetOpponents());
     }
+
+    [Fact]
+    public void DragWithoutTouchDeltaTimeMovesTheCameraByFiniteAmounts()
+    {
+        RtsCamera.SetZcoordLimitsActive(true); // as leaving a race does: an earlier test may have stopped in one
+        Game.StartAtMainMenu();
+        Touch touch = new Touch { position = new Vector2(640, 400), phase = TouchPhase.Began };
+        Input.SetTouches(new[] { touch });
+        Game.Frames(1);
+        touch.position = new Vector2(700, 400);
+        touch.phase = TouchPhase.Moved;
+        Input.SetTouches(new[] { touch });
+        Game.Frames(1);
+        Assert.NotEqual(0f, TouchManager.GetInstance().GetCameraChangeMovement().x);
+        Input.SetTouches(null);
+        Game.Frames(1);
+        Vector3 glide = TouchManager.GetInstance().GetCameraChangeMovement();
+        Assert.True(float.IsFinite(glide.x) && float.IsFinite(glide.y) && glide.x != 0f);
+    }
 }
