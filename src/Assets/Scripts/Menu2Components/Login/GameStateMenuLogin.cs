@@ -41,8 +41,8 @@ public class GameStateMenu2Login : GameStates.State
 		m_OnLoginAction = onLoginAction;
 		m_OnBackAction = onBackAction;
 	
-		bool savedAuthDataType;
-		m_UserStatus.GetUserNamePassword(out m_UserName, out m_PasswordMD5, out savedAuthDataType);
+		bool nameLocked;
+		m_UserStatus.GetUserNamePassword(out m_UserName, out m_PasswordMD5, out nameLocked);
 	}	
 	
 	public override void Tick(float stepTimeSec)
