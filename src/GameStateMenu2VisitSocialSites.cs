@@ -63,30 +63,30 @@ public class GameStateMenu2VisitSocialSites : GameStates.State
 	void Activate()
 	{
 		List<MenuBase.SideButton> sideButtons = new List<MenuBase.SideButton>(1);
-		float x = 0.6f;
-		float y = 4;
-		sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(283), true, x, y, true, 1, false, GuiSounds.E_Sound.guiClick));
-		x += 0.125f;
-		y -= 0.26f;
-		sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(284), true, x, y, true, 1, false, GuiSounds.E_Sound.guiClick));
-		x += 0.125f;
-		y -= 0.26f;
-		sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(285), true, x, y, true, 1, false, GuiSounds.E_Sound.guiClick));
-		sideButtons.Add(new MenuBase.SideButton(3, TextsDB.Get(101), false, x, y, true, 1, false, GuiSounds.E_Sound.guiClick));
+		float posY = 0.6f;
+		float widthRatio = 4;
+		sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(283), true, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
+		posY += 0.125f;
+		widthRatio -= 0.26f;
+		sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(284), true, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
+		posY += 0.125f;
+		widthRatio -= 0.26f;
+		sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(285), true, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
+		sideButtons.Add(new MenuBase.SideButton(3, TextsDB.Get(101), false, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
 		sideButtons.Add(new MenuBase.SideButton(10, TextsDB.Get(282), false, 0.2f, 7, false, 1, false, GuiSounds.E_Sound.guiClick));
 
 		m_MenuBase = new MenuBase(AutoGameplay.E_MenuBaseId.None, sideButtons);
 		m_StatusBar = new Menu2StatusBar(m_UserStatus);
 
 		m_GoHolder = new GameObjectsHolder(16);
-		Vector2 symbol12;
-		float symbol12Height;
-		Font usedFont = m_StatusBar.GetUsedFont(out symbol12, out symbol12Height);
+		Vector2 fontScale;
+		float fontHeight;
+		Font usedFont = m_StatusBar.GetUsedFont(out fontScale, out fontHeight);
 
 		Vector3 pos = new Vector3(0.5f, 0.4f, 0);
-		m_GoHolder.Add(Menu2Helper.GetInstance().CreateText(TextsDB.Get(286), Menu2Colors.ButtonDefault(), usedFont, symbol12, symbol12Height, TextAlignment.Center, TextAnchor.MiddleCenter, pos));
-		pos.y += 2 * symbol12Height / Screen.height;
-		m_GoHolder.Add(Menu2Helper.GetInstance().CreateText(TextsDB.Get(287), Menu2Colors.ButtonDefault(), usedFont, symbol12, symbol12Height, TextAlignment.Center, TextAnchor.MiddleCenter, pos));
+		m_GoHolder.Add(Menu2Helper.GetInstance().CreateText(TextsDB.Get(286), Menu2Colors.ButtonDefault(), usedFont, fontScale, fontHeight, TextAlignment.Center, TextAnchor.MiddleCenter, pos));
+		pos.y += 2 * fontHeight / Screen.height;
+		m_GoHolder.Add(Menu2Helper.GetInstance().CreateText(TextsDB.Get(287), Menu2Colors.ButtonDefault(), usedFont, fontScale, fontHeight, TextAlignment.Center, TextAnchor.MiddleCenter, pos));
 	}
 
 	override public

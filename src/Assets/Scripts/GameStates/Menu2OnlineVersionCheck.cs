@@ -108,9 +108,9 @@ public class GameStateMenu2OnlineVersionCheck : GameStates.State
                         else
                         {
                             const float updateButtonY = 0.85f;
-                            const float updateButtonX = 5.0f;
+                            const float updateButtonWidthRatio = 5.0f;
 
-                            m_MenuBase.AddSideButton(new MenuBase.SideButton(1, TextsDB.Get(114), false, updateButtonY, updateButtonX));
+                            m_MenuBase.AddSideButton(new MenuBase.SideButton(1, TextsDB.Get(114), false, updateButtonY, updateButtonWidthRatio));
                             SetInfoText(TextsDB.Get(271), Menu2Colors.Error());
                         }
                         m_GetLatestBuildXML = null;
@@ -151,9 +151,9 @@ public class GameStateMenu2OnlineVersionCheck : GameStates.State
         GameObjectCouple.Destroy(ref m_InfoText);
         Vector3 textPos = new Vector3(0.5f, 0.7f, 0.0f);
 
-        Vector2 textureSize;
-        float textScale;
-        Font font = m_StatusBar.GetUsedFont(out textureSize, out textScale);
-        m_InfoText = Menu2Helper.GetInstance().CreateText(info, color, font, textureSize, textScale, TextAlignment.Center, TextAnchor.MiddleCenter, textPos);
+        Vector2 fontScale;
+        float fontHeight;
+        Font font = m_StatusBar.GetUsedFont(out fontScale, out fontHeight);
+        m_InfoText = Menu2Helper.GetInstance().CreateText(info, color, font, fontScale, fontHeight, TextAlignment.Center, TextAnchor.MiddleCenter, textPos);
     }
 }
