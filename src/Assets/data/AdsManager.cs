@@ -13,10 +13,10 @@ public class AdsManager : Updater.I_ToUpdate
     {
         m_TimeToNextAd -= timeSec;
 
-        if ( m_RefreshBannedAdTimer > 0f )
+        if ( m_RefreshBannerAdTimer > 0f )
         {
-            m_RefreshBannedAdTimer -= timeSec;
-            if ( m_RefreshBannedAdTimer <= 0f )
+            m_RefreshBannerAdTimer -= timeSec;
+            if ( m_RefreshBannerAdTimer <= 0f )
             {
                 AdmobAd.Instance().RefreshBannerAd();
             }
@@ -98,7 +98,7 @@ public class AdsManager : Updater.I_ToUpdate
 
     public void FailedToReceiveAd( )
     {
-        m_RefreshBannedAdTimer = c_RefreshOnFailedRepeatInterval;
+        m_RefreshBannerAdTimer = c_RefreshOnFailedRepeatInterval;
     }
 
     public void AdShown()
@@ -106,13 +106,13 @@ public class AdsManager : Updater.I_ToUpdate
         m_TimerToWaitForAdToShow = -1;
     }
 
-    private readonly AdmobAd.BannerAdType m_BannedType;
+    private readonly AdmobAd.BannerAdType m_BannerType;
     private bool m_DisplayingAd;
     private MenuBase m_MenuBase;
     private float m_TimeToNextAd;
     private bool m_AdBannerReady;
 
-    private float m_RefreshBannedAdTimer = -1f;
+    private float m_RefreshBannerAdTimer = -1f;
 
     private float m_TimerToWaitForAdToShow = -1f;
 
@@ -125,15 +125,15 @@ public class AdsManager : Updater.I_ToUpdate
         int sWidth = Screen.width;
         if ( 1400 < sWidth )
         {
-            m_BannedType = AdmobAd.BannerAdType.IAB_LEADERBOARD;
+            m_BannerType = AdmobAd.BannerAdType.IAB_LEADERBOARD;
         }
         else if ( 1000 < sWidth )
         {
-            m_BannedType = AdmobAd.BannerAdType.IAB_BANNER;
+            m_BannerType = AdmobAd.BannerAdType.IAB_BANNER;
         }
         else
         {
-            m_BannedType = AdmobAd.BannerAdType.BANNER;
+            m_BannerType = AdmobAd.BannerAdType.BANNER;
         }
         DoLoadBanner();
 
@@ -142,7 +142,7 @@ public class AdsManager : Updater.I_ToUpdate
 
     private void DoLoadBanner()
     {
-        AdmobAd.Instance().LoadBannerAd( m_BannedType, AdmobAd.AdLayout.BOTTOM_CENTER, true );
+        AdmobAd.Instance().LoadBannerAd( m_BannerType, AdmobAd.AdLayout.BOTTOM_CENTER, true );
     }
 
     private void Destroy()
