@@ -223,9 +223,9 @@ public class OnlineSystems
 	{
 		OnlineUploadUsageRecord.Result result = new OnlineUploadUsageRecord.Result();
 		
-		string VAR_SERVER_URL = (main.AllowDebugOptions()) ? SERVER_URL_DEV : SERVER_URL_2;
+		string usageStatsUrl = (main.AllowDebugOptions()) ? SERVER_URL_DEV : SERVER_URL_USAGE_STATS;
 		
-		m_UploadUsageRecordScript.Upload(VAR_SERVER_URL, rec, result);
+		m_UploadUsageRecordScript.Upload(usageStatsUrl, rec, result);
 	
 		return result;
 	}
@@ -253,7 +253,7 @@ public class OnlineSystems
 	
 	private const string SERVER_URL = "https://leaderboards.example/game";
 	private const string SERVER_URL_DEV = "https://usagestats-dev.example/game";
-	private const string SERVER_URL_2 = "https://usagestats.example/game";
+	private const string SERVER_URL_USAGE_STATS = "https://usagestats.example/game";
 
 	
 	//

@@ -61,7 +61,7 @@ public class UsageStats : Updater.I_ToUpdate
             int timeOut = (int)( m_Time * 100 );
             form.AddField( "time",      timeOut );
             form.AddField( "pos",       m_Position );
-            form.AddField( "ver",		s_UsageStatsVersion );
+            form.AddField( "ver",		c_UsageStatsVersion );
         }
     }
 
@@ -251,7 +251,7 @@ public class UsageStats : Updater.I_ToUpdate
     private const string c_SaveFileName = "/usage.dat";
     private const float c_RetryInterval = 122f;
 
-    private const int s_UsageStatsVersion = 1;
+    private const int c_UsageStatsVersion = 1;
 
     private static UsageStats s_Instance;
 }
