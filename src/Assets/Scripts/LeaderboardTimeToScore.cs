@@ -16,8 +16,7 @@ public class LeaderboardTimeToScore
         time = MathUtils.Clamp(time, 0, c_MaxTimeValue);
         double score = c_BestScoreValue - time*c_PerSecondResolution;
         score = MathUtils.Clamp(score, 0, c_BestScoreValue);
-        int fin = (int)score;
-        return fin;
+        return (int)score;
     }
 
     public static float ScoreToTime(int score)
