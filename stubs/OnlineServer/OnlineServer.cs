@@ -75,7 +75,7 @@ public class OnlineServer
 		}
 	}
 
-	static string A(string s) { return SecurityElement.Escape(s ?? ""); }
+	static string Escape(string s) { return SecurityElement.Escape(s ?? ""); }
 
 	string Command(NameValueCollection f)
 	{
@@ -87,8 +87,8 @@ public class OnlineServer
 					string pwd = f["password"];
 					if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(pwd)) return "<ValidateUser code=\"0\" info=\"missing name or password\"/>";
 					string known;
-					if (!m_Users.TryGetValue(user, out known)) { m_Users[user] = pwd; return "<ValidateUser code=\"1\" info=\"" + A(user) + "\"/>"; }
-					return known == pwd ? "<ValidateUser code=\"2\" info=\"" + A(user) + "\"/>" : "<ValidateUser code=\"3\" info=\"wrong password\"/>";
+					if (!m_Users.TryGetValue(user, out known)) { m_Users[user] = pwd; return "<ValidateUser code=\"1\" info=\"" + Escape(user) + "\"/>"; }
+					return known == pwd ? "<ValidateUser code=\"2\" info=\"" + Escape(user) + "\"/>" : "<ValidateUser code=\"3\" info=\"wrong password\"/>";
 				}
 			case "setScore":
 				return "<SetScore code=\"" + SetScore(user, f["leaderboard"], int.Parse(f["score"]), f["extInfo"]) + "\" info=\"\"/>";
@@ -116,7 +116,7 @@ public class OnlineServer
 			case "getXML":
 				{
 					string file = Path.Combine(m_DataDir, "gamedata", Path.GetFileName(f["id"] ?? "") + ".xml");
-					return File.Exists(file) ? File.ReadAllText(file) : "<FileNotFound id=\"" + A(f["id"]) + "\"/>";
+					return File.Exists(file) ? File.ReadAllText(file) : "<FileNotFound id=\"" + Escape(f["id"]) + "\"/>";
 				}
 			case "addResult":
 				m_UsageRecords.Add(f);
@@ -173,7 +173,7 @@ public class OnlineServer
 		if (b.Count == 0) return "<GetScores code=\"0\" info=\"no data\"/>";
 		StringBuilder s = new StringBuilder("<GetScores code=\"1\" info=\"\" firstRank=\"" + from + "\" leaderboardSize=\"" + b.Count + "\">");
 		for (int r = from; r <= to; r++)
-			s.Append("<Score user=\"" + A(b[r - 1].m_User) + "\" val=\"" + b[r - 1].m_Score + "\"" + (b[r - 1].m_ExtInfo != null ? " extInfo=\"" + A(b[r - 1].m_ExtInfo) + "\"" : "") + "/>");
+			s.Append("<Score user=\"" + Escape(b[r - 1].m_User) + "\" val=\"" + b[r - 1].m_Score + "\"" + (b[r - 1].m_ExtInfo != null ? " extInfo=\"" + Escape(b[r - 1].m_ExtInfo) + "\"" : "") + "/>");
 		return s.Append("</GetScores>").ToString();
 	}
 }
