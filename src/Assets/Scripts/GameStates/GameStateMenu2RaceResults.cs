@@ -71,9 +71,9 @@ public class GameStateMenu2RaceResults : GameStates.State
         m_Font = m_StatusBar.GetUsedFont(out m_FontScale, out m_FontLineHeight);
         List<MenuBase.SideButton> buttons = new List<MenuBase.SideButton>(3);
 
-        float defaultButton_ScarletnessTimeSec = 0.9f;
+        float buttonsPosY01 = 0.9f;
         buttons.Add(new MenuBase.SideButton(0, TextsDB.Get(TextsDBConsts.E_Texts.TEXT_CONTINUE),
-            false, defaultButton_ScarletnessTimeSec, 4.0f, true, 1.0f, false, GuiSounds.E_Sound.guiClick));
+            false, buttonsPosY01, 4.0f, true, 1.0f, false, GuiSounds.E_Sound.guiClick));
 
         if (m_Event.GetTutorialId() == 0)
         {
@@ -81,7 +81,7 @@ public class GameStateMenu2RaceResults : GameStates.State
             if (replayData.dbgIsValidGhost())
             {
                 buttons.Add(new MenuBase.SideButton(1, TextsDB.Get(TextsDBConsts.E_Texts.TEXT_WATCH_REPLAY),
-                    true, defaultButton_ScarletnessTimeSec, 4.0f, true, 1.0f, false, GuiSounds.E_Sound.guiClick));
+                    true, buttonsPosY01, 4.0f, true, 1.0f, false, GuiSounds.E_Sound.guiClick));
             }
         }
 

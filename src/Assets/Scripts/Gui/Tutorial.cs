@@ -253,16 +253,16 @@ public class ControlsRecording
                     if (m_UndoExecutedTimer > 0.0f)
                     {
                         m_UndoExecutedTimer -= timeStepSec;
-                        Vector2 fingerRadius = new Vector2(0.07f * Screen.width, 0.12f * Screen.height);
+                        Vector2 undoButtonPos = new Vector2(0.07f * Screen.width, 0.12f * Screen.height);
                         
                         if (m_UndoExecutedTimer > c_FingerReleaseTimer)
                         {
-                            InitRenderData(true, false, fingerRadius);
+                            InitRenderData(true, false, undoButtonPos);
                         }
                         else if (m_UndoExecutedTimer > 0.0f)
                         {
                             m_FingerReleaseTimer = m_UndoExecutedTimer;
-                            InitRenderData(false, true, fingerRadius);
+                            InitRenderData(false, true, undoButtonPos);
                         }
                         else
                         {

@@ -30,15 +30,15 @@ public class AutoCameraScroll
 
             if (m_DbgRenderTrajectory.Count > 1)
             {
-                Vector2 m_Prev = m_DbgRenderTrajectory[0];
+                Vector2 prev = m_DbgRenderTrajectory[0];
                 for (int i = 1; i < m_DbgRenderTrajectory.Count; i++)
                 {
-                    Vector2 m_Next = m_DbgRenderTrajectory[i];
-                    RenderHelper.GetInstance().AddLine(m_Prev, m_Next, Color.green);
-                    Vector2 tang = new Vector2(m_Prev.y - m_Next.y, m_Next.x - m_Prev.x);
+                    Vector2 next = m_DbgRenderTrajectory[i];
+                    RenderHelper.GetInstance().AddLine(prev, next, Color.green);
+                    Vector2 tang = new Vector2(prev.y - next.y, next.x - prev.x);
                     tang.Normalize();
-                    RenderHelper.GetInstance().AddLine(m_Next + tang, m_Next - tang, Color.green);
-                    m_Prev = m_Next;
+                    RenderHelper.GetInstance().AddLine(next + tang, next - tang, Color.green);
+                    prev = next;
                 }
             }
         }
@@ -96,8 +96,8 @@ public class AutoCameraScroll
             bool doReduce = true;
             while (doReduce)
             {
-                TrackHolderVec.S_TrajHelpersPos min = checkTrajPoint;
-                stopTest = m_Track.MoveTrajHelperPos(ref min, moveStepReduce, out outPos);
+                TrackHolderVec.S_TrajHelpersPos movedTrajPoint = checkTrajPoint;
+                stopTest = m_Track.MoveTrajHelperPos(ref movedTrajPoint, moveStepReduce, out outPos);
 
                 Vector2 screenSpaceCandidate = camera.WorldToScreenPoint(outPos);
                 Vector2 boundsDiv_ScreenSpaceMin = new Vector2(
@@ -113,7 +113,7 @@ public class AutoCameraScroll
                 {
                     bounds_ScreenSpaceMin = boundsDiv_ScreenSpaceMin;
                     bounds_ScreenSpaceMax = boundsDiv_ScreenSpaceMax;
-                    checkTrajPoint = min;
+                    checkTrajPoint = movedTrajPoint;
                     doReduce = false;
 
                     if (m_DoDbgRender)
