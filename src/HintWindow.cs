@@ -17,13 +17,11 @@ public class HintWindow
 
         GUIText tmpGuiText = tmpTextObj.GetComponent<GUIText>();
 
-        Vector2 fontSc = fontScale;
-
         tmpGuiText.font = font;
         tmpGuiText.alignment = TextAlignment.Left;
         tmpGuiText.anchor = TextAnchor.UpperLeft;
         tmpGuiText.transform.position = new Vector3(leftTop01.x, 1.0f - leftTop01.y, 2.0f);
-        tmpGuiText.transform.localScale = fontSc;
+        tmpGuiText.transform.localScale = fontScale;
 
         BuildLinesList(info, tmpGuiText, width01 * ScreenInfo.width);
 
@@ -37,7 +35,7 @@ public class HintWindow
             tmpGuiText.text += line;
         }
 
-        m_TextCouple = Menu2Helper.GetInstance().CreateText(tmpGuiText.text, Color.white, tmpGuiText.font, fontSc,
+        m_TextCouple = Menu2Helper.GetInstance().CreateText(tmpGuiText.text, Color.white, tmpGuiText.font, fontScale,
             fontHeight, tmpGuiText.alignment, tmpGuiText.anchor,
             new Vector3(leftTop01.x, leftTop01.y, 100.0f));
 

@@ -770,7 +770,7 @@ public class GameStateInGame : GameStates.State
             OpponentsSelector.Opponent opponent = gameEvent.GetOpponent(i);
 
             DbTrajectories.Trajectory trajectory = opponent.m_RaceTrajectories[raceIndex];
-            startPosesFilled[(int)trajectory.GetStartPosIndex()] = true;
+            startPosesFilled[trajectory.GetStartPosIndex()] = true;
 
 
             opponent.m_Car.m_ColorR = m_OpponentColors[i].r;

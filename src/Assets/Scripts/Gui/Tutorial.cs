@@ -185,7 +185,7 @@ public class ControlsRecording
             }
             else if (record is TurnExecution)
             {
-                m_PlaybackCurrentAction = (record as TurnExecution);
+                m_PlaybackCurrentAction = record;
                 ret = true;
                 break;
             }

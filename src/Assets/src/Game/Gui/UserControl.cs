@@ -189,7 +189,7 @@ public class UserControl
         m_ControlsRecControlGameplay = m_ControlsRecPlayback;
         m_ControlsRecPlayback = null;
 
-        bool b = m_ControlsRecControlGameplay.TickToNextTurnExecution();
+        m_ControlsRecControlGameplay.TickToNextTurnExecution();
     }
 
     public void EnabledTurnHintInfo(bool enable)
