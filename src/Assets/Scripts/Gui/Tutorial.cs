@@ -247,7 +247,7 @@ public class ControlsRecording
 
                         if (m_PlaybackIndexCurrent == m_Record.m_Records.Count - 1)
                         {
-                            m_PlayBackStopTimer = 0.5f;
+                            m_PlayBackStopTimer = PLAYBACK_STOP_TIME;
                         }
                     }
                     if (m_UndoExecutedTimer > 0.0f)

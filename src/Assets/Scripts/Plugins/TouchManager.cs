@@ -70,7 +70,7 @@ public class TouchManager
         float width = Screen.width;
         float height = Screen.height; //landscape
 
-        float areaSize = height * 0.5f;
+        float areaSize = height * c_ExternalControlAreaHeight01;
         float borderSize = height * c_TargetSelectionCancelBorderSize;
         return new Rect(width - areaSize - borderSize, height - areaSize - borderSize, areaSize, areaSize);
     }
@@ -286,8 +286,8 @@ public class TouchManager
                 float heightInScreens;
                 float widthInScreens;
                 if (m_TargetSelectionType == E_TargetSelectionType.externalArea) {
-                    widthInScreens = 0.5f / Camera.main.aspect;
-                    heightInScreens = 0.5f;
+                    widthInScreens = c_ExternalControlAreaHeight01 / Camera.main.aspect;
+                    heightInScreens = c_ExternalControlAreaHeight01;
                 } else {
                     heightInScreens = 1.0f - 2.0f * c_TargetSelectionCancelBorderSize;
                     widthInScreens = heightInScreens / Camera.main.aspect;
@@ -386,8 +386,8 @@ public class TouchManager
             float width01;
             if (m_TargetSelectionType == E_TargetSelectionType.externalArea) {
                 cameraRender.orthographicSize = 3.0f * radius; //car has H = 6m, radius = 3
-                width01 = 0.5f / Camera.main.aspect;
-                height01 = 0.5f;
+                width01 = c_ExternalControlAreaHeight01 / Camera.main.aspect;
+                height01 = c_ExternalControlAreaHeight01;
             }
             else
             {
