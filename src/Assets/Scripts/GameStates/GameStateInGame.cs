@@ -1265,7 +1265,7 @@ public class GameStateInGame : GameStates.State
             MenuBase.CustomBackground bck = new MenuBase.CustomBackground(null, new Color(0f, 0f, 0f, 0f));
             m_MenuBase = new MenuBase(AutoGameplay.E_MenuBaseId.Ingame_start, buttons, bck, 1.5f);
 
-            m_Track.EnableOptimalRacingLineRender(true, new Color(0.7f, c_ForceBeginDelay, 0.35f, 0.7f), 8f);
+            m_Track.EnableOptimalRacingLineRender(true, new Color(0.7f, 0.3f, 0.35f, 0.7f), 8f);
         }
 
         public void Destroy()

@@ -308,7 +308,7 @@ public class TouchManager
         }
     }
     private float GetCarControlLimitScreenDistance() {
-        return c_TapDetectionMaxTimeSec * ScreenInfo.width;
+        return 0.15f * ScreenInfo.width;
     }
 
     // static helpers

@@ -735,7 +735,7 @@ public class UserControl
             float steerDegree = (1 + m_TargetCoef.m_Steer) * (1.49f);
             string info = "  " + TextsDB.Get(43 + (int)accelDegree) + TextsDB.Get(42) + TextsDB.Get(46 + (int)steerDegree) + "  ";
             Vector3 carGuiPos = ScreenInfo.SwapInputAndGuiCoord(Camera.main.WorldToScreenPoint(nms.GetCenterWorldCoors()));
-            bool horizontalyOutside = carGuiPos.x < c_CameraUpdate_StringFollow_TimeLimit * Screen.width;
+            bool horizontalyOutside = carGuiPos.x < 0.4f * Screen.width;
             m_InfoTextCouple = Menu2Helper.GetInstance().CreateText(info, Color.white, m_Font, m_FontScale, m_FontHeight, horizontalyOutside ? TextAlignment.Left : TextAlignment.Right, horizontalyOutside ? TextAnchor.MiddleLeft : TextAnchor.MiddleRight, guiPosWidthHeightRel);
         }
     }
