@@ -185,7 +185,7 @@ public class ControlsRecording
             }
             else if (record is TurnExecution)
             {
-                m_PlaybackCurrentAction = (record as TurnExecution);
+                m_PlaybackCurrentAction = record;
                 ret = true;
                 break;
             }
@@ -247,22 +247,22 @@ public class ControlsRecording
 
                         if (m_PlaybackIndexCurrent == m_Record.m_Records.Count - 1)
                         {
-                            m_PlayBackStopTimer = 0.5f;
+                            m_PlayBackStopTimer = PLAYBACK_STOP_TIME;
                         }
                     }
                     if (m_UndoExecutedTimer > 0.0f)
                     {
                         m_UndoExecutedTimer -= timeStepSec;
-                        Vector2 fingerRadius = new Vector2(0.07f * Screen.width, 0.12f * Screen.height);
+                        Vector2 undoButtonPos = new Vector2(0.07f * Screen.width, 0.12f * Screen.height);
                         
                         if (m_UndoExecutedTimer > c_FingerReleaseTimer)
                         {
-                            InitRenderData(true, false, fingerRadius);
+                            InitRenderData(true, false, undoButtonPos);
                         }
                         else if (m_UndoExecutedTimer > 0.0f)
                         {
                             m_FingerReleaseTimer = m_UndoExecutedTimer;
-                            InitRenderData(false, true, fingerRadius);
+                            InitRenderData(false, true, undoButtonPos);
                         }
                         else
                         {
