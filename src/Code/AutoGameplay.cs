@@ -267,7 +267,7 @@ public class AutoGameplay : Updater.I_ToUpdate {
     }
   }
 
-  void SetCurrentGoal(E_CurrentGoal goal, float nextActionInterval = 1.0f) {
+  void SetCurrentGoal(E_CurrentGoal goal, float nextActionInterval = c_NextActionInterval) {
     m_CurrentGoal = goal;
     m_NextActionTimer = nextActionInterval;
   }

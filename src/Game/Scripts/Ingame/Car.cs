@@ -1299,7 +1299,7 @@ public partial class Car
 	private void RenderHistory(MeshRender.MeshInitData initData, Color color)
 	{
 		int lenDraw = 10;
-		float minAlpha = c_MinimalSpeed;
+		float minAlpha = 0.01f;
 		float colRange = color.a - minAlpha;
 		float colA = 1f;
 		float colStep = 1f / lenDraw;
@@ -1585,14 +1585,14 @@ public partial class Car
     private float GetMovementTimeModifiedByAcceleration()
     {
         float realT;
-        if (Mathf.Abs(1f - m_MovementState_TimeScaleBasedOnCollision) < c_MinimalSpeed)
+        if (Mathf.Abs(1f - m_MovementState_TimeScaleBasedOnCollision) < 0.01f)
         {
             float carAcceleration = 1f;
 
             float t = m_MovementState_Time;
             float distance = (m_MovementState_OriginPos - m_Pos).magnitude;
 
-            if (distance > c_MinimalSpeed)
+            if (distance > 0.01f)
             {
                 float originSpeed = m_MovementState_OriginDir.magnitude;
 

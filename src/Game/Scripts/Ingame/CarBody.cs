@@ -73,7 +73,7 @@ public class CarBody
 					float min, max;
 					XmlHelper.GetValueOfAttribute(node, "min", out min, true);
 					XmlHelper.GetValueOfAttribute(node, "max", out max, true);
-					float coef = (tuning != null) ? tuning.m_DownforceCoef : 0.5f;
+					float coef = (tuning != null) ? tuning.m_DownforceCoef : CarPhysicsCreator.IniConfig.Tuning.c_DefaultDragCoef;
 					m_CarDragCoeficient = (1f - coef) * min + (coef) * max;
 					break;
 				}					

@@ -542,11 +542,11 @@ public class TrackHolderVec
                     else if (path.GetId().Length > 9 &&
                              path.GetId().Substring(0,8) == "specline")
                     {
-                        bool isLeft = path.GetId().Substring(0, c_MaxCheckPoints) == "speclineL_";
-                        bool isRight = path.GetId().Substring(0, c_MaxCheckPoints) == "speclineR_";
+                        bool isLeft = path.GetId().Substring(0, 10) == "speclineL_";
+                        bool isRight = path.GetId().Substring(0, 10) == "speclineR_";
                         bool isNoarrow = path.GetId().Substring(0, 9) == "specline_";
 
-                        int metadataStartindex = isNoarrow ? 9 : c_MaxCheckPoints;
+                        int metadataStartindex = isNoarrow ? 9 : 10;
                         int metadataindex = metadataStartindex;
                         string idvalue = path.GetId();
                         for (; metadataindex < idvalue.Length; metadataindex++)
@@ -583,7 +583,7 @@ public class TrackHolderVec
     private void ConvertHelperPathToHelpers(SvgContent.Path path)
     {
         m_TrajectoryHelpers = new List<S_TrajectoryHelper>();
-        var vertexList = path.GenerateVerticesList(c_MaxCheckPoints, 0.3f);
+        var vertexList = path.GenerateVerticesList(10, 0.3f);
         int count = vertexList.Count;
         
         Vector2 pos = vertexList[0];
