@@ -179,11 +179,11 @@ public class CarPhysics
 	}
 	
 	/// returns if found; when not found, outGear and outRevs are -1
-	public bool GetGearAndRevsAtSpeed(float carSpeed, out int outGear, out float outRevs, float readLineCoef = 1f)
+	public bool GetGearAndRevsAtSpeed(float carSpeed, out int outGear, out float outRevs, float redLineCoef = 1f)
 	{
 		bool rv = true;
 		
-		int gearIndexDebug = m_GearBox.GetLastGearIndex();		
+		int lastGearIndex = m_GearBox.GetLastGearIndex();		
 		
 		// first search gear
 		int gearIndex = 1;
@@ -191,19 +191,19 @@ public class CarPhysics
 
 		float currentRevs = 0f;
 		
-		float lookFor = m_Engine.GetRedLineRevs() * readLineCoef;
-		for (; gearIndex <= gearIndexDebug; gearIndex++)
+		float lookFor = m_Engine.GetRedLineRevs() * redLineCoef;
+		for (; gearIndex <= lastGearIndex; gearIndex++)
 		{
 			currentRevs = m_GearBox.GetEngineRevs(wheelRevsPerMinute, gearIndex);
 			if (currentRevs < lookFor)
 				break;
 		}
 
-		if (gearIndex <= gearIndexDebug)
+		if (gearIndex <= lastGearIndex)
 		{
 			float currentTorque = m_Engine.GetPowerAtRevs(currentRevs);
 			
-			if (gearIndex < gearIndexDebug)
+			if (gearIndex < lastGearIndex)
 			{
 				float nextGearRevs = m_GearBox.GetEngineRevs(wheelRevsPerMinute, gearIndex + 1);
 				float nextGearTorque = m_Engine.GetPowerAtRevs(nextGearRevs);

@@ -1050,18 +1050,16 @@ public partial class Car
 	public bool GetPossibleNextMove(float movementSecondsAhead, NextMoveShape.S_Coefs coefs, out Vector2 outResultPos, out Vector2 outResultMovement)
 	{
 	    float curSpeed = m_MoveDir.magnitude;
-		bool colFound = TestSimulateMovement(curSpeed, coefs, m_MoveDir / curSpeed, out outResultPos, out outResultMovement);
+		bool possible = TestSimulateMovement(curSpeed, coefs, m_MoveDir / curSpeed, out outResultPos, out outResultMovement);
 		outResultPos.x += m_Pos.x;
 		outResultPos.y += m_Pos.y;
 
-		return colFound;
+		return possible;
 	}
 
     public bool GetPossibleNextMoveRelative(float speed, float movementSecondsAhead, NextMoveShape.S_Coefs coefs, out Vector2 outResultPos, out Vector2 outResultMovement)
     {
-        float curSpeed = speed;
-        bool colFound = TestSimulateMovement(curSpeed, coefs, new Vector2(0f, 1f), out outResultPos, out outResultMovement);
-        return colFound;
+        return TestSimulateMovement(speed, coefs, new Vector2(0f, 1f), out outResultPos, out outResultMovement);
     }
 	
 	private NextMoveShape CalculateNextMoveShape(float movementSecondsAhead, bool allowMultiStepsCalc)
@@ -1128,14 +1126,14 @@ public partial class Car
             Vector2 lastShapeVertex = new Vector2();
             for (int i = c_NMSCalc_BorderHalfCount; i >= -c_NMSCalc_BorderHalfCount; i--)
             {
-                float accel = i / (float)c_NMSCalc_BorderHalfCount;//1f..-1f
+                float steer = i / (float)c_NMSCalc_BorderHalfCount;//1f..-1f
                 Vector2 resPos, resMove;
-                if (TestSimulateMovement(curSpeed, new NextMoveShape.S_Coefs(1f, accel), normMoveDir, out resPos, out resMove))
+                if (TestSimulateMovement(curSpeed, new NextMoveShape.S_Coefs(1f, steer), normMoveDir, out resPos, out resMove))
                 {
                     Vector2 resPos2 = resPos;
                     resPos2 += curPos;
 
-                    shape.AddBorder(resPos2, resMove, new NextMoveShape.S_Coefs(1f, accel), mark);
+                    shape.AddBorder(resPos2, resMove, new NextMoveShape.S_Coefs(1f, steer), mark);
                     if (0 == i)
                     {
                         lastShapeVertex = resPos2;
@@ -1148,15 +1146,15 @@ public partial class Car
 
             for (int ii = (c_NMSCalc_BorderHalfCount - 1); ii >= -(c_NMSCalc_BorderHalfCount - 1); ii--)
             {
-                float steer = ii / (float)c_NMSCalc_BorderHalfCount;
+                float accel = ii / (float)c_NMSCalc_BorderHalfCount;
 
                 Vector2 resPos, resMove;
-                if (TestSimulateMovement(curSpeed, new NextMoveShape.S_Coefs(steer, -1f), normMoveDir, out resPos, out resMove))
+                if (TestSimulateMovement(curSpeed, new NextMoveShape.S_Coefs(accel, -1f), normMoveDir, out resPos, out resMove))
                 {
                     Vector2 resPos2 = resPos;
                     resPos2 += curPos;
 
-                    shape.AddBorder(resPos2, resMove, new NextMoveShape.S_Coefs(steer, -1f), mark);
+                    shape.AddBorder(resPos2, resMove, new NextMoveShape.S_Coefs(accel, -1f), mark);
                 }
 
                 mark++;
@@ -1220,14 +1218,14 @@ public partial class Car
             // EE
             for (int i = -c_NMSCalc_BorderHalfCount + 1; i <= (c_NMSCalc_BorderHalfCount - 1); i++)
             {
-                float steer = i / (float)c_NMSCalc_BorderHalfCount;
+                float accel = i / (float)c_NMSCalc_BorderHalfCount;
                 Vector2 resPos, resMove;
-                if (TestSimulateMovement(curSpeed, new NextMoveShape.S_Coefs(steer, 1f), normMoveDir, out resPos, out resMove))
+                if (TestSimulateMovement(curSpeed, new NextMoveShape.S_Coefs(accel, 1f), normMoveDir, out resPos, out resMove))
                 {
                     Vector2 resPos2 = resPos;
                     resPos2 += curPos;
 
-                    shape.AddBorder(resPos2, resMove, new NextMoveShape.S_Coefs(steer, 1f), mark);
+                    shape.AddBorder(resPos2, resMove, new NextMoveShape.S_Coefs(accel, 1f), mark);
                 }
 
                 mark++;
@@ -1749,12 +1747,12 @@ public partial class Car
         }
 
         // brake lights
-        int rndLights;
+        int brakeLightsTextureId;
         bool underCar;
-        List<Vector2> brakeLightsCarRelativePos = m_Physics.GetBodyBrakeLights(out rndLights, out underCar);
+        List<Vector2> brakeLightsCarRelativePos = m_Physics.GetBodyBrakeLights(out brakeLightsTextureId, out underCar);
         if (null != brakeLightsCarRelativePos && brakeLightsCarRelativePos.Count > 0)
         {
-            Texture2D brakeLightsTexture = Resources.Load("Textures/braking_light" + rndLights) as Texture2D;
+            Texture2D brakeLightsTexture = Resources.Load("Textures/braking_light" + brakeLightsTextureId) as Texture2D;
 
             m_BrakeLightsCarRelativePos = new List<Vector2>(brakeLightsCarRelativePos.Count);
             m_BrakeLightsRenderMeshes = new List<MeshRender.Mesh>(brakeLightsCarRelativePos.Count);
