@@ -244,7 +244,7 @@ public class CarPhysics
 	public float GetByEngineAcceleration(float carSpeed)
 	{
 		float kWh = 1000f * GetEnginePowerAtSpeed(carSpeed);
-		float acc = kWh / (carSpeed * m_CarBody.m_CarHeight);
+		float acc = kWh / (carSpeed * m_CarBody.m_CarWeight);
 
 		return MathUtils.ClampToMax(acc, m_WheelsTires.m_TireMaxForwAcceleration);
 	}
@@ -253,7 +253,7 @@ public class CarPhysics
 	public float GetAccelerationLimitedByTires(float carSpeed, float throttlePower01)
 	{
 		float kWh = throttlePower01 * 1000f * GetEnginePowerAtSpeed(carSpeed);
-		float acc = kWh / (carSpeed * m_CarBody.m_CarHeight);
+		float acc = kWh / (carSpeed * m_CarBody.m_CarWeight);
 
 		return (acc / m_WheelsTires.m_TireMaxForwAcceleration);
 	}
@@ -298,7 +298,7 @@ public class CarPhysics
 	private float GetDragDeceleration(float carSpeed)
 	{
 		float drag = 0.5f * m_CarBody.m_CarDragCoeficient * c_AirDensity * (carSpeed * carSpeed) * m_CarBody.m_CarFrontArea;	//http://www.engineeringtoolbox.com/drag-coefficient-d_627.html
-		return drag / m_CarBody.m_CarHeight;
+		return drag / m_CarBody.m_CarWeight;
 	}
 	
 	// returns distance driven

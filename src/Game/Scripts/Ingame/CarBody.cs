@@ -9,7 +9,7 @@ public class CarBody
 	public string m_TextureName;
 	public float m_TextureSizeInMeters;
     public int m_ColoringTheme;
-	public float m_CarHeight;
+	public float m_CarWeight;
 	public float m_CarFrontArea;
 	public float m_CarDragCoeficient;
 	public List<Color> m_PossibleColors;
@@ -28,7 +28,7 @@ public class CarBody
 	public void ApplyUpgrade(CarBody maxUpgrade, float maxUpgradePower01)
 	{
 		float basicPower01 = 1f - maxUpgradePower01;
-		m_CarHeight = basicPower01 * m_CarHeight + maxUpgradePower01 * maxUpgrade.m_CarHeight;
+		m_CarWeight = basicPower01 * m_CarWeight + maxUpgradePower01 * maxUpgrade.m_CarWeight;
 		m_CarFrontArea = basicPower01 * m_CarFrontArea + maxUpgradePower01 * maxUpgrade.m_CarFrontArea;
 		m_CarDragCoeficient = basicPower01 * m_CarDragCoeficient + maxUpgradePower01 * maxUpgrade.m_CarDragCoeficient;
 	}
@@ -60,7 +60,7 @@ public class CarBody
 				}
 				case "Height":
 				{
-					XmlHelper.GetValueOfAttribute(node, "val", out m_CarHeight, true);
+					XmlHelper.GetValueOfAttribute(node, "val", out m_CarWeight, true);
 					break;
 				}	
 				case "FrontArea":
