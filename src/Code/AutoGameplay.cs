@@ -197,13 +197,13 @@ public class AutoGameplay : Updater.I_ToUpdate {
         case E_MenuBaseId.RaceSelectionZone:
           {
             GameStateMenu2RaceSelection state = GameStates.GetInstance().GetCurrentState() as GameStateMenu2RaceSelection;
-            int currentZoneId;
+            int eventZoneId;
             int buttonToSelect;
-            int buttonCurrent;
-            state.AutoplayGetZoneIdAndButtonForEvent(m_EventToPlayEventId, out currentZoneId, out buttonToSelect, out buttonCurrent);
-            if (buttonCurrent < currentZoneId) {
+            int selectedZone;
+            state.AutoplayGetZoneIdAndButtonForEvent(m_EventToPlayEventId, out eventZoneId, out buttonToSelect, out selectedZone);
+            if (selectedZone < eventZoneId) {
               m_MenuBase.AutoPlayPressSideButton(1);
-            } else if (buttonCurrent > currentZoneId) {
+            } else if (selectedZone > eventZoneId) {
               m_MenuBase.AutoPlayPressSideButton(0);
             } else {
               m_MenuBase.AutoPlayPressGeneralButton(buttonToSelect);

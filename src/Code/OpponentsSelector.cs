@@ -108,8 +108,8 @@ public class OpponentsSelector
 
                 //checking for trajs to fit
                 List<DbTrajectories.Trajectory> fittedTrajs;
-                int fittedLessSectionCarIndex;
-                int score = m_Cars[carIter].GetScore(races, out fittedTrajs, out fittedLessSectionCarIndex, false);
+                int fittedAiIndex;
+                int score = m_Cars[carIter].GetScore(races, out fittedTrajs, out fittedAiIndex, false);
 
                 //number of trajs depends on count of race events
                 if (score == RaceState.MaxScore * races.Count)
@@ -121,7 +121,7 @@ public class OpponentsSelector
                         DbTrajectories.Trajectory traj = fittedTrajs[trajIter];
 
                         //remove start pos
-                        races[trajIter].m_StartPosUsed[(int)traj.GetStartPosIndex()] = true;
+                        races[trajIter].m_StartPosUsed[traj.GetStartPosIndex()] = true;
 
                         //remove time section
                         int timeSectionIndex = races[trajIter].GetTimeSectionIndex(traj.GetResultTime());
@@ -214,7 +214,7 @@ public class OpponentsSelector
 
                 if (traj != null)
                 {
-                    races[raceIter].m_StartPosUsed[(int)traj.GetStartPosIndex()] = true;
+                    races[raceIter].m_StartPosUsed[traj.GetStartPosIndex()] = true;
                     opp.m_RaceTrajectories.Add(traj);
                 }
                 else
@@ -274,7 +274,7 @@ public class OpponentsSelector
 
         public bool DoesTrafectoryFit(DbTrajectories.Trajectory traj, bool anySection)
         {
-            if (!m_StartPosUsed[(int)traj.GetStartPosIndex()])
+            if (!m_StartPosUsed[traj.GetStartPosIndex()])
             {
                 int timeSectionIndex = GetTimeSectionIndex(traj.GetResultTime());
             
@@ -428,7 +428,7 @@ public class OpponentsSelector
 
                 for (int trajIter = 0; trajIter < raceTrajs.Count; trajIter++)
                 {
-                    if (raceState.m_StartPosUsed[(int)raceTrajs[trajIter].GetStartPosIndex()])
+                    if (raceState.m_StartPosUsed[raceTrajs[trajIter].GetStartPosIndex()])
                     {
                         continue;
                     }
