@@ -18,8 +18,8 @@ public class InvalidMoves
     m_SimilarPosLimit         = similarPosLimit;
     m_SimilarAngleAcosLimit   = similarAngleAcosLimit;
     m_SimilarSpeedPercLimit   = 1.0f + 0.01f * similarSpeedPercLimit;
-    m_HashTable               = new List< C_HashItem >( s_HashTableSize );
-    for ( int i = 0; i < s_HashTableSize; ++i )
+    m_HashTable               = new List< C_HashItem >( c_HashTableSize );
+    for ( int i = 0; i < c_HashTableSize; ++i )
       m_HashTable.Add( null );
   }
 
@@ -108,8 +108,8 @@ public class InvalidMoves
     // (or maybe more, we'll see what works)
     public uint CalculateHash()
     {
-      uint xMod = (uint) ( (int)( m_Pos.x / 3.0f ) % m_ForHashCountPos );
-      uint yMod = (uint) ( (int)( m_Pos.y / 3.0f ) % m_ForHashCountPos );
+      uint xMod = (uint) ( (int)( m_Pos.x / c_ForHashStepPos ) % c_ForHashCountPos );
+      uint yMod = (uint) ( (int)( m_Pos.y / c_ForHashStepPos ) % c_ForHashCountPos );
       // Hashing the angle is not trivial: I can't use acos to be fast so I'll need to 
       // blatantly hardcode here - this might be a bad idea because this code will need 
       // to be changed if the acosLimit parameter will be altered
@@ -117,7 +117,7 @@ public class InvalidMoves
       uint   directionHash = (uint) ( 4.9f * ( 1.0f + Vector2.Dot(m_DirNormalized, new Vector2(1.0f, 0.0f)) ) );
 
       // all terms must be in 0-n range and then scaled
-      uint   retHash = xMod + m_ForHashCountPos * yMod + m_ForHashCountPos * m_ForHashCountPos * directionHash;
+      uint   retHash = xMod + c_ForHashCountPos * yMod + c_ForHashCountPos * c_ForHashCountPos * directionHash;
 
       return retHash;
     }
@@ -139,13 +139,13 @@ public class InvalidMoves
   private readonly float m_SimilarAngleAcosLimit;
   private readonly float m_SimilarSpeedPercLimit;
 
-  private const float    m_ForHashStepPos  = 3.0f;
-  private const int      m_ForHashCountPos = 20;      // if any number smaller or equal to 0.5 * 20 = 10, then nothing will work
+  private const float    c_ForHashStepPos  = 3.0f;
+  private const int      c_ForHashCountPos = 20;      // if any number smaller or equal to 0.5 * 20 = 10, then nothing will work
 
-  private const float    m_ForHashCountAngle = 10.0f;
+  private const float    c_ForHashCountAngle = 10.0f;
 
   private List< C_HashItem > m_HashTable;
-  private const int      s_HashTableSize = m_ForHashCountPos * m_ForHashCountPos * (int)m_ForHashCountAngle;
+  private const int      c_HashTableSize = c_ForHashCountPos * c_ForHashCountPos * (int)c_ForHashCountAngle;
 
   private int m_DbgCounter;
 

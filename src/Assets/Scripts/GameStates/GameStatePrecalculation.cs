@@ -184,7 +184,7 @@ public class GameStatePrecalculation : GameStates.State
 
 			m_Car.PreCalcForceMovementToFinish();
 
-            if (m_Car.IsPathfindingFailed() || m_Car.GetHistorySize() > C_RaceTimeLimit)
+            if (m_Car.IsPathfindingFailed() || m_Car.GetHistorySize() > c_RaceTimeLimit)
             {
                 LogCalculatedPath(" FAILED ");
 
@@ -310,8 +310,7 @@ public class GameStatePrecalculation : GameStates.State
     //===================================================================
     void LogAppend(string txt)
     {
-        string txtToAdd = txt;
-        File.AppendAllText(m_LogFilename, txtToAdd);
+        File.AppendAllText(m_LogFilename, txt);
     }
 
     //===================================================================
@@ -325,7 +324,7 @@ public class GameStatePrecalculation : GameStates.State
     PrecalcSettings m_Settings;
 
     const float c_GameTickSimulateStep = 0.3f;
-    const int C_RaceTimeLimit = 400;
+    const int c_RaceTimeLimit = 400;
 
     static int m_DbgCalcStep = 0;
 
@@ -378,7 +377,7 @@ public class GameStatePrecalculation : GameStates.State
 
 				m_Car.PreCalcForceMovementToFinish();
 
-                if (m_Car.IsPathfindingFailed() || m_Car.GetHistorySize() > C_RaceTimeLimit)
+                if (m_Car.IsPathfindingFailed() || m_Car.GetHistorySize() > c_RaceTimeLimit)
                 {
                     finished = true;
                 }
