@@ -48,8 +48,8 @@ public class RasterCollider
         float stepY = 1 / dir.y;
         int signStepX = (stepX < 0f) ? -1 : 1;
         int signStepY = (stepY < 0f) ? -1 : 1;
-        stepX = (float)Math.Abs(stepX);
-        stepY = (float)Math.Abs(stepY);
+        stepX = Math.Abs(stepX);
+        stepY = Math.Abs(stepY);
 
         float currentDist = 0f;
         bool finished = false;
@@ -120,8 +120,8 @@ public class RasterCollider
         float stepY = 1 / dir.y;
         int signStepX = (stepX < 0f) ? -1 : 1;
         int signStepY = (stepY < 0f) ? -1 : 1;
-        stepX = (float)Math.Abs(stepX);
-        stepY = (float)Math.Abs(stepY);
+        stepX = Math.Abs(stepX);
+        stepY = Math.Abs(stepY);
 
         float currentDist = 0f;
         bool finished = false;

@@ -70,7 +70,7 @@ public partial class SpatialGrid
         m_WorldSize = m_WorldMax - m_WorldMin;
 
         float worldAspect = m_WorldSize.x / m_WorldSize.y;
-        float cellsCountF = (float)cellsCount;
+        float cellsCountF = cellsCount;
         float gridHeightF = Mathf.Sqrt(cellsCountF / worldAspect);
         float gridWidthF = cellsCountF / gridHeightF;
         m_GridDimensions.x = (int)(gridWidthF + 0.5f);
@@ -118,10 +118,10 @@ public partial class SpatialGrid
         max = m_WorldMax;
     }
 
-    public int[] GetLinesIndexes(LineSegment2 enumShapeLine, out int resultsCount)
+    public int[] GetLinesIndexes(LineSegment2 line, out int resultsCount)
     {
         List<Vector2Int> coords = new List<Vector2Int>(8);
-        GetLineCoords(enumShapeLine, coords);
+        GetLineCoords(line, coords);
 
         int maxLinesCount = 128;
         bool retry = false;
@@ -172,8 +172,8 @@ public partial class SpatialGrid
         float stepY = 1 / dir.y;
         int signStepX = (stepX < 0f) ? -1 : 1;
         int signStepY = (stepY < 0f) ? -1 : 1;
-        stepX = (float)Math.Abs(stepX);
-        stepY = (float)Math.Abs(stepY);
+        stepX = Math.Abs(stepX);
+        stepY = Math.Abs(stepY);
 
         float currentDist = 0f;
         bool finished = false;
