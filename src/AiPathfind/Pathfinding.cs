@@ -301,10 +301,10 @@ public class Pathfinding
 			Vector2 dir = targetPosSelected - m_Trajectory[posIndex].m_Car.GetPos();
 			Ray ray = new Ray(m_Trajectory[posIndex].m_Car.GetPos(), dir);
 			float dist = dir.magnitude;
-			float dbgDist = dist;
+			float fullDist = dist;
 
 			raycastResult = m_Track.Raycast(ray, ref dist, m_Trajectory[posIndex].m_Car.GetCheckpointToReachId(), E_RaycastFilter.includeAiObst);
-			collisionTime = dist / dbgDist;
+			collisionTime = dist / fullDist;
 
 			if (raycastResult == E_RaycastResult.NoCollision)
 			{

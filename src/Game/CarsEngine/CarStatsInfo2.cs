@@ -9,11 +9,11 @@ public class CarStatsInfo2
   {
     public readonly string[] m_Component;
 
-    public InfoPerComponent(string a, string b)
+    public InfoPerComponent(string label, string value)
     {
       m_Component = new string[2];
-      m_Component[0] = a;
-      m_Component[1] = b;
+      m_Component[0] = label;
+      m_Component[1] = value;
     }
   }
 

@@ -761,9 +761,7 @@ public partial class Car
 
                         if (m_CircleMove != null)
                         {
-                            Vector2 posN;
-                            m_CircleMove.Get(realT, out posN);
-                            pos = posN;
+                            m_CircleMove.Get(realT, out pos);
                         }
                         else
                         {

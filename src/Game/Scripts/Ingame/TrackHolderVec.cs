@@ -121,7 +121,7 @@ public class TrackHolderVec
             }
         }
 
-        public LineSegment2 GetClosestLine(Vector2 worldPos, out float distance2)
+        public LineSegment2 GetClosestLine(Vector2 worldPos, out float distanceSqr)
         {
             LineSegment2 retLine;
             retLine   = new LineSegment2();
@@ -137,7 +137,7 @@ public class TrackHolderVec
                     retLine = lineSegment2;
                 }
             }
-            distance2 = distSq;
+            distanceSqr = distSq;
             
             return retLine;
         }
