@@ -243,8 +243,8 @@ public class CarPhysics
 	
 	public float GetByEngineAcceleration(float carSpeed)
 	{
-		float kWh = 1000f * GetEnginePowerAtSpeed(carSpeed);
-		float acc = kWh / (carSpeed * m_CarBody.m_CarWeight);
+		float watts = 1000f * GetEnginePowerAtSpeed(carSpeed);
+		float acc = watts / (carSpeed * m_CarBody.m_CarWeight);
 
 		return MathUtils.ClampToMax(acc, m_WheelsTires.m_TireMaxForwAcceleration);
 	}
@@ -252,8 +252,8 @@ public class CarPhysics
 	/// returns coefficient of tires acc to theoretical acc (0-1)
 	public float GetAccelerationLimitedByTires(float carSpeed, float throttlePower01)
 	{
-		float kWh = throttlePower01 * 1000f * GetEnginePowerAtSpeed(carSpeed);
-		float acc = kWh / (carSpeed * m_CarBody.m_CarWeight);
+		float watts = throttlePower01 * 1000f * GetEnginePowerAtSpeed(carSpeed);
+		float acc = watts / (carSpeed * m_CarBody.m_CarWeight);
 
 		return (acc / m_WheelsTires.m_TireMaxForwAcceleration);
 	}
