@@ -179,11 +179,11 @@ public class CarPhysics
 	}
 	
 	/// returns if found; when not found, outGear and outRevs are -1
-	public bool GetGearAndRevsAtSpeed(float carSpeed, out int outGear, out float outRevs, float readLineCoef = 1f)
+	public bool GetGearAndRevsAtSpeed(float carSpeed, out int outGear, out float outRevs, float redLineCoef = 1f)
 	{
 		bool rv = true;
 		
-		int gearIndexDebug = m_GearBox.GetLastGearIndex();		
+		int lastGearIndex = m_GearBox.GetLastGearIndex();		
 		
 		// first search gear
 		int gearIndex = 1;
@@ -191,19 +191,19 @@ public class CarPhysics
 
 		float currentRevs = 0f;
 		
-		float lookFor = m_Engine.GetRedLineRevs() * readLineCoef;
-		for (; gearIndex <= gearIndexDebug; gearIndex++)
+		float lookFor = m_Engine.GetRedLineRevs() * redLineCoef;
+		for (; gearIndex <= lastGearIndex; gearIndex++)
 		{
 			currentRevs = m_GearBox.GetEngineRevs(wheelRevsPerMinute, gearIndex);
 			if (currentRevs < lookFor)
 				break;
 		}
 
-		if (gearIndex <= gearIndexDebug)
+		if (gearIndex <= lastGearIndex)
 		{
 			float currentTorque = m_Engine.GetPowerAtRevs(currentRevs);
 			
-			if (gearIndex < gearIndexDebug)
+			if (gearIndex < lastGearIndex)
 			{
 				float nextGearRevs = m_GearBox.GetEngineRevs(wheelRevsPerMinute, gearIndex + 1);
 				float nextGearTorque = m_Engine.GetPowerAtRevs(nextGearRevs);
@@ -243,8 +243,8 @@ public class CarPhysics
 	
 	public float GetByEngineAcceleration(float carSpeed)
 	{
-		float kWh = 1000f * GetEnginePowerAtSpeed(carSpeed);
-		float acc = kWh / (carSpeed * m_CarBody.m_CarHeight);
+		float watts = 1000f * GetEnginePowerAtSpeed(carSpeed);
+		float acc = watts / (carSpeed * m_CarBody.m_CarWeight);
 
 		return MathUtils.ClampToMax(acc, m_WheelsTires.m_TireMaxForwAcceleration);
 	}
@@ -252,8 +252,8 @@ public class CarPhysics
 	/// returns coefficient of tires acc to theoretical acc (0-1)
 	public float GetAccelerationLimitedByTires(float carSpeed, float throttlePower01)
 	{
-		float kWh = throttlePower01 * 1000f * GetEnginePowerAtSpeed(carSpeed);
-		float acc = kWh / (carSpeed * m_CarBody.m_CarHeight);
+		float watts = throttlePower01 * 1000f * GetEnginePowerAtSpeed(carSpeed);
+		float acc = watts / (carSpeed * m_CarBody.m_CarWeight);
 
 		return (acc / m_WheelsTires.m_TireMaxForwAcceleration);
 	}
@@ -298,7 +298,7 @@ public class CarPhysics
 	private float GetDragDeceleration(float carSpeed)
 	{
 		float drag = 0.5f * m_CarBody.m_CarDragCoeficient * c_AirDensity * (carSpeed * carSpeed) * m_CarBody.m_CarFrontArea;	//http://www.engineeringtoolbox.com/drag-coefficient-d_627.html
-		return drag / m_CarBody.m_CarHeight;
+		return drag / m_CarBody.m_CarWeight;
 	}
 	
 	// returns distance driven
