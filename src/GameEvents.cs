@@ -75,8 +75,8 @@ public class GameEventsDB
                 XmlHelper.GetValueOfAttribute(z, "name", out zname, true);
             }
 
-            int passengerChallenges;
-            XmlHelper.GetValueOfAttribute(z, "onlineChallenges", out passengerChallenges, false);
+            int onlineChallenges;
+            XmlHelper.GetValueOfAttribute(z, "onlineChallenges", out onlineChallenges, false);
             int updateTime;
             if (XmlHelper.GetValueOfAttribute(z, "secondsToUpdate", out updateTime, false))
             {
@@ -84,7 +84,7 @@ public class GameEventsDB
             }
 
             int zoneIndex = m_Zones.Count;
-            ZoneDef zoneDef = new ZoneDef(zname, (1 == passengerChallenges), events.Count, updateTime);
+            ZoneDef zoneDef = new ZoneDef(zname, (1 == onlineChallenges), events.Count, updateTime);
             m_Zones.Add(zoneDef);
 
             // read events

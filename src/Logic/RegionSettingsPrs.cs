@@ -80,8 +80,8 @@ public class RegionSettings
 
     public string ConvertRaceTimeToString(float timeSeconds, string minutesFormat = "0", string secondsFormat = "00.000")
     {
-        int timeMinutes = (int)timeSeconds;
-        int minutes = timeMinutes / 60;
+        int wholeSeconds = (int)timeSeconds;
+        int minutes = wholeSeconds / 60;
         timeSeconds -= 60.0f * minutes;
         return minutes.ToString(minutesFormat) + ":" + timeSeconds.ToString(secondsFormat);
     }
