@@ -66,11 +66,11 @@ public class CarsBasicData {
           XmlHelper.GetValueOfAttribute(xnNode, "folder", out carFolder, true);
           int price;
           XmlHelper.GetValueOfAttribute(xnNode, "price", out price, true);
-          CarData carData = new CarData(carFolder, (int)price);
+          CarData carData = new CarData(carFolder, price);
           XmlNodeList upgrades = xnNode.ChildNodes;
-          foreach (XmlNode update in upgrades) {
+          foreach (XmlNode upgrade in upgrades) {
             CarPhysicsCreator.IniConfig.E_UpgradeType upgradeType = CarPhysicsCreator.IniConfig.E_UpgradeType._Count;
-            switch (update.Name) {
+            switch (upgrade.Name) {
               case "BodyUpg":
               upgradeType = CarPhysicsCreator.IniConfig.E_UpgradeType._First;
               break;
@@ -86,7 +86,7 @@ public class CarsBasicData {
               bool hasUpgrades = true;
               do {
                 int newUpgrade;
-                if (XmlHelper.GetValueOfAttribute(update, "lev"+i, out newUpgrade, false)) {
+                if (XmlHelper.GetValueOfAttribute(upgrade, "lev"+i, out newUpgrade, false)) {
                   carData.m_Upgrades[(int)upgradeType].Add(newUpgrade);
                 } else {
                   hasUpgrades = false;

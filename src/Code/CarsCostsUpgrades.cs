@@ -57,11 +57,11 @@ public class CarsCostsUpgrades {
           XmlHelper.GetValueOfAttribute(xnNode, "folder", out carFolder, true);
           int price;
           XmlHelper.GetValueOfAttribute(xnNode, "price", out price, true);
-          CarCosts carData = new CarCosts(carFolder, (int)price);
+          CarCosts carData = new CarCosts(carFolder, price);
           XmlNodeList upgrades = xnNode.ChildNodes;
-          foreach (XmlNode update in upgrades) {
+          foreach (XmlNode upgrade in upgrades) {
             CarPhysicsCreator.IniConfig.E_UpgradeType upgradeType = CarPhysicsCreator.IniConfig.E_UpgradeType._Count;
-            switch (update.Name) {
+            switch (upgrade.Name) {
               case "BodyUpg":
               upgradeType = CarPhysicsCreator.IniConfig.E_UpgradeType._First;
               break;
@@ -77,7 +77,7 @@ public class CarsCostsUpgrades {
               bool hasUpgrades = true;
               do {
                 int newUpgrade;
-                if (XmlHelper.GetValueOfAttribute(update, "lev"+i, out newUpgrade, false)) {
+                if (XmlHelper.GetValueOfAttribute(upgrade, "lev"+i, out newUpgrade, false)) {
                   carData.m_Upgrades[(int)upgradeType].Add(newUpgrade);
                 } else {
                   hasUpgrades = false;
