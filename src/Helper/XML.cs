@@ -37,7 +37,7 @@ public class XmlHelper
             }
         }
         
-        attrIntValue = (int)0;
+        attrIntValue = 0;
         return false;
     }
     
@@ -57,12 +57,12 @@ public class XmlHelper
             }
         }
         
-        attrIntValue = (short)0;
+        attrIntValue = 0;
         return false;
     }
 
 
-	public static bool GetValueOfAttribute(XmlNode node, string attrName, out char attrIntValue, bool assertOnFail)
+	public static bool GetValueOfAttribute(XmlNode node, string attrName, out char attrCharValue, bool assertOnFail)
     {
         
         XmlAttributeCollection attributes = node.Attributes;
@@ -71,12 +71,12 @@ public class XmlHelper
         {
             if (attributes[i].Name.CompareTo(attrName) == 0)
             {
-                attrIntValue = char.Parse(attributes[i].Value);
+                attrCharValue = char.Parse(attributes[i].Value);
                 return true;
             }
         }
         
-        attrIntValue = 'X';
+        attrCharValue = 'X';
         return false;
     }
 
@@ -94,7 +94,7 @@ public class XmlHelper
             }
         }
         
-        attrFloatValue = (float)0f;
+        attrFloatValue = 0f;
         return false;
     }
     
@@ -222,7 +222,7 @@ public class XmlHelper
         for (int i = 0; i < length; i++)
         {
             byte tmp = (byte)(data[i] - seed);
-            data[i] = (byte)tmp;
+            data[i] = tmp;
             seed = (byte)(seed + tmp);
         }
     }
