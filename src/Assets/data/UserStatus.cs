@@ -71,7 +71,7 @@ public class UserStatus
 	        buffer[i] = (byte)(v%256);
 	    }
 
-        string fname = Application.persistentDataPath + "/gs.dat";
+        string fname = Application.persistentDataPath + AppSettings.c_SaveFileName;
         Stream s = File.Open(fname, FileMode.Create);
 	    try { s.Write( buffer, 0, buffLen ); } finally { s.Close(); }
     }
@@ -80,7 +80,7 @@ public class UserStatus
     {
         UserStatus ret = null;
 
-        string filename = Application.persistentDataPath + "/gs.dat";
+        string filename = Application.persistentDataPath + AppSettings.c_SaveFileName;
         if ( File.Exists( filename ) )
         {
             Stream s = File.Open(filename, FileMode.Open);
@@ -105,15 +105,15 @@ public class UserStatus
 	        // a save cut short or spoilt (a crash while it was written) starts a fresh status
 	        try { ret = (UserStatus)bf.Deserialize(memStr); } catch (SerializationException) { return new UserStatus(); }
 	        memStr.Close();
-	        if ((int)ret.m_SoundsVolume == 0)
+	        if (ret.m_SoundsVolume == E_SoundsVolume.NOINIT)
 	        {
 				ret.m_SoundsVolume = E_SoundsVolume.HIGH;
 	        }
-	        if ((int)ret.m_MusicIngameVolume == 0)
+	        if (ret.m_MusicIngameVolume == E_SoundsVolume.NOINIT)
 	        {
 	        	ret.m_MusicIngameVolume = ret.m_IsIngameMusicOff ? E_SoundsVolume.OFF : E_SoundsVolume.MID;
 	        }
-	        if ((int)ret.m_MusicMenuVolume == 0)
+	        if (ret.m_MusicMenuVolume == E_SoundsVolume.NOINIT)
 	        {
 	        	ret.m_MusicMenuVolume = ret.m_IsMusicOff ? E_SoundsVolume.OFF : E_SoundsVolume.MID;
 	        }
