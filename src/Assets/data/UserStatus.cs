@@ -278,7 +278,7 @@ public class UserStatus
 
     List<string> m_ParticipatedChallenges;
 
-    static float m_SoundsVolume01;
+    static float s_SoundsVolume01;
 
     // Please Rate The Game and Visit Social
     int m_PleaseRateTheGame_GoodRaceCounter;
@@ -333,7 +333,7 @@ public class UserStatus
 			if (config.IsInCategories(carCategories))
 			{
                 int value = (config.m_EngineUpgrade + config.m_TiresUpgrade + config.m_BodyUpgrade);
-                value += 10 * (int)(config.m_CarFolder[0]);
+                value += 10 * config.m_CarFolder[0];
                 if (value > bestValue)
                 {
                     bestValue = value;
@@ -445,7 +445,7 @@ public class UserStatus
     }
     public void ClearParticipatedChallenge(string leaderboardName)
     {
-        bool success = m_ParticipatedChallenges.Remove(leaderboardName);
+        m_ParticipatedChallenges.Remove(leaderboardName);
         DoSave();
     }
 
@@ -494,7 +494,7 @@ public class UserStatus
 	}
     public static float GetSoundsVolumeMult()
     {
-        return m_SoundsVolume01;
+        return s_SoundsVolume01;
     }
     public void ToogleSoundsVolume()
     {
@@ -507,16 +507,16 @@ public class UserStatus
 		switch (m_SoundsVolume)
 		{
         case E_SoundsVolume.OFF:
-            m_SoundsVolume01 = 0.0f;
+            s_SoundsVolume01 = 0.0f;
             break;
         case E_SoundsVolume.LOW:
-            m_SoundsVolume01 = 0.2f;
+            s_SoundsVolume01 = 0.2f;
             break;
         case E_SoundsVolume.MID:
-            m_SoundsVolume01 = 0.5f;
+            s_SoundsVolume01 = 0.5f;
             break;
         case E_SoundsVolume.HIGH:
-            m_SoundsVolume01 = 1.0f;
+            s_SoundsVolume01 = 1.0f;
             break;
 		}
     }
