@@ -31,10 +31,10 @@ public class TextsDB
 
 	public static string GetLanguage()
 	{
-		return m_Lang;
+		return s_Lang;
 	}
 
-	private static string m_Lang;
+	private static string s_Lang;
 	private string[] m_Texts;
 
 	private TextsDB()
@@ -43,14 +43,14 @@ public class TextsDB
 		switch(sysLang)
 		{
 		case SystemLanguage.Czech:
-			m_Lang = "cze";
+			s_Lang = "cze";
 			break;
 
 		default:
-			m_Lang = "eng";
+			s_Lang = "eng";
 			break;
 		}
-		InitDB(m_Lang, "Ini/textdb", out m_Texts);
+		InitDB(s_Lang, "Ini/textdb", out m_Texts);
 	}
 
 	private string GetInternal(int id)
