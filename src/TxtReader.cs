@@ -117,8 +117,7 @@ public class TableReader
         {
             if (srcTable.m_Lines[i] != null)
             {
-                TableReader.I_TableStructure item = filler.CreateAndFillTableStructure(i);
-                answer[i] = item;
+                answer[i] = filler.CreateAndFillTableStructure(i);
             }
         }
 		
@@ -274,8 +273,7 @@ public class TableReader
 			
 			tmpDataTypes[dataTypesCount++] = dataType;
 				
-			bool tmp =  MoveToNextWord(in_Text, ref index, out endOfLine);
-			if (!tmp)
+			if (!MoveToNextWord(in_Text, ref index, out endOfLine))
 				break;
 			
 		} while (!endOfLine);
