@@ -71,7 +71,7 @@ public class UserStatus
 	        buffer[i] = (byte)(v%256);
 	    }
 
-        string fname = Application.persistentDataPath + "/gs.dat";
+        string fname = Application.persistentDataPath + AppSettings.c_SaveFileName;
         Stream s = File.Open(fname, FileMode.Create);
 	    try { s.Write( buffer, 0, buffLen ); } finally { s.Close(); }
     }
@@ -80,7 +80,7 @@ public class UserStatus
     {
         UserStatus ret = null;
 
-        string filename = Application.persistentDataPath + "/gs.dat";
+        string filename = Application.persistentDataPath + AppSettings.c_SaveFileName;
         if ( File.Exists( filename ) )
         {
             Stream s = File.Open(filename, FileMode.Open);
@@ -105,15 +105,15 @@ public class UserStatus
 	        // a save cut short or spoilt (a crash while it was written) starts a fresh status
 	        try { ret = (UserStatus)bf.Deserialize(memStr); } catch (SerializationException) { return new UserStatus(); }
 	        memStr.Close();
-	        if ((int)ret.m_SoundsVolume == 0)
+	        if (ret.m_SoundsVolume == E_SoundsVolume.NOINIT)
 	        {
 				ret.m_SoundsVolume = E_SoundsVolume.HIGH;
 	        }
-	        if ((int)ret.m_MusicIngameVolume == 0)
+	        if (ret.m_MusicIngameVolume == E_SoundsVolume.NOINIT)
 	        {
 	        	ret.m_MusicIngameVolume = ret.m_IsIngameMusicOff ? E_SoundsVolume.OFF : E_SoundsVolume.MID;
 	        }
-	        if ((int)ret.m_MusicMenuVolume == 0)
+	        if (ret.m_MusicMenuVolume == E_SoundsVolume.NOINIT)
 	        {
 	        	ret.m_MusicMenuVolume = ret.m_IsMusicOff ? E_SoundsVolume.OFF : E_SoundsVolume.MID;
 	        }
@@ -278,7 +278,7 @@ public class UserStatus
 
     List<string> m_ParticipatedChallenges;
 
-    static float m_SoundsVolume01;
+    static float s_SoundsVolume01;
 
     // Please Rate The Game and Visit Social
     int m_PleaseRateTheGame_GoodRaceCounter;
@@ -333,7 +333,7 @@ public class UserStatus
 			if (config.IsInCategories(carCategories))
 			{
                 int value = (config.m_EngineUpgrade + config.m_TiresUpgrade + config.m_BodyUpgrade);
-                value += 10 * (int)(config.m_CarFolder[0]);
+                value += 10 * config.m_CarFolder[0];
                 if (value > bestValue)
                 {
                     bestValue = value;
@@ -445,7 +445,7 @@ public class UserStatus
     }
     public void ClearParticipatedChallenge(string leaderboardName)
     {
-        bool success = m_ParticipatedChallenges.Remove(leaderboardName);
+        m_ParticipatedChallenges.Remove(leaderboardName);
         DoSave();
     }
 
@@ -494,7 +494,7 @@ public class UserStatus
 	}
     public static float GetSoundsVolumeMult()
     {
-        return m_SoundsVolume01;
+        return s_SoundsVolume01;
     }
     public void ToogleSoundsVolume()
     {
@@ -507,16 +507,16 @@ public class UserStatus
 		switch (m_SoundsVolume)
 		{
         case E_SoundsVolume.OFF:
-            m_SoundsVolume01 = 0.0f;
+            s_SoundsVolume01 = 0.0f;
             break;
         case E_SoundsVolume.LOW:
-            m_SoundsVolume01 = 0.2f;
+            s_SoundsVolume01 = 0.2f;
             break;
         case E_SoundsVolume.MID:
-            m_SoundsVolume01 = 0.5f;
+            s_SoundsVolume01 = 0.5f;
             break;
         case E_SoundsVolume.HIGH:
-            m_SoundsVolume01 = 1.0f;
+            s_SoundsVolume01 = 1.0f;
             break;
 		}
     }
