@@ -280,7 +280,7 @@ public class MusicController : Updater.I_ToUpdate
                 m_MusicGlobalVolume = c_MenuVolume;
                 break;
             case E_MusicType.Ingame:
-                playFrom = GlobalRandom.GetInstance().GetFloat(0, c_FadeInTime * clip.length);
+                playFrom = GlobalRandom.GetInstance().GetFloat(0, 0.8f * clip.length);
                 loopMusic = true;
                 m_MusicGlobalVolume = c_IngameVolume;
                 break;

@@ -258,7 +258,7 @@ public partial class MenuBase
             if (false == but.m_Disabled)
             {
                 m_AutoGameplaySideButtonToPress = id;
-                m_AutoGameplayButtonTimer = c_SideButtonTextShiftRatioToBackgroundHeightLeft; // don't need to update in while
+                m_AutoGameplayButtonTimer = 0.6f; // don't need to update in while
             }
         }
     }
@@ -275,7 +275,7 @@ public partial class MenuBase
     public void PressSideButtonJustVisually(int id)
     {
         m_VisualPressSideButtonId = id;
-        m_VisualPressSideButtonTimer = c_SideButtonHeightToScreenHeightRatio;
+        m_VisualPressSideButtonTimer = 0.1f;
     }
 
     public void AddSideButton(SideButton sideButton)
