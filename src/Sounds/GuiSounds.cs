@@ -46,9 +46,9 @@ public class GuiSounds : Updater.I_ToUpdate
        
 
 
-        m_Players = new List<SoundPlayer>(8);
+        m_Players = new List<SoundPlayer>(c_PlayersCount);
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < c_PlayersCount; i++)
         {
             m_Players.Add(new SoundPlayer());
         }
