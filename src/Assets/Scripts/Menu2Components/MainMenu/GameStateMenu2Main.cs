@@ -152,20 +152,20 @@ public class GameStateMenu2Main : GameStates.State
 
 		List<MenuBase.SideButton> sideButtons = new List<MenuBase.SideButton>(3);
 		float yRatio = 0.41f;
-		float fovAngle = 5f;
-		sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(105), true, yRatio, fovAngle, true, 1f, false, GuiSounds.E_Sound.guiClick));
+		float widthRatio = 5f;
+		sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(105), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 
 		yRatio += 0.125f;
-		fovAngle -= 0.26f;
-		sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(106), true, yRatio, fovAngle, true, 1f, false, GuiSounds.E_Sound.guiClick));
+		widthRatio -= 0.26f;
+		sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(106), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 		
 		yRatio += 0.125f;
-		fovAngle -= 0.26f;
-		sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(107), true, yRatio, fovAngle, true, 1f, false, GuiSounds.E_Sound.guiClick));
+		widthRatio -= 0.26f;
+		sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(107), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 		
 		yRatio += 0.125f;
-		fovAngle -= 0.26f;
-		sideButtons.Add(new MenuBase.SideButton(3, TextsDB.Get(103), true, yRatio, fovAngle, true, 1f, false, GuiSounds.E_Sound.guiClick));
+		widthRatio -= 0.26f;
+		sideButtons.Add(new MenuBase.SideButton(3, TextsDB.Get(103), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 
 		sideButtons.Add(new MenuBase.SideButton(90, TextsDB.Get(104), false, 0.2f, 7f, false, 1f, false, GuiSounds.E_Sound.guiClick));
 
@@ -388,14 +388,14 @@ public class GameStateMenu2Main : GameStates.State
 				{
 					// add download button
 					float yRatio = 0.5f;
-					float fovAngle = 5f;
+					float widthRatio = 5f;
 
 					float minRatioStep = 0.20f;
 					float rest = yRatio - minRatioStep;
 					
 					float jmp = rest/0.125f;
-					fovAngle += jmp*0.26f;
-					m_MenuBase.AddSideButton(new MenuBase.SideButton(10, TextsDB.Get(114), true, minRatioStep, fovAngle, true, 1f, false, GuiSounds.E_Sound.guiClick));
+					widthRatio += jmp*0.26f;
+					m_MenuBase.AddSideButton(new MenuBase.SideButton(10, TextsDB.Get(114), true, minRatioStep, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 				}
 			}
 
@@ -443,13 +443,13 @@ public class GameStateMenu2Main : GameStates.State
 		
 		float centerToHorizontalSize01 = m_BackgroundHeightPixels/Screen.height;
 		
-		float yOffset = 0.08f;
+		float xOffset = 0.08f;
 		
-		InitOnlineScore(m_GetTopOnlineTop5Result, new Vector2(m_InfoTextBegin01.x + yOffset, m_InfoTextBegin01.y), TextsDB.Get(108), centerToHorizontalSize01);
+		InitOnlineScore(m_GetTopOnlineTop5Result, new Vector2(m_InfoTextBegin01.x + xOffset, m_InfoTextBegin01.y), TextsDB.Get(108), centerToHorizontalSize01);
 
 		if (m_GetTopOnlineAroundUserResult != null && m_GetTopOnlineAroundUserResult.GetState() == OnlineSystems.E_StateLeaderboardGetScores.Done)
 		{
-			InitOnlineScore(m_GetTopOnlineAroundUserResult, new Vector2(1f - 0.42f*(1f - m_InfoTextBegin01.x + yOffset), m_InfoTextBegin01.y),
+			InitOnlineScore(m_GetTopOnlineAroundUserResult, new Vector2(1f - 0.42f*(1f - m_InfoTextBegin01.x + xOffset), m_InfoTextBegin01.y),
 												TextsDB.Get(109), centerToHorizontalSize01);
 		}
 	}
