@@ -142,22 +142,22 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
         UpgradesUndoAndBuyPossible(out upgradeUndoEnabled, out upgradeBuyState, out purchasePrice);
 
         sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(102), true, butYPos, butTextSmallerForBigText));
-        sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(150), true, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, !upgradeUndoEnabled));
+        sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(150), true, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, !upgradeUndoEnabled));
         switch (upgradeBuyState)
         {
             case E_UpgradeBuyState.NotPossible:
                 {
-                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, true));
+                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, true));
                     break;
                 }
             case E_UpgradeBuyState.NotEnoughMoney:
                 {
-                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, false));
+                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, false));
                     break;
                 }
             case E_UpgradeBuyState.EnoughMoney:
                 {
-                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, false, GuiSounds.E_Sound.guiBuy));
+                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, false, GuiSounds.E_Sound.guiBuy));
                     break;
                 }
         }

@@ -98,7 +98,7 @@ public class GameStateMenu2RaceInfo : GameStates.State {
         }
         sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(116), false, buttonY, 3.5f, isRaceEnabled, 1f, !isRaceEnabled, GuiSounds.E_Sound.guiClick));
         sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(102), true, buttonY, 3.5f, true, 1f, false, GuiSounds.E_Sound.guiClick));
-        buttonY -= 0.125f;
+        buttonY -= MenuBase.c_SideButtonDefaultHeightSpacing;
         if (evDef.m_CarToUseByUser == null) {
             sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(115), false, buttonY, 3.5f, true, 1f, false, GuiSounds.E_Sound.guiClick));
         }

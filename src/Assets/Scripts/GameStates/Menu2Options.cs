@@ -86,40 +86,40 @@ public class GameStateMenu2Options : GameStates.State
         sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(102), true, currentY, currentX));
 
         const float regionSwitchJump = 1.3f;
-        currentY -= regionSwitchJump * 0.125f;
-        currentX += regionSwitchJump * 0.26f;
+        currentY -= regionSwitchJump * MenuBase.c_SideButtonDefaultHeightSpacing;
+        currentX += regionSwitchJump * MenuBase.c_SideButtonDefaultWidthChange;
 
         MenuBase.SideButton metricSwitch = new MenuBase.SideButton(1, TextsDB.Get(RegionSettings.GetInstance().IsMetricUnits() ? 178 : 177), true, currentY, currentX);
         metricSwitch.m_BorderAllignedTxt = TextsDB.Get(176);
         sideButtons.Add(metricSwitch);
 
-        currentY -= 0.125f;
-        currentX += 0.26f;
+        currentY -= MenuBase.c_SideButtonDefaultHeightSpacing;
+        currentX += MenuBase.c_SideButtonDefaultWidthChange;
         MenuBase.SideButton menuMusicSwitch = new MenuBase.SideButton(2, TextsDB.Get(GetSoundVolumeTextId(m_UserStatus.GetMenuMusicVolume())), true, currentY, currentX);
         menuMusicSwitch.m_BorderAllignedTxt = TextsDB.Get(179);
         sideButtons.Add(menuMusicSwitch);
 
-        currentY -= 0.125f;
-        currentX += 0.26f;
+        currentY -= MenuBase.c_SideButtonDefaultHeightSpacing;
+        currentX += MenuBase.c_SideButtonDefaultWidthChange;
         MenuBase.SideButton ingameMusicSwitch = new MenuBase.SideButton(3, TextsDB.Get(GetSoundVolumeTextId(m_UserStatus.GetIngameMusicVolume())), true, currentY, currentX);
         ingameMusicSwitch.m_BorderAllignedTxt = TextsDB.Get(180);
         sideButtons.Add(ingameMusicSwitch);
 
-        currentY -= 0.125f;
-        currentX += 0.26f;
+        currentY -= MenuBase.c_SideButtonDefaultHeightSpacing;
+        currentX += MenuBase.c_SideButtonDefaultWidthChange;
         MenuBase.SideButton soundVolumeSwitch = new MenuBase.SideButton(4, TextsDB.Get(GetSoundVolumeTextId(m_UserStatus.GetSoundsVolume())), true, currentY, currentX);
         soundVolumeSwitch.m_BorderAllignedTxt = TextsDB.Get(181);
         sideButtons.Add(soundVolumeSwitch);
 
-        float infoStartY = currentY + 0.125f;
+        float infoStartY = currentY + MenuBase.c_SideButtonDefaultHeightSpacing;
         sideButtons.Add(new MenuBase.SideButton(10, TextsDB.Get(283), false, infoStartY, currentX));
 
-        infoStartY += 0.125f;
-        currentX += 0.26f;
+        infoStartY += MenuBase.c_SideButtonDefaultHeightSpacing;
+        currentX += MenuBase.c_SideButtonDefaultWidthChange;
         sideButtons.Add(new MenuBase.SideButton(11, TextsDB.Get(284), false, infoStartY, currentX));
 
-        infoStartY += 0.125f;
-        currentX += 0.26f;
+        infoStartY += MenuBase.c_SideButtonDefaultHeightSpacing;
+        currentX += MenuBase.c_SideButtonDefaultWidthChange;
         sideButtons.Add(new MenuBase.SideButton(12, TextsDB.Get(285), false, infoStartY, currentX));
 
         sideButtons.Add(new MenuBase.SideButton(99, TextsDB.Get(107), false, 0.2f, 5.0f, false, 1.0f, false));

@@ -155,16 +155,16 @@ public class GameStateMenu2Main : GameStates.State
 		float widthRatio = 5f;
 		sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(105), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 
-		yRatio += 0.125f;
-		widthRatio -= 0.26f;
+		yRatio += MenuBase.c_SideButtonDefaultHeightSpacing;
+		widthRatio -= MenuBase.c_SideButtonDefaultWidthChange;
 		sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(106), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 		
-		yRatio += 0.125f;
-		widthRatio -= 0.26f;
+		yRatio += MenuBase.c_SideButtonDefaultHeightSpacing;
+		widthRatio -= MenuBase.c_SideButtonDefaultWidthChange;
 		sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(107), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 		
-		yRatio += 0.125f;
-		widthRatio -= 0.26f;
+		yRatio += MenuBase.c_SideButtonDefaultHeightSpacing;
+		widthRatio -= MenuBase.c_SideButtonDefaultWidthChange;
 		sideButtons.Add(new MenuBase.SideButton(3, TextsDB.Get(103), true, yRatio, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 
 		sideButtons.Add(new MenuBase.SideButton(90, TextsDB.Get(104), false, 0.2f, 7f, false, 1f, false, GuiSounds.E_Sound.guiClick));
@@ -393,8 +393,8 @@ public class GameStateMenu2Main : GameStates.State
 					float minRatioStep = 0.20f;
 					float rest = yRatio - minRatioStep;
 					
-					float jmp = rest/0.125f;
-					widthRatio += jmp*0.26f;
+					float jmp = rest/MenuBase.c_SideButtonDefaultHeightSpacing;
+					widthRatio += jmp*MenuBase.c_SideButtonDefaultWidthChange;
 					m_MenuBase.AddSideButton(new MenuBase.SideButton(10, TextsDB.Get(114), true, minRatioStep, widthRatio, true, 1f, false, GuiSounds.E_Sound.guiClick));
 				}
 			}
