@@ -132,16 +132,16 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
         sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(102), true, butYPos, butTextSmallerForBigText));
 
         bool enoughMoney = m_CarsDatas[m_SelectedCarIndex].m_Price <= m_UserStatus.GetMoney();
-        bool alreadyOwned = !m_UserStatus.HasCar(m_CarsDatas[m_SelectedCarIndex].m_CarFolder);
+        bool owned = m_UserStatus.HasCar(m_CarsDatas[m_SelectedCarIndex].m_CarFolder);
         if (enoughMoney)
         {
             sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(160), false, butYPos, butTextSmallerForBigText,
-                true, 1.0f, !alreadyOwned, GuiSounds.E_Sound.guiBuy));
+                true, 1.0f, owned, GuiSounds.E_Sound.guiBuy));
         }
         else
         {
             sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(160), false, butYPos, butTextSmallerForBigText,
-                true, 1.0f, !alreadyOwned, GuiSounds.E_Sound.guiClick));
+                true, 1.0f, owned, GuiSounds.E_Sound.guiClick));
         }
 
         if (m_SelectedCarIndex > 0)
@@ -159,7 +159,7 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
 
         m_StatusBar = new Menu2StatusBar(m_UserStatus);
 
-        if (!alreadyOwned)
+        if (owned)
         {
             // obj and holders for txt display
             Vector2 textTargetLocationOrigRenderQuadSize;
