@@ -114,7 +114,7 @@ public class GameStateMenu2CarsOverview : GameStates.State
 
         float posY = 0.55f * screenH - 1.5f * targetRectHeight - verBorderPix;
 
-        float i = targetRectHeight + verBorderPix;
+        float rowStep = targetRectHeight + verBorderPix;
 
         float posX = -0.05f * screenW; // move text little to the left
 
@@ -138,7 +138,7 @@ public class GameStateMenu2CarsOverview : GameStates.State
         {
             Vector3 textPosition = new Vector3(
                 (screenW * 0.5f - 1.2f * targetRectWidth + posX) / screenW,
-                (posY + roundIt * i + 0.5f * targetRectHeight) / screenH, 0.0f);
+                (posY + roundIt * rowStep + 0.5f * targetRectHeight) / screenH, 0.0f);
             m_GOHolder.Add(Menu2Helper.GetInstance().CreateText(
                 TextsDB.Get(50 + roundIt), Menu2Colors.ButtonDefault(), trackUsedFont,
                 trackTextTargetLocationOrigRenderQuadSize, trackOrigFontHeight, TextAlignment.Right, TextAnchor.MiddleRight, textPosition));
@@ -198,7 +198,7 @@ public class GameStateMenu2CarsOverview : GameStates.State
                 m_CarRenderers.Add(new CarRenderer(currRect, carData.m_CarCfg, carData.m_CarPhysics, m_GameMode.GetUserStatus().HasCar(carFolderIndex), !categoryEnabled));
             }
 
-            posY += i;
+            posY += rowStep;
         }
     }
 

@@ -170,9 +170,9 @@ public class GameStateMenuGarage2 : GameStates.State
 					GUI.enabled = upgradeLevel < maxUpgradeLevel;
 					if (GUI.enabled)
 					{
-						int upgradePrice1 = m_CarData.m_Upgrades[(int)upgradeType][upgradeLevel];
-						label += "\n$" + upgradePrice1;
-						GUI.enabled = upgradePrice + upgradePrice1 <= m_UserStatus.GetMoney();
+						int nextUpgradePrice = m_CarData.m_Upgrades[(int)upgradeType][upgradeLevel];
+						label += "\n$" + nextUpgradePrice;
+						GUI.enabled = upgradePrice + nextUpgradePrice <= m_UserStatus.GetMoney();
 					}
 					if (GUI.Button(buttonRect, label))
 					{

@@ -183,8 +183,8 @@ public partial class Menu2CarInfoRender : GameStates.State
 		Vector2 fontScale;
 		float fontHeight;
 		Font font = m_StatusBar.GetUsedFont(out fontScale, out fontHeight);
-		float invScreenW = Screen.width;
-		float invScreenH = Screen.height;
+		float screenW = Screen.width;
+		float screenH = Screen.height;
 
 		CarsBasicData.CarData carData = CarsBasicData.GetInstance().GetCarData(selectedCar.m_CarFolder);
 		for (int i = 0; i < 3; ++i)
@@ -285,7 +285,7 @@ public partial class Menu2CarInfoRender : GameStates.State
 			{
 				int price = carData.m_Upgrades[i][ m_SelectedUpgrades[i] + 1 ];
 
-				Vector3 namePos = new Vector3((upgradeBarArea.x + expValueInset)/invScreenW, (upgradeBarArea.y-fontHeight)/invScreenH, 0.0f);
+				Vector3 namePos = new Vector3((upgradeBarArea.x + expValueInset)/screenW, (upgradeBarArea.y-fontHeight)/screenH, 0.0f);
 				Color moneyTxtCol = Menu2Colors.Money();
 				m_GoHolder.Add(Menu2Helper.GetInstance().CreateText(RegionSettings.GetInstance().ConvertToIngamePriceString(price), moneyTxtCol, font, fontScale, fontHeight, TextAlignment.Left, TextAnchor.UpperLeft, namePos));
 			}
