@@ -209,7 +209,7 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
         CarPhysicsCreator.IniConfig carCfg = m_UserStatus.GetSelectedCar();
         if (carCfg != null)
         {
-            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; (int)upg < 3; upg++)
+            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; upg < CarPhysicsCreator.IniConfig.E_UpgradeType._Count; upg++)
             {
                 m_SelectedUpgrades[(int)upg] = carCfg.GetUpgrade(upg);
             }
@@ -237,7 +237,7 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
             }
             purchasePrice = m_CostOfSelectedUpgrades;
             upgUndoEnabled = false;
-            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; (int)upg < 3; upg++)
+            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; upg < CarPhysicsCreator.IniConfig.E_UpgradeType._Count; upg++)
             {
                 if (m_SelectedUpgrades[(int)upg] > carCfg.GetUpgrade(upg))
                 {
@@ -260,7 +260,7 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
         {
             m_UserStatus.ChangeMoney(-m_CostOfSelectedUpgrades);
             CarPhysicsCreator.IniConfig carCfg = m_UserStatus.GetSelectedCar();
-            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; (int)upg < 3; upg++)
+            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; upg < CarPhysicsCreator.IniConfig.E_UpgradeType._Count; upg++)
             {
                 if (m_SelectedUpgrades[(int)upg] > carCfg.GetUpgrade(upg))
                 {

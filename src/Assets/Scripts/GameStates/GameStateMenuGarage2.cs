@@ -186,7 +186,7 @@ public class GameStateMenuGarage2 : GameStates.State
 				if (GUI.Button(buttonRect, "Confirm Upgrades\n$" + upgradePrice))
 				{
 					for (CarPhysicsCreator.IniConfig.E_UpgradeType upgrade = CarPhysicsCreator.IniConfig.E_UpgradeType._First;
-						(int)upgrade < 3;
+						upgrade < CarPhysicsCreator.IniConfig.E_UpgradeType._Count;
 						upgrade++)
 					{
 						m_UserSelectedCarToCompare.SetUpgrade(upgrade,
@@ -238,7 +238,7 @@ public class GameStateMenuGarage2 : GameStates.State
 			{
 				CarPhysicsCreator.IniConfig carConfig = new CarPhysicsCreator.IniConfig(m_UserSelectedCarToCompare);
 				for (CarPhysicsCreator.IniConfig.E_UpgradeType upgrade = CarPhysicsCreator.IniConfig.E_UpgradeType._First;
-						(int)upgrade < 3;
+						upgrade < CarPhysicsCreator.IniConfig.E_UpgradeType._Count;
 						upgrade++)
 				{
 					carConfig.SetUpgrade(upgrade,
