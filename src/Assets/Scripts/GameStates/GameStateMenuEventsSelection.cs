@@ -100,8 +100,7 @@ public class GameStateMenuEventsSelection : GameStates.State
 	{
 		GameEventsDB gameEventsDB = m_GameMode.GetEventsDB();
 		List<int> indices = new List<int>();
-		List<GameEventDef> zoneEvents = null;
-		zoneEvents = gameEventsDB.GetZoneEvents(m_SelectedZone, indices);
+		List<GameEventDef> zoneEvents = gameEventsDB.GetZoneEvents(m_SelectedZone, indices);
 		
 		// Check if online challenges zone, if so check for up-to-date data from the server
 		if (gameEventsDB.IsZoneOnlineChallenges(m_SelectedZone))
