@@ -123,11 +123,11 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
         List<MenuBase.SideButton> sideButtons = new List<MenuBase.SideButton>(5);
         float butYPos = 0.9f;
         float butTextSmallerForBigText = 4.5f;
-        float frustumWidthInWorld = Screen.width;
-        float frustumHeightInWorld = Screen.height;
+        float screenW = Screen.width;
+        float screenH = Screen.height;
         m_CentalAreaTopBorder01 = 0.17500001f;
         m_CentalAreaBottomBorder01 = 1.0f - (butYPos - 0.075f);
-        m_CentalAreaSizedBorder01 = 0.175f * frustumHeightInWorld / frustumWidthInWorld;
+        m_CentalAreaSizedBorder01 = 0.175f * screenH / screenW;
 
         sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(102), true, butYPos, butTextSmallerForBigText));
 
@@ -185,7 +185,7 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
         }
 
         DoRenderCarInfo(carCfg, carPhs, false);
-        RenderPosibleColors(carColors, frustumHeightInWorld * 0.09f);
+        RenderPosibleColors(carColors, screenH * 0.09f);
 
         m_MenuBase.GetPressedButton(0.02f);
     }

@@ -130,11 +130,11 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
 
         float butYPos = 0.9f;
         float butTextSmallerForBigText = 4.5f;
-        float frustumWidthInWorld = Screen.width;
-        float frustumHeightInWorld = Screen.height;
+        float screenW = Screen.width;
+        float screenH = Screen.height;
         m_CentalAreaTopBorder01 = 0.17500001f;
         m_CentalAreaBottomBorder01 = 1.0f - (butYPos - 0.2f);
-        m_CentalAreaSizedBorder01 = 0.175f * frustumHeightInWorld / frustumWidthInWorld;
+        m_CentalAreaSizedBorder01 = 0.175f * screenH / screenW;
 
         bool upgradeUndoEnabled;
         E_UpgradeBuyState upgradeBuyState;
