@@ -386,9 +386,9 @@ public class GameStateMenu2RaceInfo : GameStates.State {
         }
 
         if (m_GetScoresAroundUser != null && m_GetScoresAroundUser.GetState() == OnlineSystems.E_StateLeaderboardGetScores.Done) {
-            float posXPixels = m_ScreenCoordForLeaderBoards.x;
-            float heightLinePixels = m_FontLineHeight / Screen.height;
-            float posY = m_ScreenCoordForLeaderBoards.y + 2 * heightLinePixels;
+            float posX = m_ScreenCoordForLeaderBoards.x;
+            float lineHeight = m_FontLineHeight / Screen.height;
+            float posY = m_ScreenCoordForLeaderBoards.y + 2 * lineHeight;
             int count = m_GetScoresAroundUser.GetScoresCount();
 
             var rankColMaxWidth = 0f;
@@ -396,47 +396,47 @@ public class GameStateMenu2RaceInfo : GameStates.State {
             for (int i = 0; i < count; i++) {
                 OnlineSystems.Score score = m_GetScoresAroundUser.GetScore(i);
                 float time = LeaderboardTimeToScore.ScoreToTime(score.m_Score);
-                Vector3 pos = new Vector3(posXPixels, posY, 0);
+                Vector3 pos = new Vector3(posX, posY, 0);
                 string text = score.m_Rank + ") " + RegionSettings.GetInstance().ConvertRaceTimeToString(time, "0", "00.000");
                 bool isUserScore = (score.m_UserName == OnlineUserStatusHolder.GetInstance().GetUserStatus().GetName());
                 var rankTextObj = Menu2Helper.GetInstance().CreateText(text, isUserScore ? Menu2Colors.OnlineConnected() : Menu2Colors.ButtonDefault(), m_Font, m_FontScale, m_FontLineHeight, TextAlignment.Left, TextAnchor.UpperLeft, pos);
                 rankColMaxWidth = MathUtils.MaxValue(rankColMaxWidth, rankTextObj.m_ObjA.guiText.GetScreenRect().width);
                 m_GoHolder.Add(rankTextObj);
-                posY += heightLinePixels;
+                posY += lineHeight;
             }
 
-            posY = m_ScreenCoordForLeaderBoards.y + 2 * heightLinePixels;
+            posY = m_ScreenCoordForLeaderBoards.y + 2 * lineHeight;
             rankColMaxWidth /= Screen.width;
             var blankMarginBetweenCols = 0.012f;
             rankColMaxWidth += blankMarginBetweenCols;
-            posXPixels += rankColMaxWidth;
+            posX += rankColMaxWidth;
 
             var usrNameColMaxWidth = 0f;
 
             for (int i = 0; i < count; i++) {
                 OnlineSystems.Score score = m_GetScoresAroundUser.GetScore(i);
                 bool isUserScore = (score.m_UserName == OnlineUserStatusHolder.GetInstance().GetUserStatus().GetName());
-                Vector3 pos = new Vector3(posXPixels, posY, 0);
+                Vector3 pos = new Vector3(posX, posY, 0);
                 var userNameObj = Menu2Helper.GetInstance().CreateText(score.m_UserName, isUserScore ? Menu2Colors.OnlineConnected() : Menu2Colors.ButtonDefault(), m_Font, m_FontScale, m_FontLineHeight, TextAlignment.Left, TextAnchor.UpperLeft, pos);
                 usrNameColMaxWidth = MathUtils.MaxValue(usrNameColMaxWidth, userNameObj.m_ObjA.guiText.GetScreenRect().width);
                 m_GoHolder.Add(userNameObj);
-                posY += heightLinePixels;
+                posY += lineHeight;
             }
 
-            posY = m_ScreenCoordForLeaderBoards.y + 2 * heightLinePixels;
+            posY = m_ScreenCoordForLeaderBoards.y + 2 * lineHeight;
             usrNameColMaxWidth /= Screen.width;
             usrNameColMaxWidth += blankMarginBetweenCols;
-            posXPixels += usrNameColMaxWidth;
+            posX += usrNameColMaxWidth;
 
             for (int i = 0; i < count; i++) {
                 OnlineSystems.Score score = m_GetScoresAroundUser.GetScore(i);
                 bool isUserScore = (score.m_UserName == OnlineUserStatusHolder.GetInstance().GetUserStatus().GetName());
                 CarsBasicData.CarData carData = CarsBasicData.GetInstance().GetCarData(score.m_ExtInfo.Substring(0, 2));
                 if (carData != null) {
-                    Vector3 pos = new Vector3(posXPixels, posY, 0);
+                    Vector3 pos = new Vector3(posX, posY, 0);
                     m_GoHolder.Add(Menu2Helper.GetInstance().CreateText(carData.GetUserNameShort(), isUserScore ? Menu2Colors.OnlineConnected() : Menu2Colors.ButtonDefault(), m_Font, m_FontScale, m_FontLineHeight, TextAlignment.Left, TextAnchor.UpperLeft, pos));
                 }
-                posY += heightLinePixels;
+                posY += lineHeight;
             }
 
             m_GetScoresAroundUser = null;
