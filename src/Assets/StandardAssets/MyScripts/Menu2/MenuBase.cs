@@ -609,7 +609,7 @@ public partial class MenuBase
     public Vector3 GetSideButtonTextUpperRightAnchor(int sideButId)
     {
         int index;
-        SideButton sideBut = GetSideButton(sideButId, out index);
+        GetSideButton(sideButId, out index);
         Rect rect = m_SideButsTextGOs[index].m_ObjA.guiText.GetScreenRect();
         return new Vector3(
             (m_SideButtons[index].m_Left) ? ((rect.x + rect.width) / Screen.width) : 0.98f,
@@ -620,7 +620,7 @@ public partial class MenuBase
     public Vector3 GetSideButtonTextUpperLeftAnchor(int sideButId)
     {
         int index;
-        SideButton sideBut = GetSideButton(sideButId, out index);
+        GetSideButton(sideButId, out index);
         Rect rect = m_SideButsTextGOs[index].m_ObjA.guiText.GetScreenRect();
         return new Vector3(
             (false == m_SideButtons[index].m_Left) ? (rect.x / Screen.width) : 0.02f,
