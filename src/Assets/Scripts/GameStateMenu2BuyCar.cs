@@ -123,25 +123,25 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
         List<MenuBase.SideButton> sideButtons = new List<MenuBase.SideButton>(5);
         float butYPos = 0.9f;
         float butTextSmallerForBigText = 4.5f;
-        float frustumWidthInWorld = Screen.width;
-        float frustumHeightInWorld = Screen.height;
+        float screenW = Screen.width;
+        float screenH = Screen.height;
         m_CentalAreaTopBorder01 = 0.17500001f;
         m_CentalAreaBottomBorder01 = 1.0f - (butYPos - 0.075f);
-        m_CentalAreaSizedBorder01 = 0.175f * frustumHeightInWorld / frustumWidthInWorld;
+        m_CentalAreaSizedBorder01 = 0.175f * screenH / screenW;
 
         sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(102), true, butYPos, butTextSmallerForBigText));
 
         bool enoughMoney = m_CarsDatas[m_SelectedCarIndex].m_Price <= m_UserStatus.GetMoney();
-        bool alreadyOwned = !m_UserStatus.HasCar(m_CarsDatas[m_SelectedCarIndex].m_CarFolder);
+        bool owned = m_UserStatus.HasCar(m_CarsDatas[m_SelectedCarIndex].m_CarFolder);
         if (enoughMoney)
         {
             sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(160), false, butYPos, butTextSmallerForBigText,
-                true, 1.0f, !alreadyOwned, GuiSounds.E_Sound.guiBuy));
+                true, 1.0f, owned, GuiSounds.E_Sound.guiBuy));
         }
         else
         {
             sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(160), false, butYPos, butTextSmallerForBigText,
-                true, 1.0f, !alreadyOwned, GuiSounds.E_Sound.guiClick));
+                true, 1.0f, owned, GuiSounds.E_Sound.guiClick));
         }
 
         if (m_SelectedCarIndex > 0)
@@ -159,7 +159,7 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
 
         m_StatusBar = new Menu2StatusBar(m_UserStatus);
 
-        if (!alreadyOwned)
+        if (owned)
         {
             // obj and holders for txt display
             Vector2 textTargetLocationOrigRenderQuadSize;
@@ -185,7 +185,7 @@ public class GameStateMenu2BuyCar : Menu2CarInfoRender
         }
 
         DoRenderCarInfo(carCfg, carPhs, false);
-        RenderPosibleColors(carColors, frustumHeightInWorld * 0.09f);
+        RenderPosibleColors(carColors, screenH * 0.09f);
 
         m_MenuBase.GetPressedButton(0.02f);
     }

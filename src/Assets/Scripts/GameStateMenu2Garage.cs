@@ -130,11 +130,11 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
 
         float butYPos = 0.9f;
         float butTextSmallerForBigText = 4.5f;
-        float frustumWidthInWorld = Screen.width;
-        float frustumHeightInWorld = Screen.height;
+        float screenW = Screen.width;
+        float screenH = Screen.height;
         m_CentalAreaTopBorder01 = 0.17500001f;
         m_CentalAreaBottomBorder01 = 1.0f - (butYPos - 0.2f);
-        m_CentalAreaSizedBorder01 = 0.175f * frustumHeightInWorld / frustumWidthInWorld;
+        m_CentalAreaSizedBorder01 = 0.175f * screenH / screenW;
 
         bool upgradeUndoEnabled;
         E_UpgradeBuyState upgradeBuyState;
@@ -142,22 +142,22 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
         UpgradesUndoAndBuyPossible(out upgradeUndoEnabled, out upgradeBuyState, out purchasePrice);
 
         sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(102), true, butYPos, butTextSmallerForBigText));
-        sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(150), true, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, !upgradeUndoEnabled));
+        sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(150), true, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, !upgradeUndoEnabled));
         switch (upgradeBuyState)
         {
             case E_UpgradeBuyState.NotPossible:
                 {
-                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, true));
+                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, true));
                     break;
                 }
             case E_UpgradeBuyState.NotEnoughMoney:
                 {
-                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, false));
+                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, false));
                     break;
                 }
             case E_UpgradeBuyState.EnoughMoney:
                 {
-                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - 0.125f, butTextSmallerForBigText, true, 1.0f, false, GuiSounds.E_Sound.guiBuy));
+                    sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(151), false, butYPos - MenuBase.c_SideButtonDefaultHeightSpacing, butTextSmallerForBigText, true, 1.0f, false, GuiSounds.E_Sound.guiBuy));
                     break;
                 }
         }
@@ -209,7 +209,7 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
         CarPhysicsCreator.IniConfig carCfg = m_UserStatus.GetSelectedCar();
         if (carCfg != null)
         {
-            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; (int)upg < 3; upg++)
+            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; upg < CarPhysicsCreator.IniConfig.E_UpgradeType._Count; upg++)
             {
                 m_SelectedUpgrades[(int)upg] = carCfg.GetUpgrade(upg);
             }
@@ -237,7 +237,7 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
             }
             purchasePrice = m_CostOfSelectedUpgrades;
             upgUndoEnabled = false;
-            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; (int)upg < 3; upg++)
+            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; upg < CarPhysicsCreator.IniConfig.E_UpgradeType._Count; upg++)
             {
                 if (m_SelectedUpgrades[(int)upg] > carCfg.GetUpgrade(upg))
                 {
@@ -260,7 +260,7 @@ public class GameStateMenu2Garage : Menu2CarInfoRender
         {
             m_UserStatus.ChangeMoney(-m_CostOfSelectedUpgrades);
             CarPhysicsCreator.IniConfig carCfg = m_UserStatus.GetSelectedCar();
-            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; (int)upg < 3; upg++)
+            for (CarPhysicsCreator.IniConfig.E_UpgradeType upg = CarPhysicsCreator.IniConfig.E_UpgradeType._First; upg < CarPhysicsCreator.IniConfig.E_UpgradeType._Count; upg++)
             {
                 if (m_SelectedUpgrades[(int)upg] > carCfg.GetUpgrade(upg))
                 {

@@ -170,9 +170,9 @@ public class GameStateMenuGarage2 : GameStates.State
 					GUI.enabled = upgradeLevel < maxUpgradeLevel;
 					if (GUI.enabled)
 					{
-						int upgradePrice1 = m_CarData.m_Upgrades[(int)upgradeType][upgradeLevel];
-						label += "\n$" + upgradePrice1;
-						GUI.enabled = upgradePrice + upgradePrice1 <= m_UserStatus.GetMoney();
+						int nextUpgradePrice = m_CarData.m_Upgrades[(int)upgradeType][upgradeLevel];
+						label += "\n$" + nextUpgradePrice;
+						GUI.enabled = upgradePrice + nextUpgradePrice <= m_UserStatus.GetMoney();
 					}
 					if (GUI.Button(buttonRect, label))
 					{
@@ -186,7 +186,7 @@ public class GameStateMenuGarage2 : GameStates.State
 				if (GUI.Button(buttonRect, "Confirm Upgrades\n$" + upgradePrice))
 				{
 					for (CarPhysicsCreator.IniConfig.E_UpgradeType upgrade = CarPhysicsCreator.IniConfig.E_UpgradeType._First;
-						(int)upgrade < 3;
+						upgrade < CarPhysicsCreator.IniConfig.E_UpgradeType._Count;
 						upgrade++)
 					{
 						m_UserSelectedCarToCompare.SetUpgrade(upgrade,
@@ -238,7 +238,7 @@ public class GameStateMenuGarage2 : GameStates.State
 			{
 				CarPhysicsCreator.IniConfig carConfig = new CarPhysicsCreator.IniConfig(m_UserSelectedCarToCompare);
 				for (CarPhysicsCreator.IniConfig.E_UpgradeType upgrade = CarPhysicsCreator.IniConfig.E_UpgradeType._First;
-						(int)upgrade < 3;
+						upgrade < CarPhysicsCreator.IniConfig.E_UpgradeType._Count;
 						upgrade++)
 				{
 					carConfig.SetUpgrade(upgrade,
