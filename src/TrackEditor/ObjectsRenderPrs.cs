@@ -98,14 +98,14 @@ public class ObjectsRender
                         }
                     }
                 }
-                m_TexAtlases[i].m_RenderMesh = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Custom, "ObjectsRender" + i, 300, MeshRender.E_Layers.Default, m_TexAtlases[i].m_Material);         
+                m_TexAtlases[i].m_RenderMesh = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Custom, "ObjectsRender" + i, RenderOrderZCoords.c_Objects, MeshRender.E_Layers.Default, m_TexAtlases[i].m_Material);         
             }
         }
     }
 
     private void AddObjectToInitData(MeshRender.MeshInitData initData, TrackHolderVec.MapObject obj, ObjectType type, float texWidth, float texHeight)
     {
-        float angle = 45;
+        float texelsPerUnit = 45;
 
         Vector3 center = obj.m_WorldPos;
         Vector2 side;
@@ -115,7 +115,7 @@ public class ObjectsRender
         }
         else
         {
-            side = (type.m_TexCoordMax - type.m_TexCoordMin) / angle;
+            side = (type.m_TexCoordMax - type.m_TexCoordMin) / texelsPerUnit;
             side.x *= texWidth;
             side.y *= texHeight;
         }
