@@ -327,14 +327,14 @@ public class MeshRender
             bool frist = !m_Loop;
             bool second = m_Loop;
             bool last = false;
-            Vector2 dirNormalPrev;
+            Vector2 dirPrev;
             if (m_Loop)
             {
-                dirNormalPrev = m_Poses[0] - m_Poses[m_Poses.Count - 2];
+                dirPrev = m_Poses[0] - m_Poses[m_Poses.Count - 2];
             }
             else
             {
-                dirNormalPrev = m_Poses[1] - m_Poses[0];
+                dirPrev = m_Poses[1] - m_Poses[0];
             }
 
             float pathLength = 0.0f;
@@ -367,10 +367,10 @@ public class MeshRender
 
                 Vector2 dirNormal = new Vector2(dir.y, -dir.x);
                 dirNormal.Normalize();
-                Vector2 dirNormalPrevY = new Vector2(dirNormalPrev.y, -dirNormalPrev.x);
-                dirNormalPrevY.Normalize();
+                Vector2 dirPrevNormal = new Vector2(dirPrev.y, -dirPrev.x);
+                dirPrevNormal.Normalize();
 
-                Vector2 rectDir = (dirNormal + dirNormalPrevY).normalized;
+                Vector2 rectDir = (dirNormal + dirPrevNormal).normalized;
                 float dot = Vector2.Dot(rectDir, dirNormal);
 
                 bool isSharpAngle = dot < c_LimitCosOfSharpAngle;
@@ -379,7 +379,7 @@ public class MeshRender
                 {
                     if (isSharpAngle)
                     {
-                        rectDir = m_WidthHalf * dirNormalPrevY;
+                        rectDir = m_WidthHalf * dirPrevNormal;
                     }
                     else
                     {
@@ -399,7 +399,7 @@ public class MeshRender
 
                     if (isSharpAngle && (!second) || last && (!m_Loop))
                     {
-                        AddBeginVertices(pathLength, m_Poses[i], c1, dirNormalPrev.normalized, -1.0f, coord, color, uv, ref fromVertIndex);
+                        AddBeginVertices(pathLength, m_Poses[i], c1, dirPrev.normalized, -1.0f, coord, color, uv, ref fromVertIndex);
                         AddTwoTriangles(tri, ref fromIndicesIndex, fromVertIndex - fromVertIndexBegin);
                     }
                 }
@@ -435,7 +435,7 @@ public class MeshRender
                 frist = false;
                 second = false;
                 last = false;
-                dirNormalPrev = dir;
+                dirPrev = dir;
                 pathLength += dir.magnitude;
             }
 
@@ -710,7 +710,7 @@ public class MeshRender
                 m_GameObject.layer = c_UnityLayer_ScreenSpace;
             }
 
-            (m_GameObject.AddComponent("MeshFilter") as MeshFilter).mesh = new UnityEngine.Mesh();
+            m_GameObject.AddComponent<MeshFilter>().mesh = new UnityEngine.Mesh();
             MeshRenderer meshRenderer = m_GameObject.AddComponent<MeshRenderer>();
 
             switch (m_Material)
