@@ -6,19 +6,19 @@ namespace UnityEngine
     public struct Matrix4x4
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-        float[] A() { return new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 }; }
-        static Matrix4x4 F(float[] a)
+        float[] ToArray() { return new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 }; }
+        static Matrix4x4 FromArray(float[] a)
         {
             return new Matrix4x4 { m00 = a[0], m01 = a[1], m02 = a[2], m03 = a[3], m10 = a[4], m11 = a[5], m12 = a[6], m13 = a[7],
                 m20 = a[8], m21 = a[9], m22 = a[10], m23 = a[11], m30 = a[12], m31 = a[13], m32 = a[14], m33 = a[15] };
         }
-        public float this[int row, int col] { get { return A()[row * 4 + col]; } set { float[] a = A(); a[row * 4 + col] = value; this = F(a); } }
+        public float this[int row, int col] { get { return ToArray()[row * 4 + col]; } set { float[] a = ToArray(); a[row * 4 + col] = value; this = FromArray(a); } }
         public static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 }; } }
         public static Matrix4x4 operator *(Matrix4x4 p, Matrix4x4 q)
         {
-            float[] a = p.A(), b = q.A(), c = new float[16];
+            float[] a = p.ToArray(), b = q.ToArray(), c = new float[16];
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) for (int k = 0; k < 4; k++) c[i * 4 + j] += a[i * 4 + k] * b[k * 4 + j];
-            return F(c);
+            return FromArray(c);
         }
         public Vector3 MultiplyPoint3x4(Vector3 v) { return new Vector3(m00 * v.x + m01 * v.y + m02 * v.z + m03, m10 * v.x + m11 * v.y + m12 * v.z + m13, m20 * v.x + m21 * v.y + m22 * v.z + m23); }
         public Vector3 MultiplyPoint(Vector3 v) { return MultiplyPoint3x4(v) / (m30 * v.x + m31 * v.y + m32 * v.z + m33); }
@@ -27,7 +27,7 @@ namespace UnityEngine
             get
             {
                 double[,] m = new double[4, 8];
-                float[] a = A();
+                float[] a = ToArray();
                 for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) m[i, j] = a[i * 4 + j]; m[i, 4 + i] = 1; }
                 for (int c = 0; c < 4; c++)
                 {
@@ -40,7 +40,7 @@ namespace UnityEngine
                     for (int i = 0; i < 4; i++) if (i != c) { double f = m[i, c]; for (int j = 0; j < 8; j++) m[i, j] -= f * m[c, j]; }
                 }
                 for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) a[i * 4 + j] = (float)m[i, 4 + j];
-                return F(a);
+                return FromArray(a);
             }
         }
         public static Matrix4x4 TRS(Vector3 p, Quaternion q, Vector3 s)
