@@ -35,7 +35,7 @@ public class Updater
 
     public void UnregisterToUpdate(I_ToUpdate toUpdate)
     {
-        bool retVal = m_ToUpdate.Remove(toUpdate);
+        m_ToUpdate.Remove(toUpdate);
     }
 
     public void Update(float timeSec)

@@ -55,9 +55,7 @@ public class PerformanceStats  : Updater.I_ToUpdate
 	{
 		m_SysInfoRenderTime -= measuredFrameTime;
 
-		float adjustedStepTime = measuredFrameTime;
-		
-		m_MeasureIntervalTimeCounter += adjustedStepTime;
+		m_MeasureIntervalTimeCounter += measuredFrameTime;
 		m_MeasureIntervalMaxFrame = MathUtils.MaxValue( m_MeasureIntervalMaxFrame, stepTimeWithoutProfiler );
 		m_MeasureIntervalFramesCounter++;
 		if( m_MeasureIntervalTimeCounter >= c_MeasureInterval )

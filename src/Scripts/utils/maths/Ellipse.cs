@@ -35,8 +35,7 @@ public class Ellipse
 		Vector3 pointOnEllipseInLocal = new Vector3( Mathf.Cos(direction) * m_Radius0, Mathf.Sin(direction) * m_Radius1, 0 );		
 		
 		float ellipsePointMagnitude = pointOnEllipseInLocal.magnitude;
-		float originalSegmentMagnitude = unitDirectionMagnitude;
-		float resultMag = Mathf.Min( ellipsePointMagnitude, originalSegmentMagnitude ); 
+		float resultMag = Mathf.Min( ellipsePointMagnitude, unitDirectionMagnitude ); 
 		
 		Vector3 worldResultPoint = new Vector3( resultMag * unitDirection.x, resultMag * unitDirection.y, 0 );
 		worldResultPoint += m_Pos;
