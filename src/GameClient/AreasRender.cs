@@ -1068,7 +1068,7 @@ public class AreasRender {
       }
     }
 
-    m_RenderMeshTris = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.NoTexture, "AreasRenderTris", 5, MeshRender.E_Layers.Default, null);
+    m_RenderMeshTris = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.NoTexture, "AreasRenderTris", RenderOrderZCoords.c_TrackBackgroundTriMesh, MeshRender.E_Layers.Default, null);
 
     if (!onlyWhiteTrack) {
       initData = new MeshRender.MeshInitData();
@@ -1193,7 +1193,7 @@ public class AreasRender {
           m_ObstaclesMaterial.AddPrimitiveToRender(new MeshRender.LinesDef(verticesObstacles, colorsObst, m_ObstaclesMaterial.m_LineWidth, false, MeshRender.LinesDef.E_LineType.continuous, m_ObstaclesMaterial.m_UvPerMeter, true));
         }
       }
-      m_ObstaclesMaterial.TryInitMesh(8);
+      m_ObstaclesMaterial.TryInitMesh(RenderOrderZCoords.c_TrackObstacles);
 
 
       for (int i = 0; i < m_Separators.Count; ++i) {
@@ -1268,11 +1268,11 @@ public class AreasRender {
         }
       }
 
-      m_RenderMeshLines = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Lines, "AreasRenderLines", 12, MeshRender.E_Layers.Default, null);
+      m_RenderMeshLines = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Lines, "AreasRenderLines", RenderOrderZCoords.c_TrackLines, MeshRender.E_Layers.Default, null);
     }
 
     foreach (var lineMaterial in m_LineMaterials) {
-      lineMaterial.Value.TryInitMesh(9);
+      lineMaterial.Value.TryInitMesh(RenderOrderZCoords.c_TrackLinesSpecialMaterialUnder);
     }
   }
 

@@ -1641,7 +1641,7 @@ public partial class Car
 
             if (null == m_HistoryRenderMeshLines)
             {
-                m_HistoryRenderMeshLines = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Lines, "carHistory", 20, MeshRender.E_Layers.Default, null);
+                m_HistoryRenderMeshLines = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Lines, "carHistory", RenderOrderZCoords.c_History, MeshRender.E_Layers.Default, null);
             }
             else
             {
@@ -1734,12 +1734,12 @@ public partial class Car
             {
                 case 0:
                     mat.mainTexture = Resources.Load("Textures/Cars/" + m_Physics.GetBodyTextureName() + "_shadow") as Texture2D;
-                    m_RenderMeshes.Add(new MeshRender.Mesh(meshInitData, MeshRender.Mesh.E_Material.Custom, "CarShadow_"+m_DriverName, 150 - orderDiffId, MeshRender.E_Layers.Default, mat));
+                    m_RenderMeshes.Add(new MeshRender.Mesh(meshInitData, MeshRender.Mesh.E_Material.Custom, "CarShadow_"+m_DriverName, RenderOrderZCoords.c_CarShadow - orderDiffId, MeshRender.E_Layers.Default, mat));
                     break;
                 default:
                     mat.mainTexture = Resources.Load("Textures/Cars/" + m_Physics.GetBodyTextureName() + "_" + i.ToString()) as Texture2D;
                     if (i == 2) { bottomTexture = mat.mainTexture as Texture2D;  }
-                    m_RenderMeshes.Add(new MeshRender.Mesh(meshInitData, MeshRender.Mesh.E_Material.Custom, "Car_" + m_DriverName, 200 - 4 * orderDiffId + i, MeshRender.E_Layers.Default, mat));
+                    m_RenderMeshes.Add(new MeshRender.Mesh(meshInitData, MeshRender.Mesh.E_Material.Custom, "Car_" + m_DriverName, RenderOrderZCoords.c_Car - 4 * orderDiffId + i, MeshRender.E_Layers.Default, mat));
                     break;
             }
         }
@@ -1817,7 +1817,7 @@ public partial class Car
 	            Material mat = new Material(Shader.Find(shader));
                 mat.mainTexture = brakeLightsTexture;
 
-                m_BrakeLightsRenderMeshes.Add(new MeshRender.Mesh(meshInitData, MeshRender.Mesh.E_Material.Custom, "BrakeLight_"+m_DriverName, underCar ? 152 : 220, MeshRender.E_Layers.Default, mat));
+                m_BrakeLightsRenderMeshes.Add(new MeshRender.Mesh(meshInitData, MeshRender.Mesh.E_Material.Custom, "BrakeLight_"+m_DriverName, underCar ? RenderOrderZCoords.c_CarBrakeLightsUnderCar : RenderOrderZCoords.c_CarBrakeLightsAboveCar, MeshRender.E_Layers.Default, mat));
             }
         }
     }

@@ -289,7 +289,7 @@ public class TrackHolderVec
                     colorsList.Add(color);
                 }
                 initData.AddPrimitive(new MeshRender.LinesDef(posList, colorsList, width, false, MeshRender.LinesDef.E_LineType.beginEnd, 1.0f, false));
-                m_OptimalRacingLineMesh = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Lines, "optimalRacingLine", 13, MeshRender.E_Layers.Default, null);
+                m_OptimalRacingLineMesh = new MeshRender.Mesh(initData, MeshRender.Mesh.E_Material.Lines, "optimalRacingLine", RenderOrderZCoords.c_OptimalRacingLine, MeshRender.E_Layers.Default, null);
             }
             else
             {

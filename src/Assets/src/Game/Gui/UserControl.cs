@@ -669,7 +669,7 @@ public class UserControl
         CpuProfiler.GetInstance().BeginBlock("Update Meshes");
         if (m_SelectedTargetMeshLines == null)
         {
-            m_SelectedTargetMeshLines = new MeshRender.Mesh(lines, MeshRender.Mesh.E_Material.Lines, "selectedTarget_Lines", 50, MeshRender.E_Layers.Default, null);
+            m_SelectedTargetMeshLines = new MeshRender.Mesh(lines, MeshRender.Mesh.E_Material.Lines, "selectedTarget_Lines", RenderOrderZCoords.c_SelectedTargetLines, MeshRender.E_Layers.Default, null);
         }
         else
         {
@@ -678,7 +678,7 @@ public class UserControl
 
         if (m_SelectedTargetMeshTarget == null)
         {
-            m_SelectedTargetMeshTarget = new MeshRender.Mesh(selectTarget, MeshRender.Mesh.E_Material.Custom, "selectedTarget_Target", 51, MeshRender.E_Layers.Default, m_TargetMaterial);
+            m_SelectedTargetMeshTarget = new MeshRender.Mesh(selectTarget, MeshRender.Mesh.E_Material.Custom, "selectedTarget_Target", RenderOrderZCoords.c_SelectedTargetTarget, MeshRender.E_Layers.Default, m_TargetMaterial);
         }
         else
         {
@@ -705,7 +705,7 @@ public class UserControl
 
                 if (m_NextMoveShapeMesh == null)
                 {
-                    m_NextMoveShapeMesh = new MeshRender.Mesh(lines, MeshRender.Mesh.E_Material.Lines, "nextMoveShape", 40, MeshRender.E_Layers.Default, null);
+                    m_NextMoveShapeMesh = new MeshRender.Mesh(lines, MeshRender.Mesh.E_Material.Lines, "nextMoveShape", RenderOrderZCoords.c_NextMoveShape, MeshRender.E_Layers.Default, null);
                 }
                 else
                 {
