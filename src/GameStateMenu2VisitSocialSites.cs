@@ -66,11 +66,11 @@ public class GameStateMenu2VisitSocialSites : GameStates.State
 		float posY = 0.6f;
 		float widthRatio = 4;
 		sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get(283), true, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
-		posY += 0.125f;
-		widthRatio -= 0.26f;
+		posY += MenuBase.c_SideButtonDefaultHeightSpacing;
+		widthRatio -= MenuBase.c_SideButtonDefaultWidthChange;
 		sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get(284), true, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
-		posY += 0.125f;
-		widthRatio -= 0.26f;
+		posY += MenuBase.c_SideButtonDefaultHeightSpacing;
+		widthRatio -= MenuBase.c_SideButtonDefaultWidthChange;
 		sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get(285), true, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
 		sideButtons.Add(new MenuBase.SideButton(3, TextsDB.Get(101), false, posY, widthRatio, true, 1, false, GuiSounds.E_Sound.guiClick));
 		sideButtons.Add(new MenuBase.SideButton(10, TextsDB.Get(282), false, 0.2f, 7, false, 1, false, GuiSounds.E_Sound.guiClick));

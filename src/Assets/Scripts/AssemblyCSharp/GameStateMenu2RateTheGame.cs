@@ -59,12 +59,12 @@ public class GameStateMenu2RateTheGame : GameStates.State
 		float sideButtonWidthRatio = 5f;
 		sideButtons.Add(new MenuBase.SideButton(0, TextsDB.Get((int)TextsDB.E_Text.ButtonYes), true, ySideButton, sideButtonWidthRatio));
 #if UNITY_ANDROID || UNITY_WSA_10_0
-		ySideButton += 0.125f;
-		sideButtonWidthRatio -= 0.26f;
+		ySideButton += MenuBase.c_SideButtonDefaultHeightSpacing;
+		sideButtonWidthRatio -= MenuBase.c_SideButtonDefaultWidthChange;
 		sideButtons.Add(new MenuBase.SideButton(1, TextsDB.Get((int)TextsDB.E_Text.RateGameLater), true, ySideButton, sideButtonWidthRatio));
 #endif
-		ySideButton += 0.125f;
-		sideButtonWidthRatio -= 0.26f;
+		ySideButton += MenuBase.c_SideButtonDefaultHeightSpacing;
+		sideButtonWidthRatio -= MenuBase.c_SideButtonDefaultWidthChange;
 		sideButtons.Add(new MenuBase.SideButton(2, TextsDB.Get((int)TextsDB.E_Text.ButtonNo), true, ySideButton, sideButtonWidthRatio));
 		sideButtons.Add(new MenuBase.SideButton(10 /*any*/, TextsDB.Get((int)TextsDB.E_Text.RateGame), false, 0.2f, 7));
 		m_MenuBase = new MenuBase(AutoGameplay.E_MenuBaseId.None, sideButtons);

@@ -922,9 +922,9 @@ public class GameStateInGame : GameStates.State
                 buttons.Add(new MenuBase.SideButton(0, TextsDB.Get(148), true, yPos, 5f, true, 1f)); // Continue
                 yPos -= 0.25f;
                 buttons.Add(new MenuBase.SideButton(1, TextsDB.Get(146), true, yPos, 5f, true, 1f)); // Restart
-                yPos -= 0.125f;
+                yPos -= MenuBase.c_SideButtonDefaultHeightSpacing;
                 buttons.Add(new MenuBase.SideButton(2, TextsDB.Get(147), true, yPos, 5f, true, 1f)); // Exit Race
-                yPos -= 0.125f;
+                yPos -= MenuBase.c_SideButtonDefaultHeightSpacing;
                 MenuBase.CustomBackground bck = new MenuBase.CustomBackground(null, new Color(0f, 0f, 0f, 0f));
                 m_QuitMenuBase = new MenuBase(AutoGameplay.E_MenuBaseId.Ingame_pause, buttons, bck, 1.5f);
             }
@@ -1128,16 +1128,16 @@ public class GameStateInGame : GameStates.State
         float yPos = 0.9f;
         float xPos = 4f;
         buttons.Add(new MenuBase.SideButton(1, TextsDB.Get(294), false, yPos, xPos, true, 1f)); // Exit
-        yPos -= 0.125f;
-        xPos -= 0.26f;
+        yPos -= MenuBase.c_SideButtonDefaultHeightSpacing;
+        xPos -= MenuBase.c_SideButtonDefaultWidthChange;
         buttons.Add(new MenuBase.SideButton(2, TextsDB.Get(293), false, yPos, xPos, true, 1f)); // Replay
-        yPos -= 0.125f * 1.5f;
-        xPos -= 0.26f * 1.5f;
+        yPos -= MenuBase.c_SideButtonDefaultHeightSpacing * 1.5f;
+        xPos -= MenuBase.c_SideButtonDefaultWidthChange * 1.5f;
         MenuBase.SideButton speedButton = new MenuBase.SideButton(3, TextsDB.Get(292), false, yPos, xPos, true, 1f);
         speedButton.m_BorderAllignedTxt = GetReplaySpeedText();
         buttons.Add(speedButton);
-        yPos -= 0.125f;
-        xPos -= 0.26f;
+        yPos -= MenuBase.c_SideButtonDefaultHeightSpacing;
+        xPos -= MenuBase.c_SideButtonDefaultWidthChange;
         buttons.Add(new MenuBase.SideButton(4, TextsDB.Get(m_ReplayPaused ? 295 : 291), false, yPos, xPos, true, 1f)); // Pause/Resume
         MenuBase.CustomBackground bck = new MenuBase.CustomBackground(null, new Color(0f, 0f, 0f, 0f));
         m_MenuBaseReplay = new MenuBase(AutoGameplay.E_MenuBaseId.Ingame_finished, buttons, bck, 1.5f);

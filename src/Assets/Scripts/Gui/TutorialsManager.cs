@@ -1152,7 +1152,7 @@ public class TutorialsManager
 		const float c_ButtonSize = 0.35f;
 		const float c_DistFromEdge = 4.0f;
 		buttons.Add(new MenuBase.SideButton(0, TextsDB.Get(23), true, c_ButtonSize, c_DistFromEdge, true, 1.0f, false, GuiSounds.E_Sound.guiClick));
-		buttons.Add(new MenuBase.SideButton(1, TextsDB.Get(24), true, c_ButtonSize - 0.125f, c_DistFromEdge + 0.26f, true, 1.0f, false, GuiSounds.E_Sound.guiClick));
+		buttons.Add(new MenuBase.SideButton(1, TextsDB.Get(24), true, c_ButtonSize - MenuBase.c_SideButtonDefaultHeightSpacing, c_DistFromEdge + MenuBase.c_SideButtonDefaultWidthChange, true, 1.0f, false, GuiSounds.E_Sound.guiClick));
 		MenuBase.CustomBackground background = new MenuBase.CustomBackground( null, new Color(0.0f, 0.0f, 0.0f, 0.0f) );
 		m_PlaybackMenu = new MenuBase(AutoGameplay.E_MenuBaseId.None, buttons, background, 1.5f);
 	}

@@ -60,8 +60,8 @@ public class InGameCarInfo
       var butt = new MenuBase.SideButton(i, " ", false, yPos, xPos, true, c_TimeSpeedFontScale, true, GuiSounds.E_Sound.guiClick);
       butt.m_DisabledButDefaultColors = true;
       sideButtons.Add(butt);
-      yPos += 0.125f; 
-      xPos += 0.26f;
+      yPos += MenuBase.c_SideButtonDefaultHeightSpacing; 
+      xPos += MenuBase.c_SideButtonDefaultWidthChange;
     }
     
     float undoPos = 1.6f;
